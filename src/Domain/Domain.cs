@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using GladiatorManager.Data;
-using GladiatorManager.Injuries;
 
 namespace GladiatorManager.Domain
 {

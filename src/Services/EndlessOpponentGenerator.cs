@@ -113,8 +113,8 @@ namespace GladiatorManager.Services
                 style = Styles[champNo % Styles.Length];
             }
 
-            // Champions are always Veteran. Other foes are Rookie before round 8.
-            Tier tier = (!champ && round < 8) ? Tier.Rookie : Tier.Veteran;
+            // Champions are always Veteran. Other foes are Common before round 8.
+            Tier tier = (!champ && round < 8) ? Tier.Common : Tier.Veteran;
             GladiatorData o = _generator.Create(rng, "opp_" + session.SessionId, tier, usedNames);
             o.Level = EndlessDifficultyManager.OpponentLevel(_cfg, round);
             o.Personality = style != null ? style.Personality : PersonalityFor(rng, round);
@@ -154,8 +154,8 @@ namespace GladiatorManager.Services
             session.Round = round;
             session.Champion = champ;
             session.ChampionStyle = style != null ? ("champ.style." + style.Key) : null;
-            // Rounds 1–5 are Easy, 6–15 Normal, 16 and up Brutal.
-            session.Difficulty = round <= 5 ? Difficulty.Easy : (round <= 15 ? Difficulty.Normal : Difficulty.Brutal);
+            // Rounds 1–5 are Easy, 6–15 Medium, 16 and up Hard.
+            session.Difficulty = round <= 5 ? Difficulty.Easy : (round <= 15 ? Difficulty.Medium : Difficulty.Hard);
             session.Opponent = o;
             session.OpponentItems = gear.Select(d => d.Id).ToList();
             session.CombatPower = Formulas.Power(_eco, Formulas.Effective(_eco, o, gear),
@@ -233,7 +233,7 @@ namespace GladiatorManager.Services
         private KeyValuePair<GladiatorData, List<ItemDefinition>> Member(Random rng, string id, int round,
             double target, ICollection<int> usedNames)
         {
-            Tier tier = round < 8 ? Tier.Rookie : Tier.Veteran;
+            Tier tier = round < 8 ? Tier.Common : Tier.Veteran;
             var o = _generator.Create(rng, "opp_" + id, tier, usedNames);
             o.Level = EndlessDifficultyManager.OpponentLevel(_cfg, round);
             o.Personality = PersonalityFor(rng, round);

@@ -174,13 +174,13 @@ namespace GladiatorManager.Services
                 double logit = model.K * Math.Log(Math.Max(1e-6, playerPower * model.Skill
                                                   / Math.Max(1e-6, oppPower)));
                 double pWin = 1.0 / (1.0 + Math.Exp(-logit));
-                var outcome = rng.NextDouble() < pWin ? DuelResult.Player : DuelResult.Opponent;
+                var outcome = rng.NextDouble() < pWin ? DuelResult.Win : DuelResult.Loss;
                 // Injuries draw from the same rng after the outcome, so the order of draws is part
                 // of reproducibility.
                 var fight = game.ResolveBattle(provisional.SessionId, outcome, InjuryModel(rng, outcome));
 
                 result.Battles++;
-                if (outcome == DuelResult.Player) result.Wins++; else result.Losses++;
+                if (outcome == DuelResult.Win) result.Wins++; else result.Losses++;
                 if (fight.Died) result.Deaths++;
                 result.MaxGold = Math.Max(result.MaxGold, game.State.Gold);
                 result.BestPower = Math.Max(result.BestPower, playerPower);
@@ -208,7 +208,7 @@ namespace GladiatorManager.Services
         {
             var r = new BattleInjuryReport();
             double roll = rng.NextDouble();
-            if (result == DuelResult.Player)
+            if (result == DuelResult.Win)
             {
                 if (roll < 0.30) r.Injuries.Add(new InjuryRecord { Region = BodyRegion.ForearmL, State = InjuryState.Cut, DaysLeft = 1 + rng.Next(2) });
             }
