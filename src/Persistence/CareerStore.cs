@@ -174,9 +174,9 @@ namespace GladiatorManager.Persistence
             if (Directory.Exists(Path.Combine(trashFolder, "folder")) && !Directory.Exists(DirOf(s))) { Directory.Move(Path.Combine(trashFolder, "folder"), DirOf(s)); }
             // The file entry can point outside the slot folder; put its backups beside it.
             Directory.CreateDirectory(Path.GetDirectoryName(s.File));
-            // Loose files go beside the save, never over an existing file. Any name ending in
-            // slot.json is left behind.
-            foreach (string f in Directory.GetFiles(trashFolder).Where(f => !f.EndsWith("slot.json")))
+            // Loose files go beside the save, never over an existing file. The slot entry is left
+            // behind.
+            foreach (string f in Directory.GetFiles(trashFolder).Where(f => Path.GetFileName(f) != "slot.json"))
             {
                 string dest = Path.Combine(Path.GetDirectoryName(s.File), Path.GetFileName(f));
                 if (!File.Exists(dest)) { File.Move(f, dest); }

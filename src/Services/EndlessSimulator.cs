@@ -251,7 +251,7 @@ namespace GladiatorManager.Services
             {
                 float current = game.PowerOf(g);
                 ItemDefinition best = null; double bestValue = 0;
-                foreach (var def in _items.Where(d => !d.ChampionOnly && d.Price + keep <= game.State.Gold))
+                foreach (var def in EquipmentUnlockManager.ForSale(game, _items).Where(d => d.Price + keep <= game.State.Gold))
                 {
                     g.Equipment.TryGetValue(def.Slot, out var worn);
                     var wornDef = game.Def(game.Item(worn));
@@ -307,7 +307,7 @@ namespace GladiatorManager.Services
                 // A fixed per-round seed makes every preview repeatable.
                 var session = game.PreviewEndless(n, 1000 + n);
                 var stats = game.OpponentStats(session);
-                float generated = game.OpponentPower(session);
+                float generated = game.EnemyPower(session);
                 if (!Finite(stats.Health) || !Finite(stats.Damage) || !Finite(stats.AttackSpeed) || !Finite(stats.MoveSpeed)
                     || !Finite(stats.Defense) || !Finite(generated) || session.RewardGold <= 0 || session.RewardXp <= 0)
                     issues.Add($"round {n}: non-finite or invalid values");
@@ -316,9 +316,9 @@ namespace GladiatorManager.Services
                     issues.Add($"round {n}: stat out of range (hp {stats.Health}, dmg {stats.Damage}, atk {stats.AttackSpeed})");
                 // A shortfall is accepted and counted when health or damage sits within 2% of
                 // StatCeiling. Otherwise, a gap over 3% is reported: budget 1000 against generated
-                // 1040 is 4%.
+                // 1040 is 4%. A team is held to the budget plus 10% per extra member, as generated.
                 if (generated < budget && (stats.Health >= _cfg.StatCeiling * 0.98f || stats.Damage >= _cfg.StatCeiling * 0.98f)) Capped++;
-                else if (Math.Abs(generated / budget - 1) > 0.03)
+                else if (Math.Abs(generated / (budget * (1 + 0.10 * session.TeamOpponents.Count)) - 1) > 0.03)
                     issues.Add($"round {n}: generated power {generated:F0} vs budget {budget:F0}");
                 // The champion flag must match the schedule, and a champion needs an epithet.
                 if (EndlessDifficultyManager.IsChampion(_cfg, n) != session.Champion
