@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Application (the engine is not on this machine): the paths and the
-// quit request that the host's frame loop reads.
+// Stand-in for UnityEngine.Application (the engine is not on this machine): the paths, focus, URLs
+// and the quit request that the host's frame loop reads.
 using System;
 using System.IO;
 
@@ -15,5 +15,15 @@ namespace UnityEngine
             get { return _persistent ?? Path.Combine(Environment.CurrentDirectory, "UserData"); }
             set { _persistent = value; }
         }
+
+        public static bool isFocused => true;
+        public static bool isPlaying => true;
+
+        /// <summary>Set by Quit; the host's loop ends at the end of that frame.</summary>
+        public static bool QuitRequested { get; private set; }
+        public static void Quit() { QuitRequested = true; }
+
+        /// <summary>No browser here: the address is printed for the player.</summary>
+        public static void OpenURL(string url) { Console.WriteLine("[Application.OpenURL] " + url); }
     }
 }
