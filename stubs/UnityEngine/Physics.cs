@@ -41,11 +41,11 @@ namespace UnityEngine
     {
         private int m_Mask;
 
-        /// <summary>The engine's built-in layers and the host game's named layers (its project settings).
-        /// Layers 9 and 31 stay unnamed: the mod puts its arena geometry and portrait studio there.</summary>
+        /// <summary>The engine's built-in layers and the host game's named layers (its project settings):
+        /// map geometry is on layer 9, where the mod also puts its arena and town.</summary>
         private static readonly string[] Names =
         {
-            "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Map", "", "", "Obstacle", "Tower",
+            "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "", "Map", "", "Obstacle", "Tower",
             "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", ""
         };
 
