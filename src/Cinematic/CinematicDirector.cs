@@ -153,9 +153,9 @@ namespace GladiatorManager.Cinematic
             // X-ray.
             if (!ic.XRay || _mode != Mode.Fight || ev == null || ev.Victim == null) return;
             bool break_ = ev.Before != ev.After;
-            // A hit qualifies when it is fatal, or when it changes the state to Broken or worse
+            // A hit qualifies when it is fatal, or when it changes the state to Fractured or worse
             // with enough severity, or when an organ takes 0.30 damage or more.
-            bool worth = ev.Fatal || (break_ && ev.After >= State.Broken && ev.Severity >= ic.XRayMinSeverity)
+            bool worth = ev.Fatal || (break_ && ev.After >= InjuryState.Fractured && ev.Severity >= ic.XRayMinSeverity)
                          || (ev.OrganHit.HasValue && ev.OrganDamage >= 0.30f);
             // The cooldown runs on the unscaled clock from the start of the last X-ray, so it
             // includes that clip's own length. _lastXRay starts at -999, so the first qualifying

@@ -581,9 +581,9 @@ namespace GladiatorManager.Cinematic
         /// or the injury state</summary>
         public static string Caption(InjuryEvent ev)
         {
-            // The organ is named when one was hit and the state is below ArmorBroken or fatal.
+            // The organ is named when one was hit and the state is below Fractured or fatal.
             // Otherwise the injury state is named.
-            string tier = ev.OrganHit.HasValue && (ev.After < InjuryState.ArmorBroken || ev.Fatal)
+            string tier = ev.OrganHit.HasValue && (ev.After < InjuryState.Fractured || ev.Fatal)
                 ? Loc.T("organ." + ev.OrganHit.Value)
                 : Loc.T("inj." + ev.After);
             return Loc.T("xray.caption", Loc.T("region." + ev.Region), tier).ToUpperInvariant();

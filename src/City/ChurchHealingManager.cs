@@ -245,7 +245,7 @@ namespace GladiatorManager.City
             if (fig.Body == null) return list;
             // Only injuries that are neither permanent nor healed get a decal, and at most 8 of
             // them.
-            foreach (var inj in before.Where(x => !x.Permanent && x.State != InjuryState.None).Take(8))
+            foreach (var inj in before.Where(x => !x.Permanent && x.State != InjuryState.Healthy).Take(8))
             {
                 var bone = fig.Bone(RegionBone(inj.Region));
                 if (bone == null) continue;
@@ -253,8 +253,8 @@ namespace GladiatorManager.City
                 // Halfway between the bone and its mesh child, pushed 0.2 forward of the figure so
                 // the decal sits on the front.
                 var at = (mesh != null ? Vector3.Lerp(bone.position, mesh.position, 0.5f) : bone.position) + fig.transform.forward * 0.2f;
-                // Any state other than Cut or DeepWound is shown as a burn.
-                var look = inj.State == InjuryState.Cut ? WoundLook.Cut : inj.State == InjuryState.DeepWound ? WoundLook.Wound : WoundLook.Burn;
+                // Any state other than Cut or DeepWound is shown as a bruise.
+                var look = inj.State == InjuryState.Cut ? WoundLook.CutLight : inj.State == InjuryState.DeepWound ? WoundLook.CutDeep : WoundLook.Bruise;
                 var deca = WoundDecals.Add(fig, fig.Body, at, fig.transform.right, 0.16f, 0.10f, look, 1.0f);
                 if (deca == null) continue;
                 deca.name = "GM_HealWound_" + inj.Region;
@@ -309,7 +309,7 @@ namespace GladiatorManager.City
                     // A permanent injury to any leg region seats the fighter instead of standing
                     // him.
                     bool hasLeg = before.Any(i => i.Permanent && IsLeg(i.Region));
-                    fig.DefaultPose = fig.Pose = hasLeg ? FigurePose.Sit : FigurePose.Relax;
+                    fig.DefaultPose = fig.Pose = hasLeg ? FigurePose.Sit : FigurePose.Idle;
                     if (hasLeg) CityWorld.AddStool(fig);          // a missing shin has to be sat on
                     CityWorld.ShowLostLimbs(fig, new GladiatorData { Injuries = before });
                     if (priest != null) fig.LookAt = priest.transform;
@@ -445,7 +445,7 @@ namespace GladiatorManager.City
             if (fig != null)
             {
                 // Stands a seated fighter up before the flex, since his legs are back.
-                if (fig.Pose == FigurePose.Sit) fig.DefaultPose = fig.Pose = FigurePose.Relax;
+                if (fig.Pose == FigurePose.Sit) fig.DefaultPose = fig.Pose = FigurePose.Idle;
                 fig.Play(FigureGesture.Flex, 1.8f);
                 Step("flex");
             }

@@ -564,7 +564,7 @@ namespace GladiatorManager.City
 
         /// <summary>Point light at a local position, optionally with a looping flicker, and no shadows.
         /// Nothing is created without a parent.</summary>
-        public void Light(Vector3 at, Color color, float intensity, float range, Transform parent, bool flicker)
+        public void Light(Vector3 at, Color color, float intensity, float range, Transform parent, bool flicker = false)
         {
             // Without a parent no object is made and nothing is added to Lights.
             if (parent == null) return;

@@ -6,7 +6,8 @@ namespace GladiatorManager.Domain
         Cautious,
         Berserk,
         Disciplined,
-        Coward
+        Coward,
+        Balanced        // no leaning: a fighter without a profile; never generated
     }
 
     public enum Skill

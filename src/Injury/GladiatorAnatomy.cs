@@ -355,7 +355,7 @@ namespace GladiatorManager.Injury
             var wh = attacker != null ? attacker.WeaponHandler : null;
             bool offHand = weapon != null && wh != null && wh.leftWeapon != null && wh.leftWeapon.gameObject == weapon.gameObject;
             bool mainHand = weapon != null && wh != null && wh.rightWeapon != null && wh.rightWeapon.gameObject == weapon.gameObject;
-            ItemDefinition it = items == null ? null : items.FirstOrDefault(i => i.Slot == (offHand ? EquipmentSlot.Offhand : EquipmentSlot.Weapon));
+            ItemDefinition it = items == null ? null : items.FirstOrDefault(i => i.Slot == (offHand ? EquipmentSlot.OffHand : EquipmentSlot.MainHand));
             // A null contact still uses the held item of its slot. A contact that is neither held
             // weapon nor holdable, like a bare limb, is blunt.
             if (it == null || (!offHand && !mainHand && weapon != null && weapon.GetComponent<Holdable>() == null)) return DamageKind.Blunt;
@@ -971,7 +971,7 @@ namespace GladiatorManager.Injury
 
         public string Summary()
         {
-            var regions = Regions.Where(kv => kv.Value.State != InjuryState.None).Select(kv => kv.Key + "=" + kv.Value.State);
+            var regions = Regions.Where(kv => kv.Value.State != InjuryState.Healthy).Select(kv => kv.Key + "=" + kv.Value.State);
             // Organ damage under 0.01 is left out.
             var organs = Organs.Where(kv => kv.Value > 0.01f).Select(kv => string.Format("{0}={1:F2}", kv.Key, kv.Value));
             return string.Format("blood {0:P0} bleed {1:P1}/s [{2}] organs [{3}]{4}{5}",

@@ -49,7 +49,7 @@ namespace GladiatorManager.Injury
                     var plate = WoundDecals.ArmorAt(a.Unit, ev.Point, 0.25f * S, ev.ArmorContent);
                     if (plate != null)
                     {
-                        var look = ev.Penetrated ? WoundLook.ArmorRent
+                        var look = ev.Penetrated ? WoundLook.ArmorPuncture
                                  : ev.Kind == DamageKind.Blunt && !ev.WasBlade ? WoundLook.ArmorDent : WoundLook.ArmorScratch;
                         float radius = look == WoundLook.ArmorScratch ? 0.2f : 0.13f;
 
@@ -80,7 +80,7 @@ namespace GladiatorManager.Injury
                         bool stab = ev.Kind == DamageKind.Pierce; // a point leaves a puncture, not a gash
                         if (stab) AddWound(a, body, ev.Point, ev.Direction, (deep ? 0.15f : 0.11f) * S, (deep ? 0.15f : 0.11f) * S, WoundLook.Stab, ev.Covered);
                         else      AddWound(a, body, ev.Point, ev.Direction, Mathf.Lerp(0.14f, 0.3f, Mathf.InverseLerp(0.02f, 0.2f, ev.Severity)) * S,
-                                     Mathf.Lerp(0.14f, 0.3f, Mathf.InverseLerp(0.02f, 0.2f, ev.Severity)) * S * (deep ? 0.55f : 0.42f), deep ? WoundLook.Deep : WoundLook.Gash, ev.Covered);
+                                     Mathf.Lerp(0.14f, 0.3f, Mathf.InverseLerp(0.02f, 0.2f, ev.Severity)) * S * (deep ? 0.55f : 0.42f), deep ? WoundLook.CutDeep : WoundLook.CutLight, ev.Covered);
                         if (deep) AddDrip(a, body, ev.Point, S);
                     }
                     else if (ev.Severity >= Mod.Injury.BruiseMin)
@@ -92,7 +92,7 @@ namespace GladiatorManager.Injury
                         if (!ev.Covered || ev.Severity >= 0.12f)
                         {
                             float r = Mathf.Lerp(0.13f, 0.26f, Mathf.InverseLerp(0.03f, 0.2f, ev.Severity)) * S;
-                            AddWound(a, body, ev.Point, ev.Direction, r * 1.25f, r, ev.Severity >= 0.12f && !ev.Covered ? WoundLook.Crushed : WoundLook.Bruise, ev.Covered);
+                            AddWound(a, body, ev.Point, ev.Direction, r * 1.25f, r, ev.Severity >= 0.12f && !ev.Covered ? WoundLook.Abrasion : WoundLook.Bruise, ev.Covered);
                         }
                     }
                 }
@@ -195,7 +195,7 @@ namespace GladiatorManager.Injury
         public static GameObject Splat(Vector3 above, float size)
         {
             // with simulated blood on, the blood system places the ground mark; otherwise a pooled splat quad
-            if (TabsBridge.BloodSystem.Quality > 0) { var drop = TabsBridge.BloodSystem.Below(above, size, size > 0.25f ? TabsBridge.BloodMark.Puddle : TabsBridge.BloodMark.Dirt); if (drop != null) GroundSplats++; return drop; }
+            if (TabsBridge.BloodSystem.Quality > 0) { var drop = TabsBridge.BloodSystem.Below(above, size, size > 0.25f ? TabsBridge.BloodMark.Pool : TabsBridge.BloodMark.Splat); if (drop != null) GroundSplats++; return drop; }
             // Starts 1.5 above and reaches 8 down, so ground up to 6.5 below the point is found.
             // Trigger colliders are skipped.
             if (!Physics.Raycast(above + Vector3.up * 1.5f, Vector3.down, out var hit, 8f, GroundMask, QueryTriggerInteraction.Ignore)) return null;

@@ -34,7 +34,7 @@ namespace GladiatorManager.Services
 
         // ---- bot strategies ----
 
-        public enum Strategy { Frugal, Balanced, StarFighter, WideRoster }
+        public enum Strategy { Frugal, Balanced, StarFighter, WideRoster, None }
 
         public class Model
         {
@@ -81,6 +81,8 @@ namespace GladiatorManager.Services
             int keep = strategy == Strategy.StarFighter ? 0 : _eco.CommonPriceMin;
             // WideRoster aims for 3 usable gladiators, Balanced for 2, and the rest for 1.
             int desiredRoster = strategy == Strategy.WideRoster ? 3 : strategy == Strategy.Balanced ? 2 : 1;
+            // None never invests (no gear, training or paid heal); it hires only when none can fight.
+            bool invests = strategy != Strategy.None;
 
             // Rests, sleeps and hires loop without a battle. Capping iterations at four times
             // maxBattles ends a career that never reaches a fight.
@@ -95,13 +97,13 @@ namespace GladiatorManager.Services
                     // while gold lasts.
                     var quote = game.QuoteHeal(g.Id);
                     // Free heals are always taken. Other heals must leave gold at or above the
-                    // reserve: keep + 100 for non-limb injuries, keep alone for limb injuries, and
-                    // Frugal never pays for limbs. With keep 50, gold 300 and a 120 quote without
-                    // limbs, 180 ≥ 150, so it heals.
+                    // reserve: keep + 100 for non-limb injuries, keep alone for limb injuries;
+                    // Frugal never pays for limbs, and None never pays. With keep 50, gold 300 and
+                    // a 120 quote without limbs, 180 ≥ 150, so it heals.
                     bool wantsToHeal = quote.CanHeal
                         && (quote.Total == 0
-                            || (quote.Limbs == 0 && game.State.Gold - quote.Total >= keep + 100)
-                            || (quote.Limbs > 0 && game.State.Gold - quote.Total >= keep && strategy != Strategy.Frugal));
+                            || (invests && quote.Limbs == 0 && game.State.Gold - quote.Total >= keep + 100)
+                            || (invests && quote.Limbs > 0 && game.State.Gold - quote.Total >= keep && strategy != Strategy.Frugal));
                     if (wantsToHeal) game.Heal(g.Id, out _);
                 }
 
@@ -146,15 +148,15 @@ namespace GladiatorManager.Services
                 // and the sales above only remove maimed gladiators.
                 var g0 = game.State.Gladiators.Where(game.IsFit).OrderByDescending(game.PowerOf).First();
                 // Frugal buys at most one item, and only for a fighter with no gear. Other bots
-                // make up to six upgrades.
-                if (strategy != Strategy.Frugal || g0.Equipment.Count == 0)
+                // make up to six upgrades, except None.
+                if (invests && (strategy != Strategy.Frugal || g0.Equipment.Count == 0))
                     Upgrade(game, g0, strategy == Strategy.Frugal ? 1 : 6, keep);
 
-                // ---- training (every bot but the frugal one) ----
+                // ---- training (every bot but Frugal and None) ----
                 int trainCeiling = strategy == Strategy.StarFighter ? _eco.CommonPriceMin : _eco.CommonPriceMax;
                 // Up to 10 sessions, each only while the gold left after it stays at or above the
                 // ceiling. StarFighter's lower ceiling lets it train harder.
-                for (int t = 0; t < 10 && strategy != Strategy.Frugal
+                for (int t = 0; t < 10 && invests && strategy != Strategy.Frugal
                                        && game.State.Gold - game.TrainingCost(g0) >= trainCeiling; t++)
                     if (!game.Train(g0.Id).Ok) break;
 
@@ -224,8 +226,8 @@ namespace GladiatorManager.Services
 
         /// <summary>
         /// Returns false at the roster cap or when no offer fits under gold minus the reserve.
-        /// Frugal picks the cheapest offer, StarFighter the strongest, the rest the best power per
-        /// gold.
+        /// Frugal and None pick the cheapest offer, StarFighter the strongest, the rest the best
+        /// power per gold.
         /// </summary>
         bool Hire(GameSession game, Strategy strategy, int keep)
         {
@@ -234,7 +236,7 @@ namespace GladiatorManager.Services
             var market = s.Market.Where(o => o.Price + keep <= s.Gold).ToList();
             if (market.Count == 0) return false;
             MarketOffer pick;
-            if (strategy == Strategy.Frugal) pick = market.OrderBy(o => o.Price).First();
+            if (strategy == Strategy.Frugal || strategy == Strategy.None) pick = market.OrderBy(o => o.Price).First();
             else if (strategy == Strategy.StarFighter) pick = market.OrderByDescending(o => game.PowerOf(o.Gladiator)).First();
             else pick = market.OrderByDescending(o => game.PowerOf(o.Gladiator) / o.Price).First();
             return game.BuyGladiator(pick.Gladiator.Id).Ok;

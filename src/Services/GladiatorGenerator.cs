@@ -23,7 +23,7 @@ namespace GladiatorManager.Services
             {
                 Id = id,
                 Tier = tier,
-                Personality = (Personality)rng.Next(Enum.GetValues(typeof(Personality)).Length),
+                Personality = (Personality)rng.Next((int)Personality.Balanced),   // the five before Balanced
                 CreatedUtcTicks = DateTime.UtcNow.Ticks,
                 NameIndex = PickName(rng, usedNames)
             };

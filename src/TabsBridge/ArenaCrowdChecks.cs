@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GladiatorManager.Arena;
 using GladiatorManager.Cinematic;
-using GladiatorManager.Core.Mod;
+using static GladiatorManager.Core.Mod;
 using GladiatorManager.Injury;
 using Landfall.TABS;
 using UnityEngine;

@@ -74,13 +74,13 @@ namespace GladiatorManager.TabsBridge
         private static int _repairStage;
 
         /// <summary>
-        /// Live from the countdown through resolving, and false as soon as the result is saved, so
+        /// Live from the intro through the finisher, and false as soon as the result is saved, so
         /// navigation after the duel passes. This relies on the enum order of ArenaPhase.
         /// </summary>
         public static bool Protected =>
             ArenaController.IsBusy && !ArenaController.ResultSaved &&
-            ArenaController.Phase >= ArenaPhase.Countdown &&
-            ArenaController.Phase <= ArenaPhase.Resolving;
+            ArenaController.Phase >= ArenaPhase.IntroCinematic &&
+            ArenaController.Phase <= ArenaPhase.Finishing;
 
         // True when navigation away must be refused.
         public static bool Block(string what)

@@ -226,9 +226,9 @@ namespace GladiatorManager.TabsBridge
             var mode = ArenaController.CurrentMode();
             bool inScene = TABSSceneManager.IsInGameScene();
 
-            // This relies on the enum order. Every phase from LoadingArena through Verdict,
+            // This relies on the enum order. Every phase from LoadingArena through Results,
             // inclusive, counts as the locked span.
-            if ((int)phase >= (int)ArenaPhase.LoadingArena && (int)phase <= (int)ArenaPhase.Verdict && inScene)
+            if ((int)phase >= (int)ArenaPhase.LoadingArena && (int)phase <= (int)ArenaPhase.Results && inScene)
             {
                 _lockedFrames++;
                 if (!ArenaLock.Engaged) SelfTest.Expect(false, "lock engaged during " + phase);
@@ -258,7 +258,7 @@ namespace GladiatorManager.TabsBridge
             // Intrusion attempts are throttled to one round per 0.3 s. They run only in sandbox
             // mode, inside the scene, within the locked span.
             if (_probeTimer > 0f || !inScene || !(mode is SandboxGameMode) ||
-                (int)phase < (int)ArenaPhase.LoadingArena || (int)phase > (int)ArenaPhase.Verdict) return;
+                (int)phase < (int)ArenaPhase.LoadingArena || (int)phase > (int)ArenaPhase.Results) return;
             _probeTimer = 0.3f;
 
             int before = ArenaController.UnitCount;

@@ -176,7 +176,7 @@ namespace GladiatorManager.TabsBridge
                         _resultClicked = false;
                         _timer = 0.6f;
                     }
-                    else if (ArenaController.Phase == ArenaPhase.None)
+                    else if (ArenaController.Phase == ArenaPhase.Idle)
                     {
                         // The arena went idle with no result, so the battle was cancelled. The
                         // result screen is skipped and the after-battle checks still run. They
@@ -199,7 +199,7 @@ namespace GladiatorManager.TabsBridge
                     }
                     // Waits here, checking every tick, until the arena is torn down and the hub is
                     // back.
-                    if (ArenaController.Phase != ArenaPhase.None || MainMenuButtons.Instance == null || !HubScreen.IsOpen)
+                    if (ArenaController.Phase != ArenaPhase.Idle || MainMenuButtons.Instance == null || !HubScreen.IsOpen)
                     {
                         break;
                     }
@@ -254,9 +254,9 @@ namespace GladiatorManager.TabsBridge
         private static void Watch()
         {
             ArenaPhase phase = ArenaController.Phase;
-            // This relies on the enum order: every phase from ChampionSelected to FinalBlow
+            // This relies on the enum order: every phase from Preparing to Finishing
             // counts.
-            if (phase >= ArenaPhase.ChampionSelected && phase <= ArenaPhase.FinalBlow)
+            if (phase >= ArenaPhase.Preparing && phase <= ArenaPhase.Finishing)
             {
                 _maxUnits = Math.Max(_maxUnits, ArenaController.UnitCount);
             }

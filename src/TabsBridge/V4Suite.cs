@@ -1203,7 +1203,7 @@ namespace GladiatorManager.TabsBridge
                 var s = ArenaController.LastSummary;
                 // A win must raise progress to 1 and pay at least 60 gold. Any other result must
                 // leave progress at 0.
-                SelfTest.Expect(s != null && (s.Result == DuelResult.Victory ? ch.Completed == 1 && Game.State.Gold >= _goldBefore + 60 : ch.Completed == 0), "[camp] level 1: " + (s != null ? s.Result.ToString() : "?") + ", progress " + ch.Completed + "/10, gold +" + (Game.State.Gold - _goldBefore));
+                SelfTest.Expect(s != null && (s.Result == DuelResult.Win ? ch.Completed == 1 && Game.State.Gold >= _goldBefore + 60 : ch.Completed == 0), "[camp] level 1: " + (s != null ? s.Result.ToString() : "?") + ", progress " + ch.Completed + "/10, gold +" + (Game.State.Gold - _goldBefore));
             });
 
             // Level 9: the second enemy jumps in mid-fight.
@@ -1220,7 +1220,7 @@ namespace GladiatorManager.TabsBridge
                 var s = ArenaController.LastSummary;
                 SelfTest.Expect(ArenaController.StageLog.Contains("AmbushJump") && ArenaController.ReservesReleased == 1, "[camp] level 9: the second enemy jumped in mid-fight (" + ArenaController.ReservesReleased + " released)");
                 var amb = ArenaController.Ambusher; var main = ArenaController.BlueUnit;
-                SelfTest.Expect(s == null || s.Result != DuelResult.Victory || ArenaController.BlueSideDown(), "[camp] level 9: won only after both enemies were down (" + (s != null ? s.Result.ToString() : "?") + ")");
+                SelfTest.Expect(s == null || s.Result != DuelResult.Win || ArenaController.BlueSideDown(), "[camp] level 9: won only after both enemies were down (" + (s != null ? s.Result.ToString() : "?") + ")");
             });
 
             // Level 10: the chieftain, the scripted strike, the avengers, the sacrifice.
@@ -1228,9 +1228,9 @@ namespace GladiatorManager.TabsBridge
             CampaignFight("l10", 10, 400f);
             // Stages are ordered, so >= also catches the case where the scripted strike is passed
             // before a poll sees it.
-            Wait("boss strike", () => ArenaController.Stage == CampaignStage.ScriptedStrike || ArenaController.Stage >= CampaignStage.Beheaded || ArenaController.Phase != ArenaPhase.Fighting, 40f);
+            Wait("boss strike", () => ArenaController.Stage == CampaignStage.ScriptedStrike || ArenaController.Stage >= CampaignStage.FirstGladiatorDeath || ArenaController.Phase != ArenaPhase.Fighting, 40f);
             S("boss strike shot", () => { Shot("camp_l10_strike"); return 0.4f; });
-            Wait("boss death", () => ArenaController.Stage >= CampaignStage.Beheaded || ArenaController.Phase != ArenaPhase.Fighting, 20f);
+            Wait("boss death", () => ArenaController.Stage >= CampaignStage.FirstGladiatorDeath || ArenaController.Phase != ArenaPhase.Fighting, 20f);
             S("boss death shot", () =>
             {
                 Shot("camp_l10_beheaded");
@@ -1239,7 +1239,7 @@ namespace GladiatorManager.TabsBridge
                 SelfTest.Expect(Read(Game.SavePath).Fallen.Count(f => f.Gladiator != null && f.Gladiator.Id == _victimId) == 1 && ArenaController.Phase == ArenaPhase.Fighting, "[camp] level 10: the chosen fighter's death is saved at once (once) and the battle goes on");
                 return 1.2f;
             });
-            Wait("boss reinforcements", () => ArenaController.Stage >= CampaignStage.AvengeJump || ArenaController.Phase != ArenaPhase.Fighting, 15f);
+            Wait("boss reinforcements", () => ArenaController.Stage >= CampaignStage.Reinforcements || ArenaController.Phase != ArenaPhase.Fighting, 15f);
             S("boss avenge shot", () => { Shot("camp_l10_avenge"); return 2.5f; });
             S("boss team shot", () => { Shot("camp_l10_team"); return 6f; });
             S("boss team shot 2", () => { Shot("camp_l10_mass"); return 0.1f; });
@@ -1262,7 +1262,7 @@ namespace GladiatorManager.TabsBridge
                 var club = Game.State.Inventory.Any(i => i.DefId == "trophy_chieftainclub");
                 // The chosen fighter must be listed among the fallen exactly once, win or lose.
                 SelfTest.Expect(lost == 1 && ch.Sacrificed, "[camp] level 10: the sacrifice is recorded once (" + ch.SacrificedName + ")");
-                if (s != null && s.Result == DuelResult.Victory)
+                if (s != null && s.Result == DuelResult.Win)
                     SelfTest.Expect(ch.Done && ch.Completed == 10 && club && Game.State.Titles.Contains("title.chieftainSlayer"), "[camp] chieftain defeated: chapter complete, trophy club, title, gold +" + (Game.State.Gold - _goldBefore));
                 else
                     SelfTest.Expect(!ch.Done && !club, "[camp] chieftain fight lost: no completion, no trophy (" + (s != null ? s.Result.ToString() : "?") + ")");
@@ -1609,7 +1609,7 @@ namespace GladiatorManager.TabsBridge
                 var redDown = ArenaController.RedSide.All(u => u == null || u.data == null || u.data.Dead || u.data.health <= 0f || IsKnockedOut(u));
                 var blueDown = ArenaController.BlueSideDown();
                 // A win means his side left no one standing; a loss means the whole squad is down.
-                var ended = s != null && (s.Result == DuelResult.Victory ? blueDown : s.Result == DuelResult.Loss ? redDown : true);
+                var ended = s != null && (s.Result == DuelResult.Win ? blueDown : s.Result == DuelResult.Loss ? redDown : true);
                 SelfTest.Write("   [team] " + label + ": " + (s != null ? s.Result.ToString() : "?") + ", stages " + string.Join(" → ", ArenaController.StageLog.ToArray()) + ", actions " + string.Join(", ", ArenaController.SquadActions.Select(kv => kv.Key + "=" + kv.Value).ToArray()));
                 SelfTest.Expect(ended, "[team] " + label + ": the fight ended only when one side had nobody left able to fight (" + (s != null ? s.Result.ToString() : "?") + ", red out " + redDown + ", blue out " + blueDown + ")");
                 SelfTest.Expect(WeaponTrial.FriendlyHits == 0, "[team] " + label + ": no friendly fire (" + WeaponTrial.FriendlyHits + " damaging hits on team mates, " + WeaponTrial.FriendlyBlocked + " stray swings stopped)");
@@ -1630,7 +1630,7 @@ namespace GladiatorManager.TabsBridge
                 SelfTest.Expect(Game.State.Fallen.Count >= _fallenTeam && saved.Fallen.Count == Game.State.Fallen.Count && !Game.State.Fallen.Skip(_fallenTeam).Any(f => Game.Gladiator(f.Gladiator.Id) != null), "[team] " + label + ": the fallen stay dead (" + newlyDead + " fell)");
                 // A victory must advance the round by exactly one and pay the purse. One gold less
                 // is tolerated.
-                SelfTest.Expect(s != null && (s.Result != DuelResult.Victory || (Game.Career.Round == _roundTeam + 1 && Game.State.Gold >= _goldTeam + s.Gold - 1)), "[team] " + label + ": " + (s != null ? s.Result.ToString() : "?") + ": round " + _roundTeam + " → " + Game.Career.Round + ", purse " + (s != null ? s.Gold : 0) + " paid once, squad xp " + (s != null ? s.Xp : 0));
+                SelfTest.Expect(s != null && (s.Result != DuelResult.Win || (Game.Career.Round == _roundTeam + 1 && Game.State.Gold >= _goldTeam + s.Gold - 1)), "[team] " + label + ": " + (s != null ? s.Result.ToString() : "?") + ": round " + _roundTeam + " → " + Game.Career.Round + ", purse " + (s != null ? s.Gold : 0) + " paid once, squad xp " + (s != null ? s.Xp : 0));
                 Shot("team_" + label + "_result");
                 BattleResultScreen.ClickBackToSchool();
                 return 1.0f;

@@ -483,7 +483,7 @@ namespace GladiatorManager.TabsBridge
                 At(9.0f, () => {
                     var e = Hit("leg_fracture", Blue, Red, BodyRegion.ShinR, DamageKind.Blunt, true, 170);
                     // Broken bone or worse, and a movement factor below 0.9.
-                    Expect(e != null && !(e.After < InjuryState.BrokenBone) &&
+                    Expect(e != null && !(e.After < InjuryState.Fractured) &&
                         Blue.GetComponent<GladiatorRuntime>().InjuryMove < 0.9f,
                         "hammer breaks the shin (" + (e == null ? "-" : e.After.ToString()) +
                         ", move ×" + Blue.GetComponent<GladiatorRuntime>().InjuryMove.ToString("F2") + ")");

@@ -70,7 +70,7 @@ namespace GladiatorManager.UI
             // From the pause menu the close animation is still running: defer until
             // the city is idle and the main menu is ready.
             if (City.CityController.IsActive
-                || City.CityController.Phase != City.CityPhase.Idle
+                || City.CityController.Phase != City.CityPhase.Off
                 || !TabsBridge.MainMenuIntegration.ButtonPresent)
             {
                 EnterPending = true;
@@ -91,7 +91,7 @@ namespace GladiatorManager.UI
             // Uses the same three readiness checks as Enter, so the retry below is never deferred
             // again.
             if (!EnterPending || City.CityController.IsActive
-                || City.CityController.Phase != City.CityPhase.Idle
+                || City.CityController.Phase != City.CityPhase.Off
                 || !TabsBridge.MainMenuIntegration.ButtonPresent)
             { return; }
             // Clear the flag before entering, so the parked request runs only once.

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using GladiatorManager.Core;
 using GladiatorManager.Persistence;
-using GladiatorManager.Visuals;
 using TMPro;
 using Outline = UnityEngine.UI.Outline;
 
