@@ -215,8 +215,14 @@ public class MovementHandler : MonoBehaviour { public float multiplier = 1f; }
 
 public class UnitRig : MonoBehaviour
 {
-    public enum GearType { Head, Neck, Shoulders, Arms, Torso, Wrists, Waist, Legs, Feet }
-    public enum EquipType { None, Once, Twice }
+    /// <summary>Where a prop sits; the second names are the same slots.</summary>
+    public enum GearType
+    {
+        Head, Neck, Shoulders, Arms, Torso, Wrists, Waist, Legs, Feet,
+        Shoulder = Shoulders, Arm = Arms, Chest = Torso, Wrist = Wrists, Leg = Legs, Foot = Feet
+    }
+    /// <summary>Which side of a paired slot a prop takes: both, the left one, or the right one.</summary>
+    public enum EquipType { None, Once, Twice, Both = None, EquipLeft = Once, EquipRight = Twice }
     private Transform m_head, m_neck, m_shoulderLeft, m_shoulderRight, m_armLeft, m_armRight, m_torso,
         m_wristLeft, m_wristRight, m_waist, m_legLeft, m_legRight, m_footLeft, m_footRight;
 }
