@@ -268,7 +268,6 @@ internal static class Placeholders
             var body = new GameObject(b.name);
             body.transform.SetParent(bones[b.bone], false);
             var rb = body.AddComponent<Rigidbody>();
-            rb.isKinematic = true;
             body.AddComponent<BoxCollider>().size = b.size;
             rigs.Add(rb);
         }
@@ -358,10 +357,11 @@ internal static class UnitSpawner
         move.AddComponent<MovementHandler>().multiplier = bp.movementSpeedMuiltiplier;
         unit.data = data;
 
-        data.weaponHandler.rightWeapon = Hold(bp.RightWeapon, data.rightHand, unit, h => holding.rightObject = h);
-        data.weaponHandler.leftWeapon = Hold(bp.LeftWeapon, data.leftHand, unit, h => holding.leftObject = h);
-        Priv.Set(data.weaponHandler, "activeWeapon", data.weaponHandler.rightWeapon ?? data.weaponHandler.leftWeapon);
-        Priv.Set(data.weaponHandler, "otherWeapon", data.weaponHandler.rightWeapon != null ? data.weaponHandler.leftWeapon : null);
+        data.weaponHandler.Arm(Hold(bp.RightWeapon, data.rightHand, unit, h => holding.rightObject = h),
+            Hold(bp.LeftWeapon, data.leftHand, unit, h => holding.leftObject = h));
+        var fist = new GameObject("Fist");
+        fist.transform.SetParent(data.rightHand, false);
+        fist.AddComponent<CollisionWeapon>().damage = 12f;
 
         var rig = ub.GetComponent<UnitRig>();
         for (int i = 0; bp.m_props != null && i < bp.m_props.Length; i++)
@@ -382,6 +382,10 @@ internal static class UnitSpawner
                     eye.transform.localPosition = new Vector3(0.05f * i, 0f, 0f);
                     eye.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
                 }
+        var entity = root.GetComponent<Unity.Entities.GameObjectEntity>();
+        foreach (var c in bp.MovementComponents)
+            typeof(Unity.Entities.EntityManager).GetMethod("AddComponentData").MakeGenericMethod(c.GetType()).Invoke(entity.EntityManager, new object[] { entity.Entity, c });
+        root.AddComponent<UnitMotor>();
         var spawned = new[] { root };
         RuntimeGarbageCollector.AddGameObjects(spawned);
         return spawned;

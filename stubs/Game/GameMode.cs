@@ -181,7 +181,17 @@ namespace Landfall.TABS.GameMode
             if (state == Landfall.TABS.GameState.GameState.Starting && Time.frameCount > _startedFrame + 1)
                 GameStateManager.GameState = Landfall.TABS.GameState.GameState.PlacementState;
             else if (state == Landfall.TABS.GameState.GameState.PlacementState) { PlacementStateUpdate(); Brush.Update(); }
-            else if (state == Landfall.TABS.GameState.GameState.BattleState) BattleStateUpdate();
+            else if (state == Landfall.TABS.GameState.GameState.BattleState) { BattleStateUpdate(); DecideWinner(); }
+        }
+
+        /// <summary>The battle is won when only one team has living units.</summary>
+        private void DecideWinner()
+        {
+            if (Winner != null) return;
+            var units = Unity.Entities.World.Active.GetOrCreateManager<Landfall.TABS.AI.Systems.TeamSystem>().GetAllUnits();
+            if (units.Select(u => u.Team).Distinct().Count() < 2) return;
+            var alive = units.Where(u => u.data != null && !u.data.Dead).Select(u => u.Team).Distinct().ToList();
+            if (alive.Count == 1) OnWinnerDecided(alive[0]);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

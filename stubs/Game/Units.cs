@@ -3,6 +3,7 @@
 // working bodies. The stand-in's battle (Battle.cs) drives them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Landfall.TABS;
 using Landfall.TABS.AI;
@@ -19,7 +20,7 @@ namespace Landfall.TABS
         public Team Team;
         public UnitBlueprint unitBlueprint;
         public UnitAPI api;
-        public float m_PreferedDistance = 1.5f;
+        public float m_PreferedDistance = 1f;
         public float m_AttackDistance = 2f;
         [NonSerialized] internal readonly List<Action<Rigidbody, Rigidbody>> WasAttacked = new List<Action<Rigidbody, Rigidbody>>();
         [NonSerialized] internal readonly List<Action<Vector3, Rigidbody, Vector3>> Attacks = new List<Action<Vector3, Rigidbody, Vector3>>();
@@ -96,18 +97,16 @@ public class WeaponHandler : MonoBehaviour
     private Weapon activeWeapon, otherWeapon;
     public float attackSpeedMultiplier = 1f;
     /// <summary>Time.time until which the unit does not attack.</summary>
-    [NonSerialized] public float attacksStoppedUntil;
+    [NonSerialized] internal float AttacksStoppedUntil;
+
+    /// <summary>The weapons the unit fights with now; none means bare hands.</summary>
+    internal IEnumerable<Weapon> InHand => new[] { activeWeapon, otherWeapon }.Where(w => w != null && (w == rightWeapon || w == leftWeapon));
 
     public void SetAttackSpeedMultiplier(float multiplier) { attackSpeedMultiplier = multiplier; }
-    public void StopAttacksFor(float seconds) { attacksStoppedUntil = Mathf.Max(attacksStoppedUntil, Time.time + seconds); }
-    /// <summary>Switches to the weapon held beside the active one (empty hands when there is none).</summary>
-    public void UseHands()
-    {
-        var t = activeWeapon;
-        activeWeapon = otherWeapon;
-        otherWeapon = t;
-    }
-    private void Awake() { activeWeapon = rightWeapon ?? leftWeapon; otherWeapon = activeWeapon == rightWeapon ? leftWeapon : rightWeapon; }
+    public void StopAttacksFor(float seconds) { AttacksStoppedUntil = Mathf.Max(AttacksStoppedUntil, Time.time + seconds); }
+    /// <summary>Fights with bare hands from now on.</summary>
+    public void UseHands() { activeWeapon = null; otherWeapon = null; }
+    internal void Arm(Weapon right, Weapon left) { rightWeapon = right; leftWeapon = left; activeWeapon = right ?? left; otherWeapon = right != null ? left : null; }
 }
 
 public class HolderData { public Unit unit; }
@@ -145,20 +144,45 @@ public class Weapon : MonoBehaviour
     public float internalCooldown = 1f;
     public float internalCounter;
     public float maxRange = 2f;
+    /// <summary>The body part the current swing or shot will strike, and when.</summary>
+    [NonSerialized] internal Rigidbody PendingTarget;
+    [NonSerialized] internal float HitAt;
 
-    /// <summary>Swings or fires at the target.</summary>
+    /// <summary>Swings or fires at the target: the blow lands a moment later if the target is still in reach.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Attack(Vector3 target, Rigidbody targetRig, Vector3 forcedDirection, bool isAlly)
     {
         internalCounter = 0f;
+        PendingTarget = targetRig;
+        HitAt = Time.time + Delay(target);
     }
+
+    internal virtual float Delay(Vector3 target) => 0.25f;
+
+    private void Update()
+    {
+        if (PendingTarget == null || Time.time < HitAt) return;
+        Rigidbody rig = PendingTarget;
+        PendingTarget = null;
+        OnStruck();
+        Unit wielder = GetComponentInParent<Unit>();
+        if (rig == null || wielder == null || wielder.data == null || wielder.data.Dead) return;
+        Vector3 from = wielder.data.mainRig.position;
+        if (Vector3.Distance(new Vector3(from.x, 0f, from.z), new Vector3(rig.position.x, 0f, rig.position.z)) > maxRange + 0.6f) return;
+        var blade = GetComponentInChildren<CollisionWeapon>();
+        if (blade != null) UnitMotor.Strike(blade, from + Vector3.up * 0.4f, rig);
+    }
+
+    internal virtual void OnStruck() { }
 }
 
 public class MeleeWeapon : Weapon
 {
     public bool isSwinging;
     public Vector3 swingDirection;
-    public void StopSwing() { isSwinging = false; }
+    /// <summary>A parried swing never lands.</summary>
+    public void StopSwing() { isSwinging = false; PendingTarget = null; }
+    internal override void OnStruck() { isSwinging = false; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Attack(Vector3 target, Rigidbody targetRig, Vector3 forcedDirection, bool isAlly)
@@ -174,15 +198,18 @@ public class RangeWeapon : Weapon
     public UnityEvent shootEvent;
     [SerializeField] private GameObject objectToSpawn;
     public Transform spawnPosition;
-    public float force = 100f;
+    public float force = 25f;
     public float spread;
 
+    /// <summary>Throws: the shot flies at the weapon's force and lands when it arrives.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Attack(Vector3 target, Rigidbody targetRig, Vector3 forcedDirection, bool isAlly)
     {
         base.Attack(target, targetRig, forcedDirection, isAlly);
         shootEvent?.Invoke();
     }
+
+    internal override float Delay(Vector3 target) => Vector3.Distance(transform.position, target) / Mathf.Max(1f, force);
 }
 
 public class CollisionWeapon : MonoBehaviour
@@ -195,10 +222,10 @@ public class CollisionWeapon : MonoBehaviour
     {
         if (collision == null || collision.rigidbody == null) return;
         var victim = collision.rigidbody.GetComponentInParent<DataHandler>();
-        var holdable = GetComponentInParent<Holdable>();
-        Unit attacker = holdable != null && holdable.holderData != null ? holdable.holderData.unit : GetComponentInParent<Unit>();
+        Unit attacker = GetComponentInParent<Unit>();
         if (victim == null || victim.healthHandler == null || (attacker != null && victim.unit == attacker)) return;
-        victim.healthHandler.TakeDamage(damage, collision.relativeVelocity.normalized, attacker, default(DamageType));
+        float multiplier = attacker != null && attacker.unitBlueprint != null ? attacker.unitBlueprint.damageMultiplier : 1f;
+        victim.healthHandler.TakeDamage(damage * multiplier, collision.relativeVelocity.normalized, attacker, default(DamageType));
     }
 }
 
