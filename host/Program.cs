@@ -152,8 +152,12 @@ internal static class Program
 
     private static void Click(string label)
     {
-        var buttons = Canvases().SelectMany(c => c.GetComponentsInChildren<Button>()).Where(b => b.enabled && Visible(b.gameObject)).ToList();
-        var hit = buttons.LastOrDefault(b => b.interactable && string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase));
+        // The topmost canvas first, its buttons in hierarchy order; "LABEL*" matches a prefix.
+        var buttons = Canvases().Reverse().SelectMany(c => c.GetComponentsInChildren<Button>()).Where(b => b.enabled && Visible(b.gameObject)).ToList();
+        bool prefix = label.EndsWith("*");
+        string want = prefix ? label.Substring(0, label.Length - 1) : label;
+        var hit = buttons.FirstOrDefault(b => b.interactable && (prefix ? Label(b).StartsWith(want, StringComparison.OrdinalIgnoreCase)
+            : string.Equals(Label(b), want, StringComparison.OrdinalIgnoreCase)));
         if (hit == null)
             throw new Exception("no button '" + label + "'; visible: " + string.Join(", ", buttons.Select(b => "[" + Label(b) + (b.interactable ? "" : " (off)") + "]")));
         hit.onClick.Invoke();
