@@ -102,7 +102,8 @@ internal class UnitMotor : MonoBehaviour
         Weapon melee = weapons.FirstOrDefault(w => !(w is RangeWeapon));
         bool rangedOnly = weapons.Count > 0 && melee == null;
         float reach = melee != null ? melee.maxRange : FistReach;
-        float desired = rangedOnly ? weapons[0].maxRange * 0.6f : keeps && _unit.m_PreferedDistance > reach ? _unit.m_PreferedDistance : reach * 0.75f;
+        bool holdsOff = keeps && _unit.m_PreferedDistance > reach;
+        float desired = rangedOnly ? weapons[0].maxRange * 0.6f : holdsOff ? _unit.m_PreferedDistance : reach * 0.75f;
 
         float speed = Speed * (_unit.unitBlueprint != null ? _unit.unitBlueprint.movementSpeedMuiltiplier : 1f);
         var move = GetComponentInChildren<MovementHandler>();
@@ -110,7 +111,7 @@ internal class UnitMotor : MonoBehaviour
         Vector3 step = Vector3.zero;
         if (flee) { if (dist < em.GetComponentData<FleeDistance>(entity.Entity).Value) step = -dir.normalized; }
         else if (dist > desired + 0.2f) step = dir.normalized;
-        else if (keeps && dist < desired - 0.5f) step = -dir.normalized;
+        else if ((holdsOff || rangedOnly) && dist < desired - 0.5f) step = -dir.normalized;
         bool closing = Vector3.Dot(step, dir) > 0f;
         transform.position += step * (closing ? Mathf.Min(speed * dt, Mathf.Max(0f, dist - 0.7f)) : speed * dt);
 

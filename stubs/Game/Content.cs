@@ -268,7 +268,9 @@ internal static class Placeholders
             var body = new GameObject(b.name);
             body.transform.SetParent(bones[b.bone], false);
             var rb = body.AddComponent<Rigidbody>();
-            body.AddComponent<BoxCollider>().size = b.size;
+            // The skull is a sphere; the other parts are boxes.
+            if (b.name == "Head") body.AddComponent<SphereCollider>().radius = b.size.x * 0.55f;
+            else body.AddComponent<BoxCollider>().size = b.size;
             rigs.Add(rb);
         }
         var feet = new GameObject("FootCollider");
@@ -281,7 +283,7 @@ internal static class Placeholders
         var boneList = Bones.Select(b => bones[b.name]).ToArray();
         smr.bones = boneList;
         smr.rootBone = bones["M_Hip"];
-        smr.sharedMesh = BodyMesh(boneList, skin.transform);
+        smr.sharedMesh = BodyMesh(boneList, skin.transform, name.Contains("SKELETON") ? "Skeleton" : "TabsUnit");
         smr.sharedMaterial = new Material(Shader.Find("TFBG/SimpleVertexColorUnit")) { name = "M_Unit" };
         smr.gameObject.AddComponent<TeamColor>();
 
@@ -309,7 +311,7 @@ internal static class Placeholders
     }
 
     /// <summary>One box per bone, weighted fully to it, with bind poses from the rest pose.</summary>
-    private static Mesh BodyMesh(Transform[] bones, Transform skin)
+    private static Mesh BodyMesh(Transform[] bones, Transform skin, string meshName)
     {
         var v = new List<Vector3>();
         var t = new List<int>();
@@ -320,7 +322,7 @@ internal static class Placeholders
             AddBox(v, t, skin.InverseTransformPoint(bones[i].position), new Vector3(0.07f, 0.07f, 0.07f));
             for (int k = before; k < v.Count; k++) w.Add(new BoneWeight { boneIndex0 = i, weight0 = 1f });
         }
-        var m = new Mesh { name = "TabsUnit" };
+        var m = new Mesh { name = meshName };
         m.vertices = v.ToArray();
         m.triangles = t.ToArray();
         m.uv = v.Select(p => new Vector2(p.x + 0.5f, p.y * 0.5f)).ToArray();
