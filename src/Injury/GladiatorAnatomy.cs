@@ -532,12 +532,13 @@ namespace GladiatorManager.Injury
                 if (s >= c.BruiseMin && info.Bone < 1) info.Bone = 1;
                 if (IsBoneRegion(reg))
                 {
+                    int wasBone = info.Bone;
                     if (info.Bone < 2 && (s >= c.FractureSingle || info.Total >= c.FractureTotal)) info.Bone = 2;
                     bool massive = reg == BodyRegion.Head || reg == BodyRegion.Neck;
                     float crushSingle = reg == BodyRegion.Head ? c.SkullCrushSingle : reg == BodyRegion.Neck ? c.NeckBreakSingle : c.CrushSingle;
                     // An already-fractured limb or torso region crushes on any later hit at
                     // fracture strength. Head and neck crush only on their single-blow thresholds.
-                    if (info.Bone < 3 && (s >= crushSingle || (!massive && info.Bone >= 2 && s >= c.FractureSingle && info.Hits > 1))) info.Bone = 3;
+                    if (info.Bone < 3 && (s >= crushSingle || (!massive && wasBone >= 2 && s >= c.FractureSingle && info.Hits > 1))) info.Bone = 3;
                 }
             }
             // Blades: cut and deep wound; a cut may sever, a strong pierce fractures the bone.
