@@ -45,6 +45,17 @@ namespace GladiatorManager.Tests
             }
         }
 
+        /// <summary>
+        /// A game folder whose story index cannot be read: the endless career fails to load and the
+        /// menu button opens the free school's hub ("the free school still works").
+        /// </summary>
+        public HostRun FreeSchool()
+        {
+            Run("wait 0.1");
+            File.WriteAllText(Path.Combine(DataDir, "careers", "index.json"), "{unreadable");
+            return this;
+        }
+
         public void Dispose() { try { Directory.Delete(Game, true); } catch (IOException) { } }
     }
 }
