@@ -143,8 +143,8 @@ internal static class Placeholders
         w.rigidbody = rig;
         w.internalCooldown = shield ? 2f : (spear ? 1.6f : 1.2f);
         w.maxRange = ranged ? 15f : (spear ? 2.6f : 2f);
-        GameObject blade = Box("Blade", go.transform, new Vector3(0f, size.y * 0.25f, 0f), new Vector3(size.x, size.y * 0.5f, size.z), true);
-        blade.AddComponent<CollisionWeapon>().damage = shield ? 15f : (spear ? 55f : 60f);
+        Box("Blade", go.transform, new Vector3(0f, size.y * 0.25f, 0f), new Vector3(size.x, size.y * 0.5f, size.z), true);
+        go.AddComponent<CollisionWeapon>().damage = shield ? 15f : (spear ? 55f : 60f);
         Box("LOD0", go.transform, Vector3.zero, size * 0.9f, false);
         new GameObject("Handle").AddComponent<ForcePoint>().transform.SetParent(go.transform, false);
         if (ranged)

@@ -181,7 +181,13 @@ namespace Landfall.TABS.GameMode
             if (state == Landfall.TABS.GameState.GameState.Starting && Time.frameCount > _startedFrame + 1)
                 GameStateManager.GameState = Landfall.TABS.GameState.GameState.PlacementState;
             else if (state == Landfall.TABS.GameState.GameState.PlacementState) { PlacementStateUpdate(); Brush.Update(); }
-            else if (state == Landfall.TABS.GameState.GameState.BattleState) { BattleStateUpdate(); DecideWinner(); }
+            else if (state == Landfall.TABS.GameState.GameState.BattleState)
+            {
+                BattleStateUpdate();
+                DecideWinner();
+                // The player's key to end the battle and go back to placement.
+                if (Input.GetKeyDown(KeyCode.Backspace) && CanPressButtonToEndBattle()) EnterPlacementMode();
+            }
         }
 
         /// <summary>The battle is won when only one team has living units.</summary>
@@ -331,21 +337,59 @@ namespace Landfall.TABS
         }
     }
 
+    /// <summary>The game's escape menu: Esc opens it and pauses; its buttons resume, end the battle or leave.</summary>
     public class EscapeMenuHandler : MonoBehaviour
     {
         private static Services.TimeService TimeSvc => ServiceLocator.GetService<Services.ITimeService>() as Services.TimeService;
-        public bool IsOpen { get; private set; }
+        private GameObject _menu;
+        public bool IsOpen => _menu != null && _menu.activeSelf;
+
+        private void Update()
+        {
+            if (!Input.GetKeyDown(KeyCode.Escape)) return;
+            if (IsOpen) Resume(); else GoToEscapeMenu();
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void GoToEscapeMenu() { IsOpen = true; TimeSvc?.Pause(); }
+        public void GoToEscapeMenu()
+        {
+            if (_menu == null) _menu = Menu();
+            _menu.SetActive(true);
+            TimeSvc?.Pause();
+        }
+
+        private void Resume()
+        {
+            if (_menu != null) _menu.SetActive(false);
+            TimeSvc?.UnPause();
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void EndBattle()
         {
-            IsOpen = false;
-            TimeSvc?.UnPause();
+            Resume();
             var mode = ServiceLocator.GetService<GameModeService>()?.CurrentGameMode;
             if (mode != null) mode.EnterPlacementMode();
         }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void GoToMainMenu() { IsOpen = false; TimeSvc?.UnPause(); TABSSceneManager.LoadMainMenu(); }
+        public void GoToMainMenu() { Resume(); TABSSceneManager.LoadMainMenu(); }
+
+        private GameObject Menu()
+        {
+            var menu = new GameObject("EscapeMenu", typeof(RectTransform));
+            menu.transform.SetParent(transform, false);
+            foreach (var (label, action) in new (string, System.Action)[] { ("RESUME", Resume), ("END BATTLE", EndBattle), ("MAIN MENU", GoToMainMenu) })
+            {
+                var b = new GameObject(label, typeof(RectTransform));
+                b.transform.SetParent(menu.transform, false);
+                b.AddComponent<UnityEngine.UI.Image>();
+                b.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => action());
+                var text = new GameObject("Text", typeof(RectTransform));
+                text.transform.SetParent(b.transform, false);
+                text.AddComponent<TMPro.TextMeshProUGUI>().text = label;
+            }
+            return menu;
+        }
     }
 }
