@@ -48,6 +48,9 @@ namespace GladiatorManager.Services
         {
             // Champion-only items are never unlocked, whatever their rule says.
             if (d == null || d.ChampionOnly) return false;
+            // The schedule belongs to the endless career: the free school has no campaign to win,
+            // and its smith sells everything.
+            if (game != null && !game.IsEndless) return true;
             var unlock = For(d).Unlock;
             if (unlock == Start) return true;
             // Substring(8) strips "chapter:", turning "chapter:ancient" into "ancient". A null

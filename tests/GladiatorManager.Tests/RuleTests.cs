@@ -74,9 +74,11 @@ namespace GladiatorManager.Tests
             var game = Session();
             var g = Hire(game);
             game.State.Gold = 500;
-            Assert.Equal("err.locked", game.BuyItem("gladius").Error);
-            Assert.Equal(500, game.State.Gold);
-            Assert.Empty(game.State.Inventory);
+            var career = Session(endless: true, path: Path.Combine(Dir, "career.json"));
+            int gold = career.State.Gold;
+            Assert.Equal("err.locked", career.BuyItem("gladius").Error);
+            Assert.Equal(gold, career.State.Gold);
+            Assert.Empty(career.State.Inventory);
 
             Assert.True(game.BuyItem("stoneaxe").Ok);
             Assert.Equal(430, game.State.Gold);
@@ -92,6 +94,7 @@ namespace GladiatorManager.Tests
             Assert.True(game.SellItem(axe.InstanceId).Ok);
             Assert.Equal(465, game.State.Gold);
             Assert.Empty(game.State.Inventory);
+            Assert.True(game.BuyItem("gladius").Ok);
         }
 
         static InjuryRecord Cut(BodyRegion r) => new InjuryRecord { Region = r, State = InjuryState.Cut, DaysLeft = 3 };
