@@ -440,7 +440,12 @@ namespace GladiatorManager.TabsBridge
             var all = AllUnits();
             var fighters = all.Where(u => u.GetComponent<GladiatorRuntime>() != null).ToList();
             if (_diagnostic)
+            {
+                // The first lane's pair stands for the fight, so the fighting checks have fighters.
+                _red = fighters.FirstOrDefault(u => u.Team == Team.Red);
+                _blue = fighters.FirstOrDefault(u => u.Team == Team.Blue);
                 return fighters.Count >= 2;
+            }
             if (IsCampaign || TeamMode)
             {
                 if (!CampaignVerify(fighters)) return false;
