@@ -153,8 +153,12 @@ internal static class Program
     private static void Click(string label)
     {
         var buttons = Canvases().SelectMany(c => c.GetComponentsInChildren<Button>()).Where(b => b.enabled && Visible(b.gameObject)).ToList();
-        var hit = buttons.LastOrDefault(b => b.interactable && string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase));
-        if (hit == null)
+        // "LABEL #N" picks the N-th button with that label in `ui` order; else the topmost interactable one.
+        var nth = Regex.Match(label, @"^(.*\S) #(\d+)$");
+        string name = nth.Success ? nth.Groups[1].Value : label;
+        var same = buttons.Where(b => string.Equals(Label(b), name, StringComparison.OrdinalIgnoreCase)).ToList();
+        var hit = nth.Success ? same.ElementAtOrDefault(int.Parse(nth.Groups[2].Value) - 1) : same.LastOrDefault(b => b.interactable);
+        if (hit == null || !hit.interactable)
             throw new Exception("no button '" + label + "'; visible: " + string.Join(", ", buttons.Select(b => "[" + Label(b) + (b.interactable ? "" : " (off)") + "]")));
         hit.onClick.Invoke();
     }
