@@ -152,13 +152,17 @@ internal static class Program
 
     private static void Click(string label)
     {
-        // The topmost canvas first, its buttons in hierarchy order; "LABEL*" matches a prefix.
-        var buttons = Canvases().Reverse().SelectMany(c => c.GetComponentsInChildren<Button>()).Where(b => b.enabled && Visible(b.gameObject)).ToList();
-        bool prefix = label.EndsWith("*");
-        string want = prefix ? label.Substring(0, label.Length - 1) : label;
-        var hit = buttons.FirstOrDefault(b => b.interactable && (prefix ? Label(b).StartsWith(want, StringComparison.OrdinalIgnoreCase)
-            : string.Equals(Label(b), want, StringComparison.OrdinalIgnoreCase)));
-        if (hit == null)
+        var buttons = Canvases().SelectMany(c => c.GetComponentsInChildren<Button>()).Where(b => b.enabled && Visible(b.gameObject)).ToList();
+        // "LABEL #N" picks the N-th button with that label in `ui` order, else the topmost
+        // interactable one; "LABEL*" matches the start of a label.
+        var nth = Regex.Match(label, @"^(.*\S) #(\d+)$");
+        string name = nth.Success ? nth.Groups[1].Value : label;
+        bool prefix = name.EndsWith("*");
+        if (prefix) name = name.Substring(0, name.Length - 1);
+        var same = buttons.Where(b => prefix ? Label(b).StartsWith(name, StringComparison.OrdinalIgnoreCase)
+            : string.Equals(Label(b), name, StringComparison.OrdinalIgnoreCase)).ToList();
+        var hit = nth.Success ? same.ElementAtOrDefault(int.Parse(nth.Groups[2].Value) - 1) : same.LastOrDefault(b => b.interactable);
+        if (hit == null || !hit.interactable)
             throw new Exception("no button '" + label + "'; visible: " + string.Join(", ", buttons.Select(b => "[" + Label(b) + (b.interactable ? "" : " (off)") + "]")));
         hit.onClick.Invoke();
     }
