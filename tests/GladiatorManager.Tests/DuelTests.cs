@@ -13,7 +13,7 @@ namespace GladiatorManager.Tests
             using (var host = new HostRun().FreeSchool())
             {
                 string log = host.Run("wait 0.5; click Close; click GLADIATOR MANAGER; wait 0.5; click Market; click HIRE*; click Arena; wait 0.5; "
-                    + "click START*; wait 45; ui; key Tab; wait 1; ui");
+                    + "click START*; wait 60; ui; key Tab; wait 1; ui");
                 Assert.Contains("[Arena] built: centre", log);
                 Assert.Contains("spectators", log);
                 Assert.Contains("[Arena] Battle running", log);

@@ -221,17 +221,19 @@ namespace GladiatorManager.Tests
         }
 
         [Fact]
-        public void Refused_ALockedItemShowsTheSmithsErrorAndChangesNothing()
+        public void Refused_WithoutTheGoldTheSmithsAndTheMarketsButtonsAreOff_AndNothingChanges()
         {
             using (var host = Hub())
             {
-                string log = Play(host, Open + "click Forge; click Buy · 60; ui");
-                Assert.Contains("Gladius  Short sword\nDamage ×1.47\n[Buy · 60]", Ui(log, 0));
-                Assert.Contains("The smith does not make this yet: it opens as the campaign goes on.", Ui(log, 0));
-                Assert.Contains("Treasury: 500 gold", Ui(log, 0));
-                Assert.Contains("Storage is empty.", Ui(log, 0));
+                host.Run("wait 0.2");
                 var save = Save(host);
-                Assert.Equal(500, (int)save["Gold"]);
+                save["Gold"] = 30;
+                File.WriteAllText(SavePath(host), save.ToString());
+                string log = Play(host, Open + "click Forge; ui; click Buy · 60", refusedClick: true);
+                Assert.Contains("Gladius  Short sword\nDamage ×1.47\n[Buy · 60] (off)", Ui(log, 0));
+                Assert.Contains("Treasury: 30 gold", Ui(log, 0));
+                save = Save(host);
+                Assert.Equal(30, (int)save["Gold"]);
                 Assert.Empty(save["Inventory"]);
             }
         }
