@@ -78,7 +78,8 @@ internal class UnitMotor : MonoBehaviour
         return float.IsNegativeInfinity(best) ? p.y : best;
     }
 
-    private static bool Alive(Unit u) => u != null && u.data != null && !u.data.Dead && u.data.mainRig != null;
+    /// <summary>A unit worth fighting: not dead and with health left.</summary>
+    private static bool Alive(Unit u) => u != null && u.data != null && !u.data.Dead && u.data.health > 0f && u.data.mainRig != null;
 
     private void Fight(DataHandler d, float dt)
     {

@@ -28,7 +28,7 @@ namespace GladiatorManager.Tests
         {
             using (var host = new HostRun().FreeSchool())
             {
-                string first = host.Run(ToTheDuel + "wait 20");
+                string first = host.Run(ToTheDuel + "wait 17");
                 string opponent = Regex.Match(first, @"\[Arena\] \w+ \(hp \d+, def \d+\) vs (\w+)").Groups[1].Value;
                 string slot = Path.Combine(host.DataDir, "slot1.json");
                 var active = JObject.Parse(File.ReadAllText(slot))["Active"];
