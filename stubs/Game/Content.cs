@@ -141,7 +141,7 @@ internal static class Placeholders
         go.AddComponent<Holdable>();
         Weapon w = ranged ? go.AddComponent<RangeWeapon>() : (Weapon)go.AddComponent<MeleeWeapon>();
         w.rigidbody = rig;
-        w.internalCooldown = shield ? 2f : (spear ? 1.6f : 1.2f);
+        w.internalCooldown = shield ? 2.4f : (spear ? 2f : 1.6f);
         w.maxRange = ranged ? 15f : (spear ? 2.6f : 2f);
         Box("Blade", go.transform, new Vector3(0f, size.y * 0.25f, 0f), new Vector3(size.x, size.y * 0.5f, size.z), true);
         go.AddComponent<CollisionWeapon>().damage = shield ? 15f : (spear ? 55f : 60f);
@@ -268,14 +268,19 @@ internal static class Placeholders
             var body = new GameObject(b.name);
             body.transform.SetParent(bones[b.bone], false);
             var rb = body.AddComponent<Rigidbody>();
-            // The skull is a sphere; the other parts are boxes.
-            if (b.name == "Head") body.AddComponent<SphereCollider>().radius = b.size.x * 0.55f;
+            // The head body sits at the neck, its skull sphere above; the other parts are boxes.
+            if (b.name == "Head") { var skull = body.AddComponent<SphereCollider>(); skull.radius = b.size.x * 0.55f; skull.center = new Vector3(0f, 0.12f, 0f); }
             else body.AddComponent<BoxCollider>().size = b.size;
             rigs.Add(rb);
         }
-        var feet = new GameObject("FootCollider");
-        feet.transform.SetParent(bones["M_Foot_Left"], false);
-        feet.AddComponent<SphereCollider>().radius = 0.08f;
+        // Each shin body carries its foot's collider.
+        foreach (var side in new[] { "Left", "Right" })
+        {
+            var foot = new GameObject("FootCollider");
+            foot.transform.SetParent(rigs.First(r => r.name == "Knee_" + side).transform, false);
+            foot.transform.position = bones["M_Foot_" + side].position;
+            foot.AddComponent<SphereCollider>().radius = 0.08f;
+        }
 
         var skin = new GameObject("TabsUnit");
         skin.transform.SetParent(ub.transform, false);

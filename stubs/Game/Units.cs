@@ -158,6 +158,7 @@ public class Weapon : MonoBehaviour
     }
 
     internal virtual float Delay(Vector3 target) => 0.25f;
+    internal virtual float MissChance => 0.5f;
 
     private void Update()
     {
@@ -169,6 +170,8 @@ public class Weapon : MonoBehaviour
         if (rig == null || wielder == null || wielder.data == null || wielder.data.Dead) return;
         Vector3 from = wielder.data.mainRig.position;
         if (Vector3.Distance(new Vector3(from.x, 0f, from.z), new Vector3(rig.position.x, 0f, rig.position.z)) > maxRange + 0.6f) return;
+        // Not every swing or throw finds its mark.
+        if (UnityEngine.Random.value < MissChance) return;
         var blade = GetComponentInChildren<CollisionWeapon>();
         if (blade != null) UnitMotor.Strike(blade, from + Vector3.up * 0.4f, rig);
     }
@@ -210,6 +213,7 @@ public class RangeWeapon : Weapon
     }
 
     internal override float Delay(Vector3 target) => Vector3.Distance(transform.position, target) / Mathf.Max(1f, force);
+    internal override float MissChance => 0.4f;
 }
 
 public class CollisionWeapon : MonoBehaviour
