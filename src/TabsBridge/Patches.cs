@@ -219,7 +219,8 @@ namespace GladiatorManager.TabsBridge
                     if (anatomyHit != null && damager != null && !anatomyHit.Kind.HasValue)
                         BloodSystem.OnWeaponHit(damager, anatomyHit.Point, anatomyHit.Direction,
                             UnityEngine.Mathf.Clamp01(damage / 120f));
-                    else damage *= economy.DuelDamageScale *
+                    // ProcessHit has already scaled the damage when the anatomy took the hit.
+                    else if (anatomy == null) damage *= economy.DuelDamageScale *
                         Formulas.DamageTakenFactor(economy, runtime.Profile.Defense);
                     // This total holds the damage the game will apply, because damage is passed by
                     // ref.
