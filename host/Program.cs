@@ -105,8 +105,8 @@ internal static class Program
                 break;
             case "hold":
                 string[] h = arg.Split(' ');
-                var hk = Key(h[0]);
-                Frame.SetKey(hk, true); Run(Num(h[1])); Frame.SetKey(hk, false); Run(Step);
+                var hk = h[0].Split('+').Select(Key).ToList();
+                hk.ForEach(x => Frame.SetKey(x, true)); Run(Num(h[1])); hk.ForEach(x => Frame.SetKey(x, false)); Run(Step);
                 break;
             case "mouse":
                 string[] d = arg.Split(' ');
@@ -153,7 +153,11 @@ internal static class Program
     private static void Click(string label)
     {
         var buttons = Canvases().SelectMany(c => c.GetComponentsInChildren<Button>()).Where(b => b.enabled && Visible(b.gameObject)).ToList();
-        var hit = buttons.LastOrDefault(b => b.interactable && string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase));
+        // A label ending in * matches every label that starts with the rest (prices change from story to story).
+        bool prefix = label.EndsWith("*");
+        string want = prefix ? label.Substring(0, label.Length - 1) : label;
+        var hit = buttons.LastOrDefault(b => b.interactable && (prefix ? Label(b).StartsWith(want, StringComparison.OrdinalIgnoreCase)
+            : string.Equals(Label(b), want, StringComparison.OrdinalIgnoreCase)));
         if (hit == null)
             throw new Exception("no button '" + label + "'; visible: " + string.Join(", ", buttons.Select(b => "[" + Label(b) + (b.interactable ? "" : " (off)") + "]")));
         hit.onClick.Invoke();
@@ -186,9 +190,15 @@ internal static class Program
     {
         var mode = ServiceLocator.GetService<Landfall.TABS.GameMode.GameModeService>()?.CurrentGameMode;
         Console.WriteLine("scene " + SceneManager.GetActiveScene().name + ", state " + (mode != null ? mode.GameStateManager.GameState.ToString() : "-")
-            + ", time " + Time.time.ToString("F1", CultureInfo.InvariantCulture) + ", timeScale " + Time.timeScale.ToString("F2", CultureInfo.InvariantCulture));
+            + ", time " + Time.time.ToString("F1", CultureInfo.InvariantCulture) + ", timeScale " + Time.timeScale.ToString("F2", CultureInfo.InvariantCulture)
+            + ", cursor " + Cursor.lockState + (Cursor.visible ? "" : " hidden"));
         foreach (var u in UnityEngine.Object.FindObjectsOfType<Unit>())
             Console.WriteLine("unit " + u.name + " " + u.Team + " health " + (u.data != null ? u.data.health.ToString("F0", CultureInfo.InvariantCulture) : "?")
                 + (u.dead ? " dead" : "") + " at " + u.transform.position.ToString("F1"));
+        if (Camera.main != null) Console.WriteLine("camera at " + Camera.main.transform.position.ToString("F2"));
+        // The player's body in a walkable scene: a character controller.
+        foreach (var c in UnityEngine.Object.FindObjectsOfType<CharacterController>())
+            Console.WriteLine("walker " + c.name + " at " + c.transform.position.ToString("F2") + " yaw " + c.transform.eulerAngles.y.ToString("F0", CultureInfo.InvariantCulture)
+                + (c.isGrounded ? " grounded" : " airborne"));
     }
 }
