@@ -89,7 +89,7 @@ internal static class Placeholders
     private static Material _blank;
     private static Material Blank => _blank ?? (_blank = new Material(Shader.Find("Standard")) { name = "Blank" });
 
-    private static GameObject Box(string name, Transform parent, Vector3 localPos, Vector3 size, bool collider)
+    internal static GameObject Box(string name, Transform parent, Vector3 localPos, Vector3 size, bool collider)
     {
         var go = new GameObject(name);
         if (parent != null) go.transform.SetParent(parent, false);
@@ -155,8 +155,18 @@ internal static class Placeholders
             shoot.transform.localPosition = new Vector3(0f, size.y * 0.5f, 0f);
             var rw = (RangeWeapon)w;
             rw.spawnPosition = shoot.transform;
-            GameObject projectile = Box(name + "_Projectile", go.transform, Vector3.zero, new Vector3(0.05f, 0.05f, 0.6f), true);
-            projectile.AddComponent<ProjectileHit>();
+            // The staff casts a heal, a line drawn to the one it heals; the others throw a missile.
+            bool heal = name.Contains("PRIESTSTAFF");
+            GameObject projectile = heal ? new GameObject("E_PriestHeal") : Box(name + "_Projectile", go.transform, Vector3.zero, new Vector3(0.05f, 0.05f, 0.6f), true);
+            if (heal)
+            {
+                projectile.transform.SetParent(go.transform, false);
+                var line = projectile.AddComponent<LineRenderer>();
+                line.widthMultiplier = 0.25f;
+                line.startColor = new Color(1f, 0.9f, 0.5f);
+                line.sharedMaterial = new Material(Shader.Find("Sprites/Default")) { name = "HealLine" };
+            }
+            else projectile.AddComponent<ProjectileHit>();
             projectile.AddComponent<LineEffect>().widthCurve = AnimationCurve.Linear(0f, 1f, 1f, 0f);
             projectile.SetActive(false);
             Priv.Set(rw, "objectToSpawn", projectile);
@@ -184,7 +194,7 @@ internal static class Placeholders
         return go;
     }
 
-    /// <summary>A googly eye: a white disc (child 0 / child 0) with the pupil beside it (child 0 / child 1).</summary>
+    /// <summary>A googly eye: a white disc (child 0 / child 0) with the pupil beside it (child 0 / child 1), a lid and a cross.</summary>
     public static GameObject Eye()
     {
         var eye = new GameObject("Eye");
@@ -195,6 +205,11 @@ internal static class Placeholders
         var g = eye.AddComponent<GooglyEye>();
         g.open = holder.transform;
         g.pupil = pupil.transform;
+        // The shut lid and the dead cross, shown instead of the open eye.
+        g.blink = Box("Blink", eye.transform, Vector3.zero, new Vector3(0.08f, 0.01f, 0.08f), false).transform;
+        g.dead = Box("Dead", eye.transform, Vector3.zero, new Vector3(0.08f, 0.01f, 0.02f), false).transform;
+        g.blink.gameObject.SetActive(false);
+        g.dead.gameObject.SetActive(false);
         return eye;
     }
 
@@ -262,6 +277,14 @@ internal static class Placeholders
         var eyes = new GameObject("SpawnEyes");
         eyes.transform.SetParent(bones["M_Head"], false);
         eyes.transform.localPosition = new Vector3(0f, 0.05f, 0.13f);
+        for (int i = -1; i <= 1; i += 2)
+        {
+            // Where the spawner puts each eye, disc facing forward.
+            var at = new GameObject(i < 0 ? "EyeLeft" : "EyeRight").transform;
+            at.SetParent(eyes.transform, false);
+            at.localPosition = new Vector3(0.05f * i, 0f, 0f);
+            at.localRotation = Quaternion.Euler(-90f, 0f, 0f);
+        }
         var rigs = new List<Rigidbody>();
         foreach (var b in Bodies)
         {
@@ -376,12 +399,8 @@ internal static class UnitSpawner
         var spawner = ub.GetComponent<EyeSpawner>();
         if (spawner != null && spawner.eyeObject != null)
             foreach (var set in spawner.eyeSets)
-                for (int i = -1; i <= 1; i += 2)
-                {
-                    GameObject eye = Object.Instantiate(spawner.eyeObject, set.obj.transform, false);
-                    eye.transform.localPosition = new Vector3(0.05f * i, 0f, 0f);
-                    eye.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
-                }
+                foreach (Transform at in set.obj.transform)
+                    Object.Instantiate(spawner.eyeObject, at, false);
         var entity = root.GetComponent<Unity.Entities.GameObjectEntity>();
         foreach (var c in bp.MovementComponents)
             typeof(Unity.Entities.EntityManager).GetMethod("AddComponentData").MakeGenericMethod(c.GetType()).Invoke(entity.EntityManager, new object[] { entity.Entity, c });

@@ -335,6 +335,8 @@ namespace Landfall.TABS
     {
         private static Services.TimeService TimeSvc => ServiceLocator.GetService<Services.ITimeService>() as Services.TimeService;
         public bool IsOpen { get; private set; }
+        /// <summary>Escape opens the game's own menu.</summary>
+        private void Update() { if (!IsOpen && Input.GetKeyDown(KeyCode.Escape)) GoToEscapeMenu(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void GoToEscapeMenu() { IsOpen = true; TimeSvc?.Pause(); }
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -65,6 +65,7 @@ namespace GameStandIn
             }
             var menu = canvas.AddComponent<MainMenuButtons>();
             Priv.Set(menu, "m_ButtonsContainer", container.transform);
+            canvas.AddComponent<CursorManager>();
             Camera();
         }
 
@@ -83,11 +84,16 @@ namespace GameStandIn
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<MeshFilter>().sharedMesh = Placeholders.BoxMesh(new Vector3(400f, 1f, 400f));
             ground.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Ground" };
-            if (name == "Simulation_18_Arena")
+            // The sandbox's placement circle, drawn over every map.
+            var circle = new GameObject("Circle");
+            circle.AddComponent<MeshFilter>().sharedMesh = Placeholders.BoxMesh(new Vector3(30f, 0.02f, 30f));
+            circle.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("TFBG/FillCircle")) { name = "Circle" };
+            if (name == "Ancient1")
             {
-                var circle = new GameObject("Circle");
-                circle.AddComponent<MeshFilter>().sharedMesh = Placeholders.BoxMesh(new Vector3(30f, 0.02f, 30f));
-                circle.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("TFBG/FillCircle")) { name = "Circle" };
+                // The map's own scenery: broken columns round the middle, one south of the spot the camera looks at.
+                var ruins = new GameObject("Ruins");
+                foreach (var at in new[] { new Vector3(0f, 1.5f, -14.5f), new Vector3(6f, 1.5f, 4f), new Vector3(-7f, 1.5f, -3f) })
+                    Placeholders.Box("Column", ruins.transform, at, new Vector3(1f, 3f, 1f), true);
             }
             Camera();
             new GameObject("SceneSettings").AddComponent<SceneSettings>();
