@@ -379,7 +379,7 @@ namespace GladiatorManager.City
                     Game.Unequip(g.Id, slot);
                     CityWorld.RefreshHouseFigures();
                     EquipMenu(g.Id);
-                }, new Vector2((k % 3 - 1) * 340f, -110f - k / 3 * 60f), new Vector2(330f, 50f), false);
+                }, new Vector2((k % 3 - 1) * 340f, -110f - k / 3 * 60f), new Vector2(330f, 50f), true);
             }
         }
 
@@ -675,8 +675,7 @@ namespace GladiatorManager.City
             }
             Say("city.npcSchool", Loc.T("city.ownLine", Loc.Name(g)), new List<NPCDialogueSystem.Choice> { Leave() }, area =>
             {
-                Card(area, g, Game.Effective(g), new Vector2(-270f, 0f),
-                    Loc.T("stat.level") + " " + g.Level.ToString() + " · " + Loc.T("pers." + g.Personality.ToString()));
+                Card(area, g, Game.Effective(g), new Vector2(-270f, 0f), Loc.T("stat.level") + " " + g.Level.ToString());
                 // Null and empty injury lists both show the "none" text.
                 string injuries = g.Injuries == null || g.Injuries.Count == 0
                     ? Loc.T("inj.none")

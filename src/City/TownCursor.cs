@@ -40,7 +40,7 @@ namespace GladiatorManager.City
             // SimulateUnfocused wins over SimulateFocused and over real focus.
             bool focused = (Application.isFocused || SimulateFocused) && !SimulateUnfocused;
             bool want = wantCapture && focused && !NPCDialogueSystem.IsOpen
-                        && !GladiatorManager.UI.DiscordInvite.IsShown;
+                        && !GladiatorManager.UI.DiscordInvite.IsShown && !GladiatorManager.UI.SupportWindow.IsShown;
             var state = want ? CursorLockMode.Locked : CursorLockMode.None;
             // A change is applied when the wanted state differs, and again if something else has
             // altered Cursor.lockState.
