@@ -92,7 +92,7 @@ namespace GladiatorManager.TabsBridge
                 case Step.Prepare:
                     MarketOffer offer = Game.State.Market.OrderBy(o => o.Price).First();
                     SelfTest.Expect(Game.BuyGladiator(offer.Gladiator.Id).Ok, "[1] hired " + Loc.Name(offer.Gladiator) + " for " + offer.Price);
-                    SelfTest.Expect(Game.BuyItem("gladius").Ok && Game.Equip(offer.Gladiator.Id, Game.State.Inventory.Last().InstanceId).Ok, "[1] bought and equipped a gladius");
+                    SelfTest.Expect(Game.BuyItem("stoneaxe").Ok && Game.Equip(offer.Gladiator.Id, Game.State.Inventory.Last().InstanceId).Ok, "[1] bought and equipped a stone axe");
                     // This buy is optional and its result is not checked. The spending check below
                     // counts whatever was actually bought.
                     if (Game.State.Gold >= 60)
@@ -280,14 +280,14 @@ namespace GladiatorManager.TabsBridge
             }
             if (fighter == null)
             {
-                // Extra gold so the cheapest hire and a gladius can be bought. The results of
+                // Extra gold so the cheapest hire and a stone axe can be bought. The results of
                 // these buys are not checked.
                 game.State.Gold += 400;
                 game.Save();
                 MarketOffer offer = game.State.Market.OrderBy(o => o.Price).First();
                 game.BuyGladiator(offer.Gladiator.Id);
                 fighter = game.Gladiator(offer.Gladiator.Id);
-                game.BuyItem("gladius");
+                game.BuyItem("stoneaxe");
                 game.Equip(fighter.Id, game.State.Inventory.Last().InstanceId);
             }
             if (round >= 100)
@@ -545,7 +545,7 @@ namespace GladiatorManager.TabsBridge
             SelfTest.Expect(!four.Bankrupt, "situation 4: every fighter injured (healing) → not bankrupt (" + four.ReasonKey + ")");
             // Gear is bought with borrowed gold and gold is then set to 40. Liquidity minus 40 is
             // what the gear would sell for.
-            BankruptcyStatus five = scenario(g => { g.State.Gold = 1000; g.BuyItem("chest3"); g.BuyItem("barbariansword"); g.State.Gold = 40; });
+            BankruptcyStatus five = scenario(g => { g.State.Gold = 1000; g.BuyItem("tribal_fur"); g.BuyItem("tribal_spikedclub"); g.BuyItem("tribal_bonehelmet"); g.State.Gold = 40; });
             SelfTest.Expect(!five.Bankrupt, "situation 5: no fighters, 40 gold, gear worth " + (five.Liquidity - 40) + " to sell → not bankrupt (" + five.ReasonKey + ")");
             // A severed hand is permanent. HireCost 20 sets what the maimed fighter is worth when
             // sold.

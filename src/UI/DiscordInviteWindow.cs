@@ -25,7 +25,7 @@ namespace GladiatorManager.UI
         public const string Url = "https://discord.gg/example";
 
         /// <summary>Replaceable for tests; defaults to opening the browser.</summary>
-        public static Action<string> OpenUrl = url => Application.OpenURL(url);
+        public static Action<string> OpenUrl = Application.OpenURL;
 
         private static DiscordInvite _instance;
         private static bool _shownThisRun;
