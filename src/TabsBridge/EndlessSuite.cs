@@ -55,7 +55,7 @@ namespace GladiatorManager.TabsBridge
         private static float _fightAt;
 
         private static GameSession Game { get { return Core.Mod.Session; } }
-        private static string SlotPath { get { return Path.Combine(Path.Combine(Application.persistentDataPath, "GladiatorManager"), "selftest_endless.json"); } }
+        private static string SlotPath { get { return Game.SavePath; } }
 
         // ---------------------------------------------------------------- pacing
 
