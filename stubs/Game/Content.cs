@@ -338,17 +338,53 @@ internal static class Placeholders
         return ub;
     }
 
-    /// <summary>One box per bone, weighted fully to it, with bind poses from the rest pose.</summary>
+    private static readonly Dictionary<string, float> Girth = new Dictionary<string, float>
+    {
+        { "M_Hip", 0.16f }, { "M_Torso", 0.19f }, { "M_Neck", 0.06f }, { "M_Head", 0.08f }, { "Arm", 0.06f }, { "Elbow", 0.05f },
+        { "Wrist", 0.045f }, { "Hand", 0.04f }, { "Leg", 0.075f }, { "Knee", 0.06f }, { "Foot", 0.05f }
+    };
+
+    /// <summary>
+    /// The body skin as one connected surface: a square ring of vertices at every bone, weighted to
+    /// it, joined to its parent's ring by a tube; the hands, feet and the crown of the head are
+    /// closed. Bind poses are the rest pose.
+    /// </summary>
     private static Mesh BodyMesh(Transform[] bones, Transform skin, string meshName)
     {
         var v = new List<Vector3>();
         var t = new List<int>();
         var w = new List<BoneWeight>();
+        var ring = new Dictionary<Transform, int>();
+        int Ring(Transform bone, Vector3 centre, Vector3 axis, float r, int index)
+        {
+            Vector3 a = Vector3.Cross(axis, Mathf.Abs(axis.y) > 0.9f ? Vector3.forward : Vector3.up).normalized * r;
+            Vector3 b = Vector3.Cross(axis, a).normalized * r;
+            int first = v.Count;
+            foreach (var p in new[] { a + b, a - b, -a - b, -a + b }) { v.Add(centre + p); w.Add(new BoneWeight { boneIndex0 = index, weight0 = 1f }); }
+            return first;
+        }
+        void Quad(int a0, int a1, int b1, int b0) { t.AddRange(new[] { a0, b0, b1, a0, b1, a1 }); }
+        void Tube(int lower, int upper) { for (int k = 0; k < 4; k++) Quad(lower + k, lower + (k + 1) % 4, upper + (k + 1) % 4, upper + k); }
+        void Cap(int r0, bool flip) { if (flip) t.AddRange(new[] { r0, r0 + 2, r0 + 1, r0, r0 + 3, r0 + 2 }); else t.AddRange(new[] { r0, r0 + 1, r0 + 2, r0, r0 + 2, r0 + 3 }); }
+        float GirthOf(string n) => Girth.TryGetValue(n, out var g) ? g : Girth.First(kv => n.Contains(kv.Key)).Value;
+
         for (int i = 0; i < bones.Length; i++)
         {
-            int before = v.Count;
-            AddBox(v, t, skin.InverseTransformPoint(bones[i].position), new Vector3(0.07f, 0.07f, 0.07f));
-            for (int k = before; k < v.Count; k++) w.Add(new BoneWeight { boneIndex0 = i, weight0 = 1f });
+            Transform bone = bones[i], parent = bone.parent;
+            Vector3 c = skin.InverseTransformPoint(bone.position);
+            Vector3 axis = ring.ContainsKey(parent) ? (c - skin.InverseTransformPoint(parent.position)).normalized : Vector3.up;
+            ring[bone] = Ring(bone, c, axis, GirthOf(bone.name), i);
+            if (ring.ContainsKey(parent)) Tube(ring[parent], ring[bone]);
+            else Cap(ring[bone], true);
+            if (bone.name == "M_Head")
+            {
+                int crown = Ring(bone, c + Vector3.up * 0.26f, Vector3.up, 0.08f, i);
+                int brow = Ring(bone, c + Vector3.up * 0.12f, Vector3.up, 0.14f, i);
+                Tube(ring[bone], brow);
+                Tube(brow, crown);
+                Cap(crown, false);
+            }
+            else if (bone.childCount == 0 || bone.name.StartsWith("M_Hand") || bone.name.StartsWith("M_Foot")) Cap(ring[bone], false);
         }
         var m = new Mesh { name = meshName };
         m.vertices = v.ToArray();
