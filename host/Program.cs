@@ -43,18 +43,8 @@ internal static class Program
         BepInEx.Bootstrap.Chainloader.Start(game);
         Run(0.1f);
 
-        if (selftest != null)
-        {
-            // The mod's self-test plays on its own and quits when it is done.
-            for (float t = 0f; t < 7200f && !Application.QuitRequested; t += Step) Frame.Step(Step);
-            string log = Path.Combine(game, "BepInEx", "GladiatorManager", "selftest.log");
-            string last = File.Exists(log) ? File.ReadAllLines(log).LastOrDefault(l => l.Contains("SelfTest finished")) : null;
-            Console.WriteLine(last ?? "no self-test summary");
-            var m = last != null ? Regex.Match(last, @"(\d+) failed") : Match.Empty;
-            return m.Success && m.Groups[1].Value == "0" ? 0 : 1;
-        }
-
-        TextReader input = script != null ? new StringReader(File.ReadAllText(script)) : Console.In;
+        // The player's commands (a self-test may take some too, as a probe that waits for the player).
+        TextReader input = script != null ? new StringReader(File.ReadAllText(script)) : selftest != null ? new StringReader("") : Console.In;
         string line;
         while (!Application.QuitRequested && (line = input.ReadLine()) != null)
         {
@@ -64,7 +54,15 @@ internal static class Program
             try { if (!Command(line)) break; }
             catch (Exception e) { Console.WriteLine("error: " + e.Message); }
         }
-        return 0;
+        if (selftest == null) return 0;
+
+        // The mod's self-test plays on and quits when it is done.
+        for (float t = 0f; t < 7200f && !Application.QuitRequested; t += Step) Frame.Step(Step);
+        string log = Path.Combine(game, "BepInEx", "GladiatorManager", "selftest.log");
+        string last = File.Exists(log) ? File.ReadAllLines(log).LastOrDefault(l => l.Contains("SelfTest finished")) : null;
+        Console.WriteLine(last ?? "no self-test summary");
+        var m = last != null ? Regex.Match(last, @"(\d+) failed") : Match.Empty;
+        return m.Success && m.Groups[1].Value == "0" ? 0 : 1;
     }
 
     private static int Usage()

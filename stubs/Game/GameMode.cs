@@ -379,16 +379,9 @@ namespace Landfall.TABS
         {
             var menu = new GameObject("EscapeMenu", typeof(RectTransform));
             menu.transform.SetParent(transform, false);
-            foreach (var (label, action) in new (string, System.Action)[] { ("RESUME", Resume), ("END BATTLE", EndBattle), ("MAIN MENU", GoToMainMenu) })
-            {
-                var b = new GameObject(label, typeof(RectTransform));
-                b.transform.SetParent(menu.transform, false);
-                b.AddComponent<UnityEngine.UI.Image>();
-                b.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() => action());
-                var text = new GameObject("Text", typeof(RectTransform));
-                text.transform.SetParent(b.transform, false);
-                text.AddComponent<TMPro.TextMeshProUGUI>().text = label;
-            }
+            GameStandIn.Boot.Button(menu.transform, "RESUME", Resume);
+            GameStandIn.Boot.Button(menu.transform, "END BATTLE", EndBattle);
+            GameStandIn.Boot.Button(menu.transform, "MAIN MENU", GoToMainMenu);
             return menu;
         }
     }

@@ -53,20 +53,27 @@ namespace GameStandIn
             container.transform.SetParent(canvas.transform, false);
             foreach (string label in new[] { "START", "SETTINGS", "QUIT" })
             {
-                var b = new GameObject(label, typeof(RectTransform));
-                b.transform.SetParent(container.transform, false);
-                b.AddComponent<Image>();
-                var button = b.AddComponent<Button>();
-                var text = new GameObject("Text", typeof(RectTransform));
-                text.transform.SetParent(b.transform, false);
-                text.AddComponent<TextMeshProUGUI>().text = label;
-                text.AddComponent<LocalizeText>().key = "MAINMENU_" + label;
-                if (label == "QUIT") button.onClick.AddListener(Application.Quit);
+                var button = Button(container.transform, label, label == "QUIT" ? Application.Quit : (System.Action)null);
+                button.GetComponentInChildren<TextMeshProUGUI>().gameObject.AddComponent<LocalizeText>().key = "MAINMENU_" + label;
             }
             var menu = canvas.AddComponent<MainMenuButtons>();
             Priv.Set(menu, "m_ButtonsContainer", container.transform);
             canvas.AddComponent<CursorManager>();
             Camera();
+        }
+
+        /// <summary>A menu button with its label.</summary>
+        internal static Button Button(Transform parent, string label, System.Action click)
+        {
+            var b = new GameObject(label, typeof(RectTransform));
+            b.transform.SetParent(parent, false);
+            b.AddComponent<Image>();
+            var button = b.AddComponent<Button>();
+            if (click != null) button.onClick.AddListener(() => click());
+            var text = new GameObject("Text", typeof(RectTransform));
+            text.transform.SetParent(b.transform, false);
+            text.AddComponent<TextMeshProUGUI>().text = label;
+            return button;
         }
 
         private static void Camera()
@@ -106,10 +113,13 @@ namespace GameStandIn
             var placement = new GameObject("PlacementUI", typeof(RectTransform));
             placement.transform.SetParent(ui.transform, false);
             placement.AddComponent<Image>();
+            // The player's placement bar: start the battle, clear both teams.
+            var gm = ServiceLocator.GetService<GameModeService>().CurrentGameMode;
+            Button(placement.transform, "START", () => gm.StartGame());
+            Button(placement.transform, "CLEAR", () => { gm.OnClearedTeam(Team.Red); gm.OnClearedTeam(Team.Blue); });
             new GameObject("WinConditions").AddComponent<WinConObjectivesUI>().transform.SetParent(ui.transform, false);
             new GameObject("DisableUI").AddComponent<DisableUI>().transform.SetParent(ui.transform, false);
             new GameObject("CameraAbilities").AddComponent<CameraAbilityPossess>();
-            var gm = ServiceLocator.GetService<GameModeService>().CurrentGameMode;
             if (gm != null) gm.SetPlacementUI(placement.GetComponent<Image>());
         }
     }
