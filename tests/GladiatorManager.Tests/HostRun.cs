@@ -51,7 +51,7 @@ namespace GladiatorManager.Tests
         /// </summary>
         public HostRun FreeSchool()
         {
-            Run("wait 0.1");
+            Directory.CreateDirectory(Path.Combine(DataDir, "careers"));
             File.WriteAllText(Path.Combine(DataDir, "careers", "index.json"), "{unreadable");
             return this;
         }

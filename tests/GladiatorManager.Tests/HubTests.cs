@@ -15,13 +15,7 @@ namespace GladiatorManager.Tests
     {
         const string Open = "wait 0.5; click Close; click GLADIATOR MANAGER; ";
 
-        static HostRun Hub()
-        {
-            var host = new HostRun();
-            Directory.CreateDirectory(Path.Combine(host.DataDir, "careers"));
-            File.WriteAllText(Path.Combine(host.DataDir, "careers", "index.json"), "{oops");
-            return host;
-        }
+        static HostRun Hub() => new HostRun().FreeSchool();
 
         /// <summary>Runs the commands; a click that finds no button fails the test unless one is expected.</summary>
         static string Play(HostRun host, string script, bool refusedClick = false)
