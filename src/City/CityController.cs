@@ -48,6 +48,8 @@ namespace GladiatorManager.City
             // Refuses only while the town is loading or the arena is busy, and returns false so
             // the caller knows nothing started. A call while already walking is not refused.
             if (Phase == CityPhase.Loading || ArenaController.IsBusy) return false;
+            // In the town no battle is pending a return, also when one did not start.
+            ReturnToCityAfterBattle = false;
 
             var map = ContentLookup.Map(CityMap);
             if (map == null)

@@ -542,9 +542,9 @@ namespace GladiatorManager.TabsBridge
             _resultReason = reason;
             Core.Log.Info(string.Format("[Arena] Decided: {0} ({1}), game time {2:F1}s, real {3:F1}s",
                 result, reason, _battleGameTime, _battleRealTime));
-            // In a team fight the report belongs to the first red fighter,
-            // the player's own gladiator.
-            Unit player = TeamMode && _redSide.Count > 0 ? _redSide[0] : _red;
+            // In a team fight the report, the stats and the blood belong to the first red
+            // fighter, the player's own gladiator, even after the camera moved to an ally.
+            Unit player = Player;
             // Freeze both anatomies so no further damage changes the verdict.
             var rt = player != null ? player.GetComponent<Injury.GladiatorAnatomy>() : null;
             var bt = _blue != null ? _blue.GetComponent<Injury.GladiatorAnatomy>() : null;
@@ -555,7 +555,7 @@ namespace GladiatorManager.TabsBridge
             var session = _session;
             if (session != null)
             {
-                if (_red != null && CombatSkillAI.All.TryGetValue(_red, out var skill))
+                if (player != null && CombatSkillAI.All.TryGetValue(player, out var skill))
                 {
                     var gladiator = Mod.Session.Gladiator(session.GladiatorId);
                     var main = gladiator != null ? Mod.Session.MainWeapon(gladiator) : null;
@@ -567,8 +567,8 @@ namespace GladiatorManager.TabsBridge
                         skill.Stats.Hits, skill.Stats.Parries, skill.ParryTries, skill.Stats.Dodges, skill.DodgeTries,
                         skill.Stats.Counters, skill.CounterTries, skill.Stats.Blocks, skill.Threats, skill.Noticed));
                 }
-                DeathMomentRecorder.OnDecided(_red, session);
-                BloodSystem.SaveWeaponBlood(_red, session.GladiatorId);
+                DeathMomentRecorder.OnDecided(player, session);
+                BloodSystem.SaveWeaponBlood(player, session.GladiatorId);
                 foreach (var stock in SpearAmmo.All)
                 {
                     // Thrown spears are recorded only for gladiators who still exist in the
@@ -625,12 +625,16 @@ namespace GladiatorManager.TabsBridge
             Enter(ArenaPhase.Results);
             if (_diagnostic) return;
             string combat = null;
-            var rt = _red != null ? _red.GetComponent<GladiatorRuntime>() : null;
+            var rt = Player != null ? Player.GetComponent<GladiatorRuntime>() : null;
             var bt = _blue != null ? _blue.GetComponent<GladiatorRuntime>() : null;
             // The combat line appears only in endless rounds, where Round > 0.
             if (_session != null && _session.Round > 0 && rt != null && bt != null)
                 combat = Core.Loc.T("endless.combat", rt.Hits, bt.Hits, rt.DamageTakenAfterDefense);
-            UI.BattleResultScreen.Show(_result, _battleGameTime, _summary, _redSpec.Name, _blueSpec.Name, combat);
+            // With more than two on the sand the versus line names every fighter of both sides.
+            var roster = UI.CinematicHud.Roster;
+            string versus = roster.Count > 2 ? Core.Loc.T("result.versus", string.Join(", ", roster.Where(r => r.Red).Select(r => r.Name).ToArray()),
+                string.Join(", ", roster.Where(r => !r.Red).Select(r => r.Name).ToArray())) : null;
+            UI.BattleResultScreen.Show(_result, _battleGameTime, _summary, _redSpec.Name, _blueSpec.Name, combat, versus);
         }
 
         // Leaves the arena for the main menu; the hub reopens there.
@@ -875,6 +879,9 @@ namespace GladiatorManager.TabsBridge
         private static bool TeamMode => _session != null
             && (_session.Ambusher != null || _session.CampaignLevel == BossLevel || _session.TeamOpponents.Count > 0
                 || string.IsNullOrEmpty(_session.Campaign) && _session.Allies.Count > 0);
+
+        // The player's own gladiator: in a team fight the first red, wherever the camera is.
+        private static Unit Player => TeamMode && _redSide.Count > 0 ? _redSide[0] : _red;
 
         // A squad fight outside a campaign.
         public static bool IsTeamFight => TeamMode && string.IsNullOrEmpty(_session.Campaign);

@@ -27,7 +27,7 @@ namespace GladiatorManager.UI
         }
 
         public static void Show(DuelResult result, float battleTime, RewardSummary reward, string redName, string blueName,
-            string combatLine = null)
+            string combatLine = null, string versus = null)
         {
             // Only one result screen exists at a time; a second Show replaces the first.
             Close();
@@ -35,13 +35,13 @@ namespace GladiatorManager.UI
             // Kept across scene loads until Close or the back button removes it.
             UnityEngine.Object.DontDestroyOnLoad(canvas.gameObject);
             _instance = canvas.gameObject.AddComponent<BattleResultScreen>();
-            _instance.Build(canvas.transform, result, battleTime, reward, redName, blueName, combatLine);
+            _instance.Build(canvas.transform, result, battleTime, reward, redName, blueName, combatLine, versus);
         }
 
         public static string EndlessText { get; private set; }
 
         private void Build(Transform root, DuelResult result, float battleTime, RewardSummary reward,
-            string redName, string blueName, string combatLine)
+            string redName, string blueName, string combatLine, string versus)
         {
             // Reset so text from an earlier endless match does not remain when this match has no
             // round.
@@ -74,7 +74,7 @@ namespace GladiatorManager.UI
                 Label(panel, Loc.T("inj.carried", names), 20f, new Color(0.95f, 0.6f, 0.5f), y - 190f, 56f, FontStyles.Normal);
             }
             Label(panel, Loc.T(key), 62f, color, y, 86f, FontStyles.Bold);
-            Label(panel, Loc.T("result.versus", redName, blueName), 24f, Theme.Parchment, y - 58f, 36f);
+            Label(panel, versus ?? Loc.T("result.versus", redName, blueName), 24f, Theme.Parchment, y - 58f, 36f);
             string rewardLine = reward != null && (reward.Gold > 0 || reward.Xp > 0)
                 ? Loc.T("result.reward", reward.Gold, reward.Xp)
                 : Loc.T("result.noReward");

@@ -17,26 +17,26 @@ namespace GladiatorManager.Tests
     /// </summary>
     public class TownTests
     {
-        const string Enter = "wait 0.5; click Close; click GLADIATOR MANAGER; click Continue the story; wait 1; ";
+        internal const string Enter = "wait 0.5; click Close; click GLADIATOR MANAGER; click Continue the story; wait 1; ";
         const string ToMarket = "mouse -60.1 0; hold W+LeftShift 5.5; mouse 7.1 0; hold W 2.5; ";
         const string ToSmith = "mouse -40.7 0; hold W+LeftShift 6.6; mouse 7.5 0; hold W 0.8; ";
         const string ToPriest = "mouse 64.8 0; hold W+LeftShift 6; mouse -27.3 0; hold W+LeftShift 4; hold W 1.4; ";
         const string ToKeeper = "mouse 64.8 0; hold W+LeftShift 6; mouse -17 0; hold W+LeftShift 1.8; mouse 27 0; hold W+LeftShift 4.2; wait 0.5; mouse -70.5 0; hold W 0.8; ";
         const string ToHallSign = "mouse -37.5 0; hold W+LeftShift 3.6; mouse 37.5 0; hold W+LeftShift 4.2; mouse -63 0; hold W 2; ";
         const string ToYardMaster = "mouse 4.3 0; hold W+LeftShift 3.1; mouse 33.2 0; hold W+LeftShift 3; mouse -28.75 0; hold W 1; ";
-        const string ToMaster = "mouse -65.6 0; hold W+LeftShift 3.3; mouse -11.8 0; hold W+LeftShift 8.3; mouse 5 0; hold W 2.2; ";
+        internal const string ToMaster = "mouse -65.6 0; hold W+LeftShift 3.3; mouse -11.8 0; hold W+LeftShift 8.3; mouse 5 0; hold W 2.2; ";
         // West along z -12 into the house's east wall, a step north to its door, and in.
         const string IntoHouse = "mouse 37.5 0; hold W+LeftShift 6; hold D 0.8; hold W 1; ";
 
-        static string CareerPath(HostRun host) =>
+        internal static string CareerPath(HostRun host) =>
             Directory.GetFiles(Path.Combine(host.DataDir, "careers"), "career.json", SearchOption.AllDirectories).Single(p => !p.Contains("_deleted"));
         static JObject Career(HostRun host) => JObject.Parse(File.ReadAllText(CareerPath(host)));
         static void Save(HostRun host, JObject career) => File.WriteAllText(CareerPath(host), career.ToString());
 
         /// <summary>What the host printed from the first line starting with <paramref name="command"/> on.</summary>
-        static string From(string log, string command) => log.Substring(log.IndexOf("> " + command, StringComparison.Ordinal));
+        internal static string From(string log, string command) => log.Substring(log.IndexOf("> " + command, StringComparison.Ordinal));
 
-        static float[] Walker(string state)
+        internal static float[] Walker(string state)
         {
             var m = Regex.Match(state, @"walker \S+ at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\) yaw (\d+) grounded");
             Assert.True(m.Success, state);
