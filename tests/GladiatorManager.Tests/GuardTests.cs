@@ -16,7 +16,7 @@ namespace GladiatorManager.Tests
         {
             using (var host = new HostRun().FreeSchool())
             {
-                string log = host.Run(ToTheDuel + "wait 12; key Escape; click MAIN MENU; click END BATTLE; click RESUME; wait 0.5; state");
+                string log = host.Run(ToTheDuel + "wait 16; key Escape; click MAIN MENU; click END BATTLE; click RESUME; wait 0.5; state");
                 Assert.Contains("[Guard] blocked during the duel: escape menu: main menu", log);
                 Assert.Contains("[Guard] blocked during the duel: escape menu: end battle", log);
                 Assert.Contains("scene Simulation_18_Arena, state BattleState", log);

@@ -75,6 +75,28 @@ namespace GladiatorManager.Tests
         }
 
         [Fact]
+        public void C2_EndlessRound_TheFifthBringsAChampion_PaidOnce_Recorded()
+        {
+            using (var host = new HostRun())
+            {
+                var game = Story(host, 1);
+                game.Career.Round = 5;
+                game.Save();
+                string log = host.Run(Enter + ToMaster + "key E; click Endless mode; wait 0.5; ui; click Fight!; wait 90; ui; key Tab; wait 1; ui");
+                Assert.Contains("battle #5. Who will you send?  CHAMPION:", From(log, "ui"));
+                string result = From(log, "wait 90");
+                Assert.Matches("VICTORY|DEFEAT", result);
+                Assert.Contains("Battle #5 · next: #6", result);
+                Assert.Contains("Endless arena: battle #6", From(log, "key Tab"));
+                var save = JObject.Parse(System.IO.File.ReadAllText(CareerPath(host)));
+                Assert.Equal(6, (int)save["Endless"]["Round"]);
+                var entry = save["Endless"]["History"].Single();
+                Assert.True((bool)entry["Champion"]);
+                Assert.Equal(500 + (int)entry["Gold"], (int)save["Gold"]); // the purse, once
+            }
+        }
+
+        [Fact]
         public void C4_CampaignLevel1_WonFromTheTown_NextLevelOpens()
         {
             using (var host = new HostRun())
