@@ -295,9 +295,9 @@ namespace GladiatorManager.TabsBridge
                 SelfTest.Expect(Game.BuyGladiator(offer.Gladiator.Id).Ok, "a fighter bought for the tests");
                 _hero = offer.Gladiator.Id;
                 _ = Game.State.Inventory.Count;
-                // A gladius bought from the smith goes into his main hand.
-                SelfTest.Expect(CityLocations.BuyFromSmith("gladius").Ok && CityLocations.EquipItem(_hero, Game.State.Inventory.Last().InstanceId).Ok,
-                    "he is given a gladius (main hand)");
+                // A stone axe bought from the smith goes into his main hand.
+                SelfTest.Expect(CityLocations.BuyFromSmith("stoneaxe").Ok && CityLocations.EquipItem(_hero, Game.State.Inventory.Last().InstanceId).Ok,
+                    "he is given a stone axe (main hand)");
                 Game.Save();
                 StoryMenu.Continue();
                 return 1f;
@@ -893,7 +893,7 @@ namespace GladiatorManager.TabsBridge
                 var tgt = ChurchHealingManager.Target;
                 var limb = tgt != null ? new[] { "M_Elbow_Right", "M_Hand_Right" }.Select(tgt.Bone).Where(b => b != null).ToList() : new List<Transform>();
                 SelfTest.Expect(limb.Count >= 1 && limb.All(b => Mathf.Approximately(b.localScale.x, 1f)) && tgt.RightWeapon != null && tgt.RightWeapon.lossyScale.x > 0.5f,
-                    "[heal] the whole arm is back with his own mesh, and his gladius is in the new hand");
+                    "[heal] the whole arm is back with his own mesh, and his stone axe is in the new hand");
                 return 0.1f;
             });
             // Accepting done as well covers a poll that lands after the flex stage is over.

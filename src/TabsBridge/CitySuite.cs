@@ -319,9 +319,9 @@ internal static class CitySuite
             Shot("c07_smith_shop");
             var gold = Game.State.Gold;
             var count = Game.State.Inventory.Count;
-            SelfTest.Expect(CityLocations.BuyFromSmith("gladius").Ok && Game.State.Gold == gold - Game.Def("gladius").Price
+            SelfTest.Expect(CityLocations.BuyFromSmith("stoneaxe").Ok && Game.State.Gold == gold - Game.Def("stoneaxe").Price
                    && Game.State.Inventory.Count == count + 1,
-                "[17] bought a gladius from the smith");
+                "[17] bought a stone axe from the smith");
             Game.State.Gold += 1000;
             Game.Save();
             var before = Game.State.Gold;
@@ -338,8 +338,8 @@ internal static class CitySuite
             SelfTest.Expect(first.Ok && moved.Ok && Game.Item(item.InstanceId).EquippedBy == Fighters[1]
                    && !Game.Gladiator(Fighters[0]).Equipment.ContainsValue(item.InstanceId),
                 "one weapon instance is worn by one fighter only (moved, never copied)");
-            // The first fighter gets the plain gladius so both fighters go into the arena armed.
-            CityLocations.EquipItem(Fighters[0], Game.State.Inventory.First(i => i.DefId == "gladius").InstanceId);
+            // The first fighter gets the plain stone axe so both fighters go into the arena armed.
+            CityLocations.EquipItem(Fighters[0], Game.State.Inventory.First(i => i.DefId == "stoneaxe").InstanceId);
             NPCDialogueSystem.Close();
             return 0.3f;
         });

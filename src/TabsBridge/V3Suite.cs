@@ -325,7 +325,7 @@ namespace GladiatorManager.TabsBridge
                 if (MainMenuButtons.Instance == null || !MainMenuIntegration.ButtonPresent) { _i--; return 0.5f; }
                 SelfTest.Expect(Core.Mod.EndlessCareer != null && Core.Mod.UseEndless(true), "endless career selected");
                 Game.NewGame();
-                // 20000 gold pays for two hires and a gladius.
+                // 20000 gold pays for two hires and a stone axe.
                 Game.State.Gold = 20000;
                 List<MarketOffer> cheapest = Game.State.Market.OrderBy(o => o.Price).Take(2).ToList();
                 foreach (MarketOffer offer in cheapest) Game.BuyGladiator(offer.Gladiator.Id);
@@ -335,8 +335,8 @@ namespace GladiatorManager.TabsBridge
                 _hero2 = cheapest[1].Gladiator.Id;
                 GladiatorData hero = Game.Gladiator(_hero);
                 hero.Personality = Personality.Disciplined;
-                CityLocations.BuyFromSmith("gladius");
-                // The just-bought gladius is taken to be the last item in the inventory.
+                CityLocations.BuyFromSmith("stoneaxe");
+                // The just-bought stone axe is taken to be the last item in the inventory.
                 CityLocations.EquipItem(_hero, Game.State.Inventory.Last().InstanceId);
                 SelfTest.Expect(hero.Bio != null && hero.Bio.HiredDay == 1 && hero.Progress != null,
                     "[save] a hired fighter gets a biography (hired on day 1) and progression");
@@ -551,9 +551,9 @@ namespace GladiatorManager.TabsBridge
             MarketOffer o = Game.State.Market.OrderBy(x => x.Price).FirstOrDefault();
             if (o != null) Game.BuyGladiator(o.Gladiator.Id);
             d = Game.State.Gladiators.FirstOrDefault(x => x.Id != not);
-            // Only a fighter with no equipment gets a gladius. The new item is taken to be the
+            // Only a fighter with no equipment gets a stone axe. The new item is taken to be the
             // last one in the inventory.
-            if (d != null && d.Equipment.Count == 0 && CityLocations.BuyFromSmith("gladius").Ok)
+            if (d != null && d.Equipment.Count == 0 && CityLocations.BuyFromSmith("stoneaxe").Ok)
                 CityLocations.EquipItem(d.Id, Game.State.Inventory.Last().InstanceId);
             SelfTest.Write("   (the previous fighter fell for good; " + (d != null ? Core.Loc.Name(d) : "nobody") + " steps in)");
             // Can still return null when nobody could be bought. Callers use the result without
@@ -888,7 +888,7 @@ namespace GladiatorManager.TabsBridge
                     bool gained;
                     switch (p.Value)
                     {
-                        // The Snapshot indices are 0 strength, 1 speed, 2 endurance, 3 sword, 4
+                        // The Snapshot indices are 0 strength, 1 speed, 2 endurance, 3 axe, 4
                         // parry, 5 block, 6 dodge, 7 counter, 8 reaction, 9 experience.
                         case TrainingKind.Dummy: gained = now[3] > was[3]; break;
                         case TrainingKind.Sparring: gained = now[4] > was[4] && now[7] > was[7]; break;
@@ -1105,13 +1105,13 @@ namespace GladiatorManager.TabsBridge
         private static readonly Dictionary<string, TrainingKind> _plan = new Dictionary<string, TrainingKind>();
         private static readonly Dictionary<string, float[]> _before = new Dictionary<string, float[]>();
         private static readonly Dictionary<string, float> _hpBefore = new Dictionary<string, float>();
-        /// <summary>Ten values per fighter: strength, speed, endurance, the sword, parry, block, dodge, counter and reaction xp, experience value.</summary>
+        /// <summary>Ten values per fighter: strength, speed, endurance, the axe, parry, block, dodge, counter and reaction xp, experience value.</summary>
         private static float[] Snapshot(GladiatorData g)
         {
             // Index 9 adds level × 100000 to Xp, so a level-up raises the value even when Xp goes
             // down. Level 2 with 350 xp gives 200350.
             GladiatorProgress p = g.Progress;
-            return new[] { p.Strength, p.Speed, p.Endurance, Progression.SkillXp(g, Skill.Sword), Progression.SkillXp(g, Skill.Parry),
+            return new[] { p.Strength, p.Speed, p.Endurance, Progression.SkillXp(g, Skill.Axe), Progression.SkillXp(g, Skill.Parry),
                            Progression.SkillXp(g, Skill.Block), Progression.SkillXp(g, Skill.Dodge), Progression.SkillXp(g, Skill.Counter),
                            Progression.SkillXp(g, Skill.Reaction), g.Xp + g.Level * 100000 };
         }
