@@ -101,10 +101,11 @@ internal class UnitMotor : MonoBehaviour
         WeaponHandler wh = d.weaponHandler;
         var weapons = wh != null ? wh.InHand.ToList() : new List<Weapon>();
         Weapon melee = weapons.FirstOrDefault(w => !(w is RangeWeapon));
-        bool rangedOnly = weapons.Count > 0 && melee == null;
+        // A ranged weapon in hand is used first, from its own distance, then the melee one.
+        Weapon ranged = weapons.FirstOrDefault(w => w is RangeWeapon);
         float reach = melee != null ? melee.maxRange : FistReach;
         bool holdsOff = keeps && _unit.m_PreferedDistance > reach;
-        float desired = rangedOnly ? weapons[0].maxRange * 0.6f : holdsOff ? _unit.m_PreferedDistance : reach * 0.75f;
+        float desired = ranged != null ? ranged.maxRange * 0.6f : holdsOff ? _unit.m_PreferedDistance : reach * 0.75f;
 
         float speed = Speed * (_unit.unitBlueprint != null ? _unit.unitBlueprint.movementSpeedMuiltiplier : 1f);
         var move = GetComponentInChildren<MovementHandler>();
@@ -112,7 +113,7 @@ internal class UnitMotor : MonoBehaviour
         Vector3 step = Vector3.zero;
         if (flee) { if (dist < em.GetComponentData<FleeDistance>(entity.Entity).Value) step = -dir.normalized; }
         else if (dist > desired + 0.2f) step = dir.normalized;
-        else if ((holdsOff || rangedOnly) && dist < desired - 0.5f) step = -dir.normalized;
+        else if ((holdsOff || ranged != null) && dist < desired - 0.5f) step = -dir.normalized;
         bool closing = Vector3.Dot(step, dir) > 0f;
         transform.position += step * (closing ? Mathf.Min(speed * dt, Mathf.Max(0f, dist - 0.7f)) : speed * dt);
 
@@ -121,7 +122,7 @@ internal class UnitMotor : MonoBehaviour
         foreach (Weapon w in weapons)
         {
             w.internalCounter += dt * rate;
-            bool inRange = w is RangeWeapon ? dist <= w.maxRange && (melee == null || dist > reach) : dist <= w.maxRange;
+            bool inRange = dist <= w.maxRange;
             if (w.internalCounter >= w.internalCooldown && inRange && w.PendingTarget == null)
             {
                 Rigidbody part = Part(target);
