@@ -462,7 +462,8 @@ namespace GladiatorManager.City
                     threat >= 2 ? Theme.Loss : Theme.Gold, new Vector2(0f, 40f), new Vector2(240f, 60f), TextAlignmentOptions.Center, FontStyles.Normal);
             }
             Card(area, opponent, Game.OpponentStats(s), new Vector2(270f, 0f), Loc.T("arena.enemy"));
-            Label(area, Loc.T("endless.reward", s.RewardGold, s.RewardXp, EndlessEconomyBalancer.LossPurse(Game.Endless, s.RewardGold)),
+            // Only endless rounds (Round > 0) pay a purse on a defeat; a campaign level pays none.
+            Label(area, Loc.T("endless.reward", s.RewardGold, s.RewardXp, s.Round > 0 ? EndlessEconomyBalancer.LossPurse(Game.Endless, s.RewardGold) : 0),
                 20f, Theme.Gold, new Vector2(0f, -230f), new Vector2(1000f, 36f), TextAlignmentOptions.Center, FontStyles.Normal);
         }
 
@@ -655,13 +656,17 @@ namespace GladiatorManager.City
         public static void Sparks(Vector3 at)
         {
             GameObject go = HealGlow(at);
-            ParticleSystem.MainModule main = go.GetComponent<ParticleSystem>().main;
+            ParticleSystem ps = go.GetComponent<ParticleSystem>();
+            // The glow plays at once; its duration can only be set on a stopped, cleared system.
+            ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+            ParticleSystem.MainModule main = ps.main;
             main.startColor = new Color(1f, 0.6f, 0.15f);
             main.startSpeed = 2.5f;
             main.startLifetime = 0.5f;
             main.gravityModifier = 1f;
             main.duration = 0.6f;
             main.loop = false;
+            ps.Play();
             UnityEngine.Object.Destroy(go, 1.5f);
         }
 

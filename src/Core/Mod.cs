@@ -42,6 +42,7 @@ namespace GladiatorManager.Core
             if (added.Count > 0)
             {
                 items.AddRange(added);
+                SaveManager.WriteJson(Path.Combine(pluginDir, "items.json"), items);
                 Log.Info("[Catalog] added " + added.Count + " new items to items.json");
             }
 

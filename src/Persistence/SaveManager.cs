@@ -182,13 +182,19 @@ namespace GladiatorManager.Persistence
                 // fix.
                 return fallback();
             }
+            WriteJson(path, value);
+            return value;
+        }
+
+        /// <summary>Writes a config file as ReadJson reads it back.</summary>
+        public static void WriteJson<T>(string path, T value)
+        {
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, JsonConvert.SerializeObject(value, Settings), new UTF8Encoding(false));
             }
             catch { /* read-only folder: keep running with the in-memory defaults */ }
-            return value;
         }
     }
 }

@@ -629,7 +629,7 @@ namespace GladiatorManager.TabsBridge
             var bt = _blue != null ? _blue.GetComponent<GladiatorRuntime>() : null;
             // The combat line appears only in endless rounds, where Round > 0.
             if (_session != null && _session.Round > 0 && rt != null && bt != null)
-                combat = Core.Loc.T("endless.combat", rt.Hits, bt.Hits, rt.DamageTakenAfterDefense);
+                combat = Core.Loc.T("endless.combat", bt.Hits, rt.Hits, rt.DamageTakenAfterDefense);
             // With more than two on the sand the versus line names every fighter of both sides.
             var roster = UI.CinematicHud.Roster;
             string versus = roster.Count > 2 ? Core.Loc.T("result.versus", string.Join(", ", roster.Where(r => r.Red).Select(r => r.Name).ToArray()),
@@ -1569,9 +1569,13 @@ namespace GladiatorManager.TabsBridge
                 boss.GladiatorId = _victimSummary.GladiatorId;
             }
             // The boss-team summary replaces the main one unless it was already rewarded. In that
-            // case the main summary stands.
+            // case the main summary stands. Without a sacrifice the leader's own result paid gold
+            // too, and the screen shows both.
             if (!boss.AlreadyRewarded)
+            {
+                boss.Gold += summary.Gold;
                 return boss;
+            }
             return summary;
         }
 

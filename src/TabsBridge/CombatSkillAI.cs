@@ -430,6 +430,8 @@ namespace GladiatorManager.TabsBridge
             var go = new GameObject("GM_ParrySparks");
             go.transform.position = at;
             var ps = go.AddComponent<ParticleSystem>();
+            // A new system plays at once; its duration can only be set once it is stopped and cleared.
+            ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             var main = ps.main;
             main.duration = 0.2f;
             main.loop = false;
@@ -448,6 +450,7 @@ namespace GladiatorManager.TabsBridge
             // One material is shared by every spark burst.
             if (_sparkMat == null) _sparkMat = ChurchHealingManager.ParticleMat();
             go.GetComponent<ParticleSystemRenderer>().sharedMaterial = _sparkMat;
+            ps.Play();
             // One second outlasts the 0.2 s duration plus the 0.35 s lifetime.
             UnityEngine.Object.Destroy(go, 1f);
         }

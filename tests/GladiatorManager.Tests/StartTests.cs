@@ -68,6 +68,9 @@ namespace GladiatorManager.Tests
                 Assert.Contains("[Catalog] added 1 new items", log);
                 Assert.Contains("economy.json is invalid, using defaults", log);
                 Assert.Equal(777, (int)JArray.Parse(File.ReadAllText(items))[0]["Price"]);
+                // The returned item is written into the file, once.
+                Assert.Equal(list.Count + 1, JArray.Parse(File.ReadAllText(items)).Count);
+                Assert.DoesNotContain("[Catalog] added", host.Run("wait 0.2"));
                 Assert.Equal("{broken", File.ReadAllText(economy));
             }
         }
