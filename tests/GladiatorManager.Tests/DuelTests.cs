@@ -13,13 +13,13 @@ namespace GladiatorManager.Tests
             using (var host = new HostRun().FreeSchool())
             {
                 string log = host.Run("wait 0.5; click Close; click GLADIATOR MANAGER; wait 0.5; click Market; click HIRE*; click Arena; wait 0.5; "
-                    + "click START*; wait 60; ui; key Tab; wait 1; ui");
+                    + "click START*; " + HostRun.WaitForTheResult + "; ui; key Tab; wait 1; ui");
                 Assert.Contains("[Arena] built: centre", log);
                 Assert.Contains("spectators", log);
                 Assert.Contains("[Arena] Battle running", log);
                 Assert.Matches(@"\[Injury\] \w+: \w+ Healthy→", log);
                 string result = log.Substring(log.IndexOf("-- GladiatorManager_Result"));
-                Assert.Matches("VICTORY|DEFEAT", result);
+                Assert.Matches("VICTORY|DEFEAT|DRAW", result);
                 Assert.Contains("XP", result);
                 Assert.Contains("-- GladiatorManager_Hub", result.Substring(result.IndexOf("> key Tab")));
                 Assert.DoesNotMatch(@"\[Error\s*:Gladiator Manager\] \[", log);

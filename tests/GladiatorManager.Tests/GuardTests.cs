@@ -6,17 +6,31 @@ using Xunit;
 
 namespace GladiatorManager.Tests
 {
-    /// <summary>Job C6 through Host.exe: a duel cannot be left, and a battle cut short is recovered.</summary>
-    public class GuardTests
+    /// <summary>
+    /// Job C6 through Host.exe: a duel cannot be left, and a battle cut short is recovered. The school's
+    /// fighter wears a helmet from its forge: one cut to a bare head can knock a man out in the first
+    /// seconds, and the duel must still be on when the player acts (the fight starts 6 s after START).
+    /// </summary>
+    public class GuardTests : TestBed
     {
-        private const string ToTheDuel = "wait 0.5; click Close; click GLADIATOR MANAGER; wait 0.5; click Market; click HIRE*; click Arena; wait 0.5; click START*; ";
+        private const string ToTheDuel = "wait 0.5; click Close; click GLADIATOR MANAGER; wait 0.5; click Arena; wait 0.5; click START*; ";
+
+        private HostRun School()
+        {
+            var host = new HostRun().FreeSchool();
+            var game = Session(path: Path.Combine(host.DataDir, "slot1.json"));
+            var man = Hire(game);
+            Assert.True(game.BuyItem("ancienthelmet2").Ok);
+            Assert.True(game.Equip(man.Id, game.State.Inventory.Single().InstanceId).Ok);
+            return host;
+        }
 
         [Fact]
         public void C6_EscapeMenuExitsAreRefusedDuringTheDuel()
         {
-            using (var host = new HostRun().FreeSchool())
+            using (var host = School())
             {
-                string log = host.Run(ToTheDuel + "wait 16; key Escape; click MAIN MENU; click END BATTLE; click RESUME; wait 0.5; state");
+                string log = host.Run(ToTheDuel + "wait 8; key Escape; click MAIN MENU; click END BATTLE; click RESUME; wait 0.5; state");
                 Assert.Contains("[Guard] blocked during the duel: escape menu: main menu", log);
                 Assert.Contains("[Guard] blocked during the duel: escape menu: end battle", log);
                 Assert.Contains("scene Simulation_18_Arena, state BattleState", log);
@@ -26,9 +40,10 @@ namespace GladiatorManager.Tests
         [Fact]
         public void C6_ABattleCutShortIsRecovered_InjuriesKept_SameOpponent()
         {
-            using (var host = new HostRun().FreeSchool())
+            using (var host = School())
             {
-                string first = host.Run(ToTheDuel + "wait 17");
+                // Quit after the first checkpoint, 5 s into the fight.
+                string first = host.Run(ToTheDuel + "wait 12.5");
                 string opponent = Regex.Match(first, @"\[Arena\] \w+ \(hp \d+, def \d+\) vs (\w+)").Groups[1].Value;
                 string slot = Path.Combine(host.DataDir, "slot1.json");
                 var active = JObject.Parse(File.ReadAllText(slot))["Active"];

@@ -22,6 +22,12 @@ namespace GladiatorManager.Tests
             }
         }
 
+        /// <summary>
+        /// Long enough for any fight to reach its result screen: the battle's time-out (180 s) ends the
+        /// longest in a draw, after the intro (6 s) and before the finish (a few seconds).
+        /// </summary>
+        public const string WaitForTheResult = "wait 195";
+
         public string PluginDir => Path.Combine(Game, "BepInEx", "plugins", "GladiatorManager");
         public string DataDir => Path.Combine(Game, "UserData", "GladiatorManager");
 

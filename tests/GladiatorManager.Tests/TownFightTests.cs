@@ -45,14 +45,14 @@ namespace GladiatorManager.Tests
                 string[] foes = { GameSession.FullName(s.Opponent, false), GameSession.FullName(s.TeamOpponents[0].Opponent, false) };
 
                 string log = host.Run(Enter + ToMaster + "key E; click Endless mode; click [  ]*; click [  ]*; ui; click Fight: 3 against 2; "
-                    + "wait 12; state; wait 90; ui; key Tab; wait 1; state; ui");
+                    + "wait 12; state; " + HostRun.WaitForTheResult + "; ui; key Tab; wait 1; state; ui");
                 Assert.Contains("Fight 3: a group of 2 is waiting.", log);
                 Assert.All(ours, n => Assert.Contains("[[x] " + n + "  lvl", log));
                 string fight = From(log, "state");
-                Assert.Equal(5, Regex.Matches(fight.Substring(0, fight.IndexOf("> wait 90")), @"^unit .* (Red|Blue) health", RegexOptions.Multiline).Count);
+                Assert.Equal(5, Regex.Matches(fight.Substring(0, fight.IndexOf("> " + HostRun.WaitForTheResult)), @"^unit .* (Red|Blue) health", RegexOptions.Multiline).Count);
                 Assert.Contains("[Campaign] stage → TeamBattle", log);
-                string result = From(log, "wait 90");
-                Assert.Matches("VICTORY|DEFEAT", result);
+                string result = From(log, HostRun.WaitForTheResult);
+                Assert.Matches("VICTORY|DEFEAT|DRAW", result);
                 // The versus line names every fighter: the leader first, the ticked companions, then the foes.
                 var versus = Regex.Match(result, @"\n(\w+, \w+, \w+) vs (.+)\n");
                 Assert.True(versus.Success, result);
@@ -82,11 +82,15 @@ namespace GladiatorManager.Tests
                 var game = Story(host, 1);
                 game.Career.Round = 5;
                 game.Save();
-                string log = host.Run(Enter + ToMaster + "key E; click Endless mode; wait 0.5; ui; click Fight!; wait 90; ui; key Tab; wait 1; ui");
+                string log = host.Run(Enter + ToMaster + "key E; click Endless mode; wait 0.5; ui; click Fight!; " + HostRun.WaitForTheResult + "; ui; key Tab; wait 1; ui");
                 Assert.Contains("battle #5. Who will you send?  CHAMPION:", From(log, "ui"));
-                string result = From(log, "wait 90");
-                Assert.Matches("VICTORY|DEFEAT", result);
+                string result = From(log, HostRun.WaitForTheResult);
+                Assert.Matches("VICTORY|DEFEAT|DRAW", result);
                 Assert.Contains("Battle #5 · next: #6", result);
+                // Hits landed are the blows his skill counted until the verdict, and at most one already on its
+                // way per weapon in hand (a draw leaves both men fighting on).
+                int landed = int.Parse(Regex.Match(result, @"Hits: (\d+) landed").Groups[1].Value);
+                if (!result.Contains("DRAW")) Assert.InRange(landed - int.Parse(Regex.Match(log, @"Skills in action: hits (\d+)").Groups[1].Value), 0, 2);
                 Assert.Contains("Endless arena: battle #6", From(log, "key Tab"));
                 var save = JObject.Parse(System.IO.File.ReadAllText(CareerPath(host)));
                 Assert.Equal(6, (int)save["Endless"]["Round"]);
@@ -97,7 +101,7 @@ namespace GladiatorManager.Tests
         }
 
         [Fact]
-        public void C4_CampaignLevel1_WonFromTheTown_NextLevelOpens()
+        public void C4_CampaignLevel1_FromTheTown_AWinOpensTheNextLevel_ALossCountsADefeat()
         {
             using (var host = new HostRun())
             {
@@ -108,18 +112,26 @@ namespace GladiatorManager.Tests
                 Assert.True(game.Equip(game.State.Gladiators[0].Id, game.State.Inventory.Single().InstanceId).Ok);
                 game.State.Gold = 500;
                 game.Save();
-                string log = host.Run(Enter + ToMaster + "key E; click Campaign; click ► Chapter I*; ui; click ► 1.*; click Fight!; "
-                    + "wait 55; ui; key Tab; wait 1; " + GateToMaster + "key E; click Campaign; click ► Chapter I*; ui");
+                string log = host.Run(Enter + ToMaster + "key E; click Campaign; click ► Chapter I*; ui; click ► 1.*; ui; click Fight!; "
+                    + HostRun.WaitForTheResult + "; ui; key Tab; wait 1; " + GateToMaster + "key E; click Campaign; click ► Chapter I*; ui");
                 Assert.Contains("[► 1. The First Club]\n[· 2. Stone Axe] (off)", log);
+                // A campaign level pays no purse on a defeat, and its menu says so.
+                Assert.Contains("Victory: 60 gold and 40 XP · defeat or draw: 0 gold", From(log, "click ► 1."));
                 Assert.Contains("[Campaign] stage → Duel", log);
-                Assert.Contains("[Campaign] tribal level 1: Win; completed 1/10", log);
-                Assert.Contains("VICTORY", From(log, "wait 55"));
+                // The man may win or not (two club blows to the head knock anyone out); a defeat or a draw pays nothing.
+                string outcome = Regex.Match(log, @"\[Campaign\] tribal level 1: (\w+); completed").Groups[1].Value;
+                bool won = outcome == "Win";
+                Assert.Contains("[Campaign] tribal level 1: " + outcome + "; completed " + (won ? 1 : 0) + "/10", log);
+                Assert.Contains(won ? "VICTORY" : outcome == "Loss" ? "DEFEAT" : "DRAW", From(log, HostRun.WaitForTheResult));
+                Assert.Contains((won ? "+60" : "+0") + " gold", From(log, HostRun.WaitForTheResult));
                 string menu = From(log, "click Campaign");
                 menu = menu.Substring(menu.LastIndexOf("Fights won", System.StringComparison.Ordinal));
-                Assert.StartsWith("Fights won: 1 of 10.\n[★ 1. The First Club] (off)\n[► 2. Stone Axe]\n[· 3. The Spear] (off)", menu);
+                Assert.StartsWith(won ? "Fights won: 1 of 10.\n[★ 1. The First Club] (off)\n[► 2. Stone Axe]\n[· 3. The Spear] (off)"
+                    : "Fights won: 0 of 10.\n[► 1. The First Club]\n[· 2. Stone Axe] (off)", menu);
                 var save = JObject.Parse(System.IO.File.ReadAllText(CareerPath(host)));
-                Assert.Equal(1, (int)save["Campaign"]["tribal"]["Completed"]);
-                Assert.Equal(500 + 60, (int)save["Gold"]);
+                Assert.Equal(won ? 1 : 0, (int)save["Campaign"]["tribal"]["Completed"]);
+                Assert.Equal(won ? 0 : 1, (int)save["Campaign"]["tribal"]["Defeats"]);
+                Assert.Equal(won ? 500 + 60 : 500, (int)save["Gold"]); // paid once, a defeat pays nothing
             }
         }
 

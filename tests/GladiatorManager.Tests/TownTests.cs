@@ -160,6 +160,7 @@ namespace GladiatorManager.Tests
                     + "click Back; click Back; click Buy armour; click Buy · 60; click Back; click Craft an item; click Forge · 95; ui; "
                     + "click Back; click Buy weapons; ui; click Back; click Equip a fighter; click Put on: Wooden club; ui; click Take off: Weapon; ui; click Leave");
                 Assert.Contains("Forge\nE — Talk to the smith", forge);
+                Assert.DoesNotContain("Setting the duration", forge); // the smith's and the forge's sparks
                 Assert.Contains("[Buy weapons]\n[Buy armour]\n[Craft an item]\n[Equip a fighter]\n[Leave]", forge);
                 Assert.Contains("Done: Fine leg wraps. It's in the school's storage.", forge);
                 string broke = From(forge, "click Forge · 95");
@@ -239,11 +240,11 @@ namespace GladiatorManager.Tests
             using (var host = new HostRun())
             {
                 string name = Hire(host);
-                // He fell in the arena after two wins.
+                // He fell in the arena after two wins, at level 1 (the market also offers higher levels).
                 var career = Career(host);
                 var g = (JObject)career["Gladiators"][0];
                 ((JArray)career["Gladiators"]).Clear();
-                g["Wins"] = 2; g["Losses"] = 1;
+                g["Level"] = 1; g["Wins"] = 2; g["Losses"] = 1;
                 g["Bio"]["DiedDay"] = 1; g["Bio"]["CauseKey"] = "cause.heart"; g["Bio"]["KilledByEn"] = "Brutus";
                 ((JArray)career["Fallen"]).Add(new JObject { ["Gladiator"] = g, ["KilledByNameEn"] = "Brutus", ["CauseKey"] = "cause.heart" });
                 Save(host, career);
