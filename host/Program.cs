@@ -62,7 +62,8 @@ internal static class Program
         string last = File.Exists(log) ? File.ReadAllLines(log).LastOrDefault(l => l.Contains("SelfTest finished")) : null;
         Console.WriteLine(last ?? "no self-test summary");
         var m = last != null ? Regex.Match(last, @"(\d+) failed") : Match.Empty;
-        return m.Success && m.Groups[1].Value == "0" ? 0 : 1;
+        // A suite that ran out of time did not finish its checks: that is no pass.
+        return m.Success && m.Groups[1].Value == "0" && !last.Contains("timeout") ? 0 : 1;
     }
 
     private static int Usage()

@@ -86,7 +86,8 @@ namespace GameStandIn
 
         private static void Map(string name)
         {
-            var ground = new GameObject("Ground");
+            // The map's geometry lies on the map layer, as the game has it.
+            var ground = new GameObject("Ground") { layer = LayerMask.NameToLayer("Map") };
             ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
             ground.AddComponent<MeshFilter>().sharedMesh = Placeholders.BoxMesh(new Vector3(400f, 1f, 400f));
@@ -100,7 +101,7 @@ namespace GameStandIn
                 // The map's own scenery: broken columns round the middle, one south of the spot the camera looks at.
                 var ruins = new GameObject("Ruins");
                 foreach (var at in new[] { new Vector3(0f, 1.5f, -14.5f), new Vector3(6f, 1.5f, 4f), new Vector3(-7f, 1.5f, -3f) })
-                    Placeholders.Box("Column", ruins.transform, at, new Vector3(1f, 3f, 1f), true);
+                    Placeholders.Box("Column", ruins.transform, at, new Vector3(1f, 3f, 1f), true).layer = ground.layer;
             }
             Camera();
             new GameObject("SceneSettings").AddComponent<SceneSettings>();

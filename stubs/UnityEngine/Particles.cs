@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine's particle system and curves (UnityEngine): ParticleSystem with its
-// modules as write-through views of the system's settings, live particles counted with their remaining
-// lifetime and aged every frame (no motion, drawing or particle collisions), ParticleSystemRenderer,
-// AnimationCurve (Hermite keys) and Gradient.
+// modules as write-through views of the system's settings, live particles with their remaining lifetime,
+// position and velocity, moved under gravity every frame and, with the collision module sending its
+// messages, stopped by the world's colliders (collision events and OnParticleCollision; no drawing),
+// ParticleSystemRenderer, AnimationCurve (Hermite keys) and Gradient.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -137,8 +138,10 @@ namespace UnityEngine
         [SerializeField] private bool m_SizeOn, m_ColorOn;
         [SerializeField] private MinMaxCurve m_Size = 1f;
         [SerializeField] private MinMaxGradient m_Color = Color.white;
-        // playback: the remaining lifetime of every live particle
-        [NonSerialized] private readonly List<float> m_Particles = new List<float>();
+        // playback: every live particle, and this frame's collisions
+        private struct Live { public float Life; public Vector3 Position, Velocity; }
+        [NonSerialized] private readonly List<Live> m_Particles = new List<Live>();
+        [NonSerialized] private readonly List<KeyValuePair<GameObject, ParticleCollisionEvent>> m_Hits = new List<KeyValuePair<GameObject, ParticleCollisionEvent>>();
         [NonSerialized] private bool m_Playing;
         [NonSerialized] private float m_Time, m_EmitDue;
 
@@ -184,25 +187,64 @@ namespace UnityEngine
         }
         public void Clear(bool withChildren = true) { foreach (var p in Family(withChildren)) p.m_Particles.Clear(); }
 
-        public void Emit(int count) { for (int i = 0; i < count; i++) Spawn(m_StartLifetime.Sample()); }
+        /// <summary>New particles start at the system's position and fly along its forward axis at the start speed.</summary>
+        public void Emit(int count) { for (int i = 0; i < count; i++) Spawn(m_StartLifetime.Sample(), transform.position, transform.forward * m_StartSpeed.Sample()); }
         public void Emit(EmitParams emitParams, int count)
         {
-            for (int i = 0; i < count; i++) Spawn(emitParams.m_HasLifetime ? emitParams.startLifetime : m_StartLifetime.Sample());
+            for (int i = 0; i < count; i++)
+                Spawn(emitParams.m_HasLifetime ? emitParams.startLifetime : m_StartLifetime.Sample(),
+                    emitParams.m_HasPosition ? emitParams.position : transform.position,
+                    emitParams.m_HasVelocity ? emitParams.velocity : transform.forward * m_StartSpeed.Sample());
         }
-        private void Spawn(float lifetime) { if (m_Particles.Count < m_MaxParticles && lifetime > 0f) m_Particles.Add(lifetime); }
+        private void Spawn(float lifetime, Vector3 position, Vector3 velocity)
+        {
+            if (m_Particles.Count < m_MaxParticles && lifetime > 0f) m_Particles.Add(new Live { Life = lifetime, Position = position, Velocity = velocity });
+        }
 
-        /// <summary>Particles do not move or collide here, so no collision ever happened.</summary>
+        /// <summary>This frame's collisions of the particles with <paramref name="go"/>.</summary>
         public int GetCollisionEvents(GameObject go, List<ParticleCollisionEvent> collisionEvents)
         {
             collisionEvents.Clear();
-            return 0;
+            foreach (var hit in m_Hits) if (hit.Key == go) collisionEvents.Add(hit.Value);
+            return collisionEvents.Count;
         }
 
-        /// <summary>One frame: ages the particles, then emits by rate and bursts while playing.</summary>
+        /// <summary>
+        /// World collisions are worked out only for a system that reports them to its scripts: a raycast a
+        /// particle a frame is costly among a crowd's colliders, and nothing else reads where a particle ends.
+        /// </summary>
+        private bool Collides => m_CollisionOn && m_SendMessages && m_CollisionType == ParticleSystemCollisionType.World;
+
+        /// <summary>
+        /// One frame: ages and moves the particles (a colliding particle stops at the first collider on its
+        /// path, loses lifetime and bounces), tells the system's scripts what was hit, then emits by rate
+        /// and bursts while playing.
+        /// </summary>
         private void Step(float dt)
         {
+            m_Hits.Clear();
+            Vector3 gravity = new Vector3(0f, -9.81f, 0f) * m_Gravity.Sample();
             for (int i = m_Particles.Count - 1; i >= 0; i--)
-                if ((m_Particles[i] -= dt) <= 0f) m_Particles.RemoveAt(i);
+            {
+                Live p = m_Particles[i];
+                p.Life -= dt;
+                Vector3 start = p.Position;
+                p.Velocity += gravity * dt;
+                p.Position += p.Velocity * dt;
+                Vector3 path = p.Position - start;
+                if (p.Life > 0f && Collides && path.sqrMagnitude > 0f
+                    && Physics.Raycast(start, path, out RaycastHit hit, path.magnitude, m_CollidesWith, QueryTriggerInteraction.Ignore))
+                {
+                    m_Hits.Add(new KeyValuePair<GameObject, ParticleCollisionEvent>(hit.collider.gameObject,
+                        new ParticleCollisionEvent { intersection = hit.point, normal = hit.normal, velocity = p.Velocity }));
+                    p.Life *= 1f - Mathf.Clamp01(m_LifetimeLoss.Sample());
+                    p.Position = hit.point;
+                    p.Velocity = (p.Velocity - 2f * Vector3.Dot(p.Velocity, hit.normal) * hit.normal) * m_Bounce.Sample() * (1f - m_Dampen.Sample());
+                }
+                if (p.Life <= 0f) m_Particles.RemoveAt(i); else m_Particles[i] = p;
+            }
+            if (m_SendMessages)
+                foreach (var go in m_Hits.Select(h => h.Key).Distinct().ToList()) Messages.SendTo(gameObject, "OnParticleCollision", go);
             if (!m_Playing) return;
             float from = m_Time;
             m_Time += dt;
@@ -272,9 +314,10 @@ namespace UnityEngine
         public struct EmitParams
         {
             private float m_Lifetime;
-            internal bool m_HasLifetime;
-            public Vector3 position { get; set; }
-            public Vector3 velocity { get; set; }
+            private Vector3 m_Position, m_Velocity;
+            internal bool m_HasLifetime, m_HasPosition, m_HasVelocity;
+            public Vector3 position { get { return m_Position; } set { m_Position = value; m_HasPosition = true; } }
+            public Vector3 velocity { get { return m_Velocity; } set { m_Velocity = value; m_HasVelocity = true; } }
             public float startSize { get; set; }
             public float startLifetime { get { return m_Lifetime; } set { m_Lifetime = value; m_HasLifetime = true; } }
         }
