@@ -1,7 +1,7 @@
 // Stand-in for the host game's unit motion and battle AI (no physics solver): a unit follows its
-// hip body, drifts with its velocity under gravity onto the ground, lies down while fallen or dead,
-// and in the battle state walks toward the nearest living enemy and attacks it on its weapons'
-// intervals. A blow reaches the game's CollisionWeapon.OnCollisionEnter on a body part of the target.
+// hip body, drifts with its velocity under gravity onto the ground, lies down while fallen or dead
+// (a frozen, kinematic body keeps its pose), and in the battle state walks toward the nearest living
+// enemy and attacks it on its weapons' intervals. A blow reaches the game's CollisionWeapon.OnCollisionEnter on a body part of the target.
 using System.Collections.Generic;
 using System.Linq;
 using Landfall.TABS;
@@ -39,7 +39,8 @@ internal class UnitMotor : MonoBehaviour
         if (d.fallTime > 0f) d.fallTime = Mathf.Max(0f, d.fallTime - dt);
         if (d.cantFallForSeconds > 0f) d.cantFallForSeconds = Mathf.Max(0f, d.cantFallForSeconds - dt);
         bool lying = d.Dead || d.fallTime > 0f;
-        transform.rotation = Quaternion.Euler(lying ? -90f : 0f, _yaw, 0f);
+        // A frozen (kinematic) body keeps its pose: it neither falls nor gets up.
+        if (!frozen) transform.rotation = Quaternion.Euler(lying ? -90f : 0f, _yaw, 0f);
         var mode = ServiceLocator.GetService<GameModeService>()?.CurrentGameMode;
         if (!frozen && !lying && mode != null && mode.GameStateManager.GameState == Landfall.TABS.GameState.GameState.BattleState) Fight(d, dt);
     }
