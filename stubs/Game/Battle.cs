@@ -1,7 +1,8 @@
 // Stand-in for the host game's unit motion and battle AI (no physics solver): a unit follows its
 // hip body, drifts with its velocity under gravity onto the ground, lies down while fallen or dead
 // (a frozen, kinematic body keeps its pose), and in the battle state walks toward the nearest living
-// enemy and attacks it on its weapons' intervals. A blow reaches the game's CollisionWeapon.OnCollisionEnter on a body part of the target.
+// enemy and attacks it on its weapons' intervals. A blow reaches the game's
+// CollisionWeapon.OnCollisionEnter on a body part of the target.
 using System.Collections.Generic;
 using System.Linq;
 using Landfall.TABS;

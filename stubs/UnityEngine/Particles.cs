@@ -224,6 +224,7 @@ namespace UnityEngine
         {
             m_Hits.Clear();
             Vector3 gravity = new Vector3(0f, -9.81f, 0f) * m_Gravity.Sample();
+            bool collides = Collides;
             for (int i = m_Particles.Count - 1; i >= 0; i--)
             {
                 Live p = m_Particles[i];
@@ -232,7 +233,7 @@ namespace UnityEngine
                 p.Velocity += gravity * dt;
                 p.Position += p.Velocity * dt;
                 Vector3 path = p.Position - start;
-                if (p.Life > 0f && Collides && path.sqrMagnitude > 0f
+                if (p.Life > 0f && collides && path.sqrMagnitude > 0f
                     && Physics.Raycast(start, path, out RaycastHit hit, path.magnitude, m_CollidesWith, QueryTriggerInteraction.Ignore))
                 {
                     m_Hits.Add(new KeyValuePair<GameObject, ParticleCollisionEvent>(hit.collider.gameObject,
@@ -243,8 +244,8 @@ namespace UnityEngine
                 }
                 if (p.Life <= 0f) m_Particles.RemoveAt(i); else m_Particles[i] = p;
             }
-            if (m_SendMessages)
-                foreach (var go in m_Hits.Select(h => h.Key).Distinct().ToList()) Messages.SendTo(gameObject, "OnParticleCollision", go);
+            // Only a system that sends collision messages records hits (Collides).
+            foreach (var go in m_Hits.Select(h => h.Key).Distinct().ToList()) Messages.SendTo(gameObject, "OnParticleCollision", go);
             if (!m_Playing) return;
             float from = m_Time;
             m_Time += dt;
