@@ -350,7 +350,8 @@ namespace GladiatorManager.TabsBridge
                         Expect(HubScreen.ClickStartBattle(), "battle started from the arena tab");
                         // Duel has no case in the switch, so the step machine idles during the
                         // fight. OnOutcome moves on to Result, OnCancelled ends the run, and in
-                        // lanes mode OnBattleTick ends it after LanesDuration.
+                        // lanes mode OnBattleTick ends it after LanesDuration, or OnOutcome when
+                        // the battle is decided sooner.
                         Go(Step.Duel, 0f);
                         break;
 
@@ -697,8 +698,10 @@ namespace GladiatorManager.TabsBridge
             if (_suite) { BattleSuite.OnOutcome(result, reward); return; }
             if (_endless) return;
             if (_injury) { InjurySuite.OnOutcome(result, reason, reward); return; }
+            // A lanes battle decided before LanesDuration ends the run here, as the 50 s mark would.
+            if (_lanes) { PersonalitySummary(); Finish("lanes battle decided"); return; }
             // The reward checks apply only to gameplay-flow battles started from the Duel step.
-            if (_lanes || _step != Step.Duel) return;
+            if (_step != Step.Duel) return;
             Expect(reward != null && !reward.AlreadyRewarded, "reward applied once");
             Expect(Game.State.Gold == _goldBeforeBattle + (reward?.Gold ?? 0),
                 $"gold {_goldBeforeBattle} → {Game.State.Gold} (+{reward?.Gold ?? 0})");
