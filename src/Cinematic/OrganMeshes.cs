@@ -401,6 +401,11 @@ namespace GladiatorManager.Cinematic
                 sb.AppendLine("o " + o.ToString());
                 var verts = m.vertices;
                 var cols = m.colors;
+                if (cols.Length < verts.Length)
+                {
+                    cols = new Color[verts.Length];
+                    for (int i = 0; i < cols.Length; i++) cols[i] = Color.white;
+                }
                 for (int i = 0; i < verts.Length; i++)
                     sb.AppendLine(string.Format(inv, "v {0:F5} {1:F5} {2:F5} {3:F3} {4:F3} {5:F3}",
                         -verts[i].x, verts[i].y, verts[i].z, cols[i].r, cols[i].g, cols[i].b));
