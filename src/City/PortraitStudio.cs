@@ -179,8 +179,8 @@ namespace GladiatorManager.City
             RenderTexture.active = prev;
             cam.targetTexture = null;
             RenderTexture.ReleaseTemporary(rt);
-            // No DestroyImmediate - let it drop out of the next frame.
-            Object.Destroy(host);
+            // Destroyed at once, so a later portrait in the same frame starts on an empty stage.
+            Object.DestroyImmediate(host);
             Painted++;
             return tex;
         }
