@@ -99,10 +99,11 @@ namespace GladiatorManager.City
                 {
                     float a0 = i * Mathf.PI * 2f / IslandRadius;
                     float a1 = (i + 1) * Mathf.PI * 2f / IslandRadius;
-                    float r0 = rim[i] * cliffRadius[ring];
-                    float r1 = rim[i + 1] * cliffRadius[ring];
-                    // Only the lower edge of each cliff ring wobbles by ±6%. The wobble depends on
-                    // the rim index alone, so neighbouring quads agree on their shared corner.
+                    float r0 = rim[i] * cliffRadius[ring] * (ring == 0 ? 1f : 1f + (0.06f * Mathf.Sin(i * 2.1f + (ring - 1) * 1.7f)));
+                    float r1 = rim[i + 1] * cliffRadius[ring] * (ring == 0 ? 1f : 1f + (0.06f * Mathf.Sin((i + 1) * 2.1f + (ring - 1) * 1.7f)));
+                    // The lower edge of each cliff ring wobbles by ±6%, and the next ring's upper
+                    // edge follows it. The wobble depends on the rim index and ring alone, so
+                    // neighbouring quads agree on their shared corner.
                     float r0b = rim[i] * cliffRadius[ring + 1] * (1f + (0.06f * Mathf.Sin(i * 2.1f + ring * 1.7f)));
                     float r1b = rim[i + 1] * cliffRadius[ring + 1] * (1f + (0.06f * Mathf.Sin((i + 1) * 2.1f + ring * 1.7f)));
                     Vector3 p00 = Dir(a0) * r0 + Vector3.up * cliffDepth[ring];
