@@ -125,11 +125,11 @@ namespace GladiatorManager.City
             if (axis.sqrMagnitude > 0f) { LookSource = "mouse"; return Scale(axis); }
 
             // The game's aim control, when the mouse axes produced nothing: treated as a
-            // rate for the one input type, as a mouse delta for the others.
+            // mouse delta for the mouse input type, as a rate for the others.
             if (aim.sqrMagnitude > 0f)
             {
                 LookSource = "aim";
-                if (actions.InputType != InputType.Mouse) return Scale(aim);
+                if (actions.InputType == InputType.Mouse) return Scale(aim);
                 return aim * 160f * dt * GameSensitivity();
             }
 
