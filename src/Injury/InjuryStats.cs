@@ -19,9 +19,9 @@ namespace GladiatorManager.Injury
             Localized++;
             // TryGetValue leaves n at 0 for a region not seen yet, so its first event stores 1.
             ByRegion.TryGetValue(ev.Region, out int n); ByRegion[ev.Region] = n + 1;
-            // Only blunt hits are counted here, so a covered, unpenetrated hit of any other kind
-            // is not an armour block.
-            if (ev.Covered && !ev.Penetrated && ev.Kind == DamageKind.Blunt) ArmorBlocked++;
+            // A covered, unpenetrated hit of any kind
+            // is an armour block.
+            if (ev.Covered && !ev.Penetrated) ArmorBlocked++;
             // Only a change of state counts, and only into the five states listed, so repeat hits
             // at an unchanged state add nothing.
             if (ev.After != ev.Before)
