@@ -219,6 +219,8 @@ namespace GladiatorManager.TabsBridge
             {
                 // Stage 1 limits the nudge to once per Reset.
                 _repairStage = 1;
+                // The AI gets its own full window after the nudge before any offer is shown.
+                _noProgress = 0f;
                 Repairs++;
                 Status = "no progress: AI nudged";
                 Nudge(red, blue);
