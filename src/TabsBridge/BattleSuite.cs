@@ -28,6 +28,7 @@ namespace GladiatorManager.TabsBridge
         private static bool _broken;
         private static bool _tabSent;
         private static bool _tabResultSent;
+        private static bool _tabResultThisBattle;
         /// <summary>Number of automated battles (self test only).</summary>
         public static int Battles = 20;
 
@@ -163,8 +164,9 @@ namespace GladiatorManager.TabsBridge
                 case Step.WaitMenu:
                     // Tab on the result screen already sent the player back, so the back button is
                     // not clicked. This branch only waits for Idle.
-                    if (TabFix && !_resultClicked && _tabResultSent)
+                    if (TabFix && !_resultClicked && _tabResultThisBattle)
                     {
+                        _tabResultThisBattle = false;
                         _resultClicked = true;
                         break;
                     }
@@ -331,6 +333,7 @@ namespace GladiatorManager.TabsBridge
             {
                 Shot("tabfix_result");
                 _tabResultSent = true;
+                _tabResultThisBattle = true;
                 ArenaController.SelfTestTab = true;
             }
         }
