@@ -203,10 +203,10 @@ namespace GladiatorManager.TabsBridge
             Marks.RemoveAll(m => m.Go == null);
             foreach (var m in Marks)
             {
-                if (m.Kind == BloodMark.Pool) continue;
+                if (m.Kind == BloodMark.Pool || kind == BloodMark.Pool) continue;
                 // Example: an existing 0.2 mark takes a new 0.1 drop within 0.12 and grows to
                 // 0.235. A mark already at 0.9 never merges, so drops there start new marks. Pools
-                // are never merge targets.
+                // neither merge nor are merge targets.
                 if (Vector3.Distance(m.Go.transform.position, point) < m.Size * 0.45f + size * 0.3f && m.Size < 0.9f)
                 {
                     m.Size = Mathf.Min(0.9f, m.Size + size * 0.35f);

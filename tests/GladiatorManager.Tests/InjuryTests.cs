@@ -46,5 +46,23 @@ namespace GladiatorManager.Tests
             Blow(a, a.ArmL, 0.10f, perRaw);
             Assert.Equal(InjuryState.Crushed, a.Regions[BodyRegion.UpperArmL].State);
         }
+
+        /// <summary>C7: a man who dies where a drop mark lies gets his own pool, which spreads under him.</summary>
+        [Fact]
+        public void DeathPool_SpreadsUnderTheBody_AlsoWhereADropMarkLies()
+        {
+            var a = Anatomy();
+            var floor = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            floor.transform.position = new Vector3(50f, -0.5f, 50f);
+            floor.transform.localScale = new Vector3(10f, 1f, 10f);
+            floor.layer = LayerMask.NameToLayer("Map");
+            TabsBridge.BloodSystem.Attach(a.Unit);
+            TabsBridge.CombatSkillAI.Attach(a.Unit, null);
+            Assert.NotNull(TabsBridge.BloodSystem.Below(a.Unit.data.hip.position, 0.1f, TabsBridge.BloodMark.Splat));
+
+            a.Unit.data.healthHandler.Die(null);
+            for (int i = 0; i < 240; i++) Frame.Step(1f / 60f);
+            Assert.True(TabsBridge.BloodSystem.BiggestMark().localScale.x >= 0.9f);
+        }
     }
 }
