@@ -25,6 +25,8 @@ namespace GladiatorManager.TabsBridge
         public static void Reset()
         {
             ByAttacker.Clear();
+            FriendlyHits = 0;
+            FriendlyBlocked = 0;
         }
 
         public static void OnDamage(Unit victim, Unit damager, float damage)
