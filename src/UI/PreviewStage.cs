@@ -157,6 +157,11 @@ namespace GladiatorManager.UI
                     Quaternion.Euler(0f, 180f, 0f),
                     team, out root);
             }
+            catch
+            {
+                Destroy(floor);
+                throw;
+            }
             finally
             {
                 IsSpawning = false;
@@ -164,6 +169,7 @@ namespace GladiatorManager.UI
             if (objects == null || objects.Length == 0 || objects[0] == null)
             {
                 Log.Warn("[Preview] spawn returned nothing for " + key);
+                Destroy(floor);
                 return null;
             }
 
