@@ -26,7 +26,7 @@ namespace GladiatorManager.City
         /// <summary>
         /// Per-bone rest rotation plus the figure's three axes, all captured once in Init.
         /// </summary>
-        private class B
+        private class BoneRest
         {
             public Transform T;
             public Quaternion Bind;
@@ -38,9 +38,9 @@ namespace GladiatorManager.City
         /// One spring-driven value per entry; Count sizes both arrays. Channels are in degrees,
         /// except HipDrop, which is in metres of unscaled height.
         /// </summary>
-        private enum C { ArmSwingL, ArmSwingR, ArmDownL, ArmDownR, ElbowL, ElbowR,
-                         TorsoLean, TorsoTwist, NeckPitch, NeckYaw,
-                         LegL, LegR, KneeL, KneeR, HipDrop, Lie, Count }
+        private enum Channel { ArmSwingL, ArmSwingR, ArmDownL, ArmDownR, ElbowL, ElbowR,
+                               TorsoLean, TorsoTwist, NeckPitch, NeckYaw,
+                               LegL, LegR, KneeL, KneeR, HipDrop, Lie, Count }
 
         private Transform _hip;
         private Transform _armature;
@@ -90,8 +90,8 @@ namespace GladiatorManager.City
         public FigureGesture Gesture { get; private set; }
         public int GesturesPlayed { get; private set; }
 
-        private readonly Dictionary<string, B> _b = new Dictionary<string, B>();
-        private readonly float[] _cur = new float[(int)C.Count], _target = new float[(int)C.Count];
+        private readonly Dictionary<string, BoneRest> _b = new Dictionary<string, BoneRest>();
+        private readonly float[] _cur = new float[(int)Channel.Count], _target = new float[(int)Channel.Count];
         private float _legLength = 0.9f;      // hip to foot, unscaled
         /// <summary>
         /// Four times one foot's reach, scaled, never below 0.4.
@@ -134,7 +134,7 @@ namespace GladiatorManager.City
                 var anim = t.parent;
                 // Axes are read from the figure's current facing, so Init must run while the
                 // figure is in its bind pose. Every bone needs a parent.
-                _b[kv.Key] = new B
+                _b[kv.Key] = new BoneRest
                 {
                     T = t, Bind = t.localRotation,
                     Right = anim.InverseTransformDirection(transform.right),
@@ -242,15 +242,15 @@ namespace GladiatorManager.City
             Targets(dt);
             const float rate = 9f;       // spring stiffness, 1/s - ~110 ms to settle
             var e = 1f - Mathf.Exp(-rate * dt);
-            for (int i = 0; i < (int)C.Count; i++)
-                _cur[i] = Mathf.Lerp(_cur[i], _target[i], i == (int)C.Lie ? 1f - Mathf.Exp(-3.5f * dt) : e);
+            for (int i = 0; i < (int)Channel.Count; i++)
+                _cur[i] = Mathf.Lerp(_cur[i], _target[i], i == (int)Channel.Lie ? 1f - Mathf.Exp(-3.5f * dt) : e);
 
             // While hammering, the right arm takes its targets directly once the rest of
             // the pose has settled, so each blow lands on the hammer's own clock.
             if (Pose == FigurePose.Hammer && Unsettled < 30f)
             {
-                _cur[(int)C.ArmSwingR] = _target[(int)C.ArmSwingR];
-                _cur[(int)C.ElbowR] = _target[(int)C.ElbowR];
+                _cur[(int)Channel.ArmSwingR] = _target[(int)Channel.ArmSwingR];
+                _cur[(int)Channel.ElbowR] = _target[(int)Channel.ElbowR];
             }
 
             bool walking = Speed > 0.08f && Pose != FigurePose.Sit && Pose != FigurePose.Sleep;
@@ -291,32 +291,32 @@ namespace GladiatorManager.City
             // One shuffle cycle per 90° turned.
             _turnPhase += dt * Mathf.Abs(TurnRate) / 90f * Mathf.PI * 2f;
             float turnIn = Mathf.Sin(_turnPhase), turnT = Mathf.Cos(_turnPhase);
-            float legL = _cur[(int)C.LegL] + pSwingA * Mathf.Rad2Deg + turnIn * 10f * _turn;
-            float legR = _cur[(int)C.LegR] + pSwingB * Mathf.Rad2Deg - turnIn * 10f * _turn;
+            float legL = _cur[(int)Channel.LegL] + pSwingA * Mathf.Rad2Deg + turnIn * 10f * _turn;
+            float legR = _cur[(int)Channel.LegR] + pSwingB * Mathf.Rad2Deg - turnIn * 10f * _turn;
             // Each knee bends only through the swing half of its own leg's cycle.
-            float kneeL = _cur[(int)C.KneeL] + swingSin * (40f + 30f * fast) * _walk
+            float kneeL = _cur[(int)Channel.KneeL] + swingSin * (40f + 30f * fast) * _walk
                           + Mathf.Max(0f, -turnT) * 28f * _turn;
-            float kneeR = _cur[(int)C.KneeR] + swingSinB * (40f + 30f * fast) * _walk
+            float kneeR = _cur[(int)Channel.KneeR] + swingSinB * (40f + 30f * fast) * _walk
                           + Mathf.Max(0f, turnT) * 28f * _turn;
 
             // Arms run against the legs, and the elbows bend more as the pace quickens.
-            float armL = _cur[(int)C.ArmSwingL] - planted * legAmp * 0.75f;
-            float armR = _cur[(int)C.ArmSwingR] + planted * legAmp * 0.75f;
-            float elbowL = _cur[(int)C.ElbowL] - (20f + 30f * fast) * _walk;
-            float elbowR = _cur[(int)C.ElbowR] - (20f + 30f * fast) * _walk;
+            float armL = _cur[(int)Channel.ArmSwingL] - planted * legAmp * 0.75f;
+            float armR = _cur[(int)Channel.ArmSwingR] + planted * legAmp * 0.75f;
+            float elbowL = _cur[(int)Channel.ElbowL] - (20f + 30f * fast) * _walk;
+            float elbowR = _cur[(int)Channel.ElbowR] - (20f + 30f * fast) * _walk;
 
-            float torso = _cur[(int)C.TorsoLean] + (3f + 7f * fast) * _walk + _accelLean;
-            float twist = _cur[(int)C.TorsoTwist] + planted * 6f * _walk;
+            float torso = _cur[(int)Channel.TorsoLean] + (3f + 7f * fast) * _walk + _accelLean;
+            float twist = _cur[(int)Channel.TorsoTwist] + planted * 6f * _walk;
             // The hips sink as the planted leg swings off vertical, and bob a little while
             // turning on the spot.
             float hipDrop = -_legLength * (1f - Mathf.Cos(raiseA)) + (Mathf.Abs(turnT) - .5f) * .015f * _turn;
 
-            Set("M_Arm_Left", armL, _cur[(int)C.ArmDownL]);
-            Set("M_Arm_Right", armR, _cur[(int)C.ArmDownR]);
+            Set("M_Arm_Left", armL, _cur[(int)Channel.ArmDownL]);
+            Set("M_Arm_Right", armR, _cur[(int)Channel.ArmDownR]);
             Set("M_Elbow_Left", elbowL, 0f);
             Set("M_Elbow_Right", elbowR, 0f);
             Set("M_Torso", torso + Mathf.Sin((_time + _seed) * 1.6f) * 0.5f, 0f, twist);
-            Set("M_Neck", _cur[(int)C.NeckPitch], 0f, _cur[(int)C.NeckYaw]);
+            Set("M_Neck", _cur[(int)Channel.NeckPitch], 0f, _cur[(int)Channel.NeckYaw]);
             Set("M_Leg_Left", legL, 0f);
             Set("M_Leg_Right", legR, 0f);
             // The floor at zero keeps knees from bending backwards, whatever the channels and
@@ -345,7 +345,7 @@ namespace GladiatorManager.City
                 // Hip height along the figure's up, in the hip's parent frame, with a faint breath.
                 var parentUp = _hip.parent.InverseTransformDirection(transform.up);
                 // Rebuilt from the bind position every frame, so offsets never accumulate.
-                _hip.localPosition = _hipBind + parentUp * (hipDrop + _cur[(int)C.HipDrop] +
+                _hip.localPosition = _hipBind + parentUp * (hipDrop + _cur[(int)Channel.HipDrop] +
                     Mathf.Sin((_time + _seed) * 1.6f) * 0.002f);
                 // Keep the planted foot at its bind depth: without this the planted heel
                 // climbs while the other foot is up.
@@ -363,7 +363,7 @@ namespace GladiatorManager.City
             // tipped over about the hip and lowered toward the ground as it goes.
             if (_armature)
             {
-                float lie = _cur[(int)C.Lie];
+                float lie = _cur[(int)Channel.Lie];
                 var bodyDrop = Quaternion.AngleAxis(-90f * lie, Vector3.right);
                 _armature.localRotation = bodyDrop;
                 // The first offset keeps the hip where it was as the armature rotates about its
@@ -384,7 +384,7 @@ namespace GladiatorManager.City
                 float m = 0f;
                 // Covers every channel before Lie in the enum, so a channel added after Lie would
                 // also be left out.
-                for (int i = 0; i < (int)C.Lie; i++) m = Mathf.Max(m, Mathf.Abs(_target[i] - _cur[i]));
+                for (int i = 0; i < (int)Channel.Lie; i++) m = Mathf.Max(m, Mathf.Abs(_target[i] - _cur[i]));
                 return m;
             }
         }
@@ -400,11 +400,11 @@ namespace GladiatorManager.City
         }
 
         /// <summary>Current head turn and nod, in degrees.</summary>
-        public float NeckYaw => _cur[(int)C.NeckYaw];
-        public float NeckPitch => _cur[(int)C.NeckPitch];
+        public float NeckYaw => _cur[(int)Channel.NeckYaw];
+        public float NeckPitch => _cur[(int)Channel.NeckPitch];
 
         /// <summary>How far over a reclining figure leans, 0 upright to 1 laid flat.</summary>
-        public float Lie => _cur[(int)C.Lie];
+        public float Lie => _cur[(int)Channel.Lie];
 
         /// <summary>Start a conversational gesture. <paramref name="seconds"/> is its full length.</summary>
         public void Play(FigureGesture g, float seconds = 1.4f)
@@ -446,7 +446,7 @@ namespace GladiatorManager.City
                        + $" head {(RightHead.position - transform.position).ToString("F2")}"
                        + $" target {(StrikeTarget.Value - transform.position).ToString("F2")}"
                        + $" body {transform.position.ToString("F1")} fwd {transform.forward.ToString("F2")}"
-                       + $" lift {_hammerLift:F2} swingR {_cur[(int)C.ArmSwingR]:F0}";
+                       + $" lift {_hammerLift:F2} swingR {_cur[(int)Channel.ArmSwingR]:F0}";
 
             // Blows is incremented before this call, so the step-in fires only on the blow that
             // brings the count to exactly 3.
@@ -481,15 +481,15 @@ namespace GladiatorManager.City
             var d = _target;
             // Every target is reset each frame, so a pose only sets what differs, and leaving a
             // pose leaves nothing behind.
-            d[(int)C.ArmSwingL] = -4f; d[(int)C.ArmSwingR] = -4f;
-            d[(int)C.ArmDownL] = 78f; d[(int)C.ArmDownR] = -78f;
-            d[(int)C.ElbowL] = -12f; d[(int)C.ElbowR] = -12f;
-            d[(int)C.TorsoLean] = 0f; d[(int)C.TorsoTwist] = 0f;
-            d[(int)C.NeckPitch] = 0f; d[(int)C.NeckYaw] = 0f;
-            d[(int)C.LegL] = 0f; d[(int)C.LegR] = 0f;
-            d[(int)C.KneeL] = 3f; d[(int)C.KneeR] = 3f;
-            d[(int)C.HipDrop] = 0f;
-            d[(int)C.Lie] = 0f;
+            d[(int)Channel.ArmSwingL] = -4f; d[(int)Channel.ArmSwingR] = -4f;
+            d[(int)Channel.ArmDownL] = 78f; d[(int)Channel.ArmDownR] = -78f;
+            d[(int)Channel.ElbowL] = -12f; d[(int)Channel.ElbowR] = -12f;
+            d[(int)Channel.TorsoLean] = 0f; d[(int)Channel.TorsoTwist] = 0f;
+            d[(int)Channel.NeckPitch] = 0f; d[(int)Channel.NeckYaw] = 0f;
+            d[(int)Channel.LegL] = 0f; d[(int)Channel.LegR] = 0f;
+            d[(int)Channel.KneeL] = 3f; d[(int)Channel.KneeR] = 3f;
+            d[(int)Channel.HipDrop] = 0f;
+            d[(int)Channel.Lie] = 0f;
 
             switch (Pose)
             {
@@ -499,43 +499,43 @@ namespace GladiatorManager.City
                         // Weight shifting from leg to leg while standing, a glance about now
                         // and then - the swinging gait itself is driven in Apply.
                         float sway = Mathf.Sin(t * 0.45f) * (1f - _walk);
-                        d[(int)C.LegL] += sway * 2.5f; d[(int)C.LegR] -= sway * 2.5f;
-                        d[(int)C.KneeL] += Mathf.Max(0f, sway) * 6f; d[(int)C.KneeR] += Mathf.Max(0f, -sway) * 6f;
-                        d[(int)C.TorsoTwist] = sway * 2f;
-                        d[(int)C.NeckYaw] = Mathf.Sin(t * 0.31f) * Mathf.Sin(t * 0.13f) * MaxNeckPitch;
+                        d[(int)Channel.LegL] += sway * 2.5f; d[(int)Channel.LegR] -= sway * 2.5f;
+                        d[(int)Channel.KneeL] += Mathf.Max(0f, sway) * 6f; d[(int)Channel.KneeR] += Mathf.Max(0f, -sway) * 6f;
+                        d[(int)Channel.TorsoTwist] = sway * 2f;
+                        d[(int)Channel.NeckYaw] = Mathf.Sin(t * 0.31f) * Mathf.Sin(t * 0.13f) * MaxNeckPitch;
                         break;
                     }
                 case FigurePose.Wait:
                     {
                         // Arms folded, a slow half-turn of the head.
-                        d[(int)C.ArmDownL] = 70f; d[(int)C.ArmDownR] = -70f;
-                        d[(int)C.ArmSwingL] = -22f; d[(int)C.ArmSwingR] = -22f;
-                        d[(int)C.ElbowL] = -55f; d[(int)C.ElbowR] = -55f;
-                        d[(int)C.NeckYaw] = Mathf.Sin(t * 0.27f) * 20f;
-                        d[(int)C.NeckPitch] = 3f;
+                        d[(int)Channel.ArmDownL] = 70f; d[(int)Channel.ArmDownR] = -70f;
+                        d[(int)Channel.ArmSwingL] = -22f; d[(int)Channel.ArmSwingR] = -22f;
+                        d[(int)Channel.ElbowL] = -55f; d[(int)Channel.ElbowR] = -55f;
+                        d[(int)Channel.NeckYaw] = Mathf.Sin(t * 0.27f) * 20f;
+                        d[(int)Channel.NeckPitch] = 3f;
                         break;
                     }
                 case FigurePose.Talk:
                     {
                         // The right hand opens out now and then as he speaks; the left hangs.
                         float talk = Mathf.Max(0f, Mathf.Sin(t * 1.3f)) * Mathf.Max(0f, Mathf.Sin(t * 0.37f + 1f));
-                        d[(int)C.ArmDownR] = -62f + talk * 14f;
-                        d[(int)C.ArmSwingR] = -18f - talk * 30f;
-                        d[(int)C.ElbowR] = -30f - talk * 40f;
-                        d[(int)C.ArmDownL] = 74f;
-                        d[(int)C.ElbowL] = -18f;
-                        d[(int)C.NeckPitch] = Mathf.Sin(t * 2.1f) * 3f * talk;
-                        d[(int)C.TorsoTwist] = talk * 4f;
+                        d[(int)Channel.ArmDownR] = -62f + talk * 14f;
+                        d[(int)Channel.ArmSwingR] = -18f - talk * 30f;
+                        d[(int)Channel.ElbowR] = -30f - talk * 40f;
+                        d[(int)Channel.ArmDownL] = 74f;
+                        d[(int)Channel.ElbowL] = -18f;
+                        d[(int)Channel.NeckPitch] = Mathf.Sin(t * 2.1f) * 3f * talk;
+                        d[(int)Channel.TorsoTwist] = talk * 4f;
                         break;
                     }
                 case FigurePose.Trade:
                     {
                         // Arms folded, with the odd exchange gesture - a hand held out to the
                         // other party, or rubbing his hands.
-                        d[(int)C.ArmDownL] = 72f; d[(int)C.ArmDownR] = -72f;
-                        d[(int)C.ArmSwingL] = -18f; d[(int)C.ArmSwingR] = -18f;
-                        d[(int)C.ElbowL] = -45f; d[(int)C.ElbowR] = -45f;
-                        d[(int)C.NeckYaw] = Mathf.Sin(t * 0.35f) * 30f;
+                        d[(int)Channel.ArmDownL] = 72f; d[(int)Channel.ArmDownR] = -72f;
+                        d[(int)Channel.ArmSwingL] = -18f; d[(int)Channel.ArmSwingR] = -18f;
+                        d[(int)Channel.ElbowL] = -45f; d[(int)Channel.ElbowR] = -45f;
+                        d[(int)Channel.NeckYaw] = Mathf.Sin(t * 0.35f) * 30f;
                         if (Gesture == FigureGesture.None)
                         {
                             // The countdown runs only in Trade with no gesture playing. After each
@@ -551,17 +551,17 @@ namespace GladiatorManager.City
                 case FigurePose.Inspect:
                     {
                         // Both arms forward at his height as he works, head bent over it.
-                        d[(int)C.ArmDownL] = 60f; d[(int)C.ArmSwingL] = -30f; d[(int)C.ElbowL] = -80f;
-                        d[(int)C.ArmDownR] = -60f; d[(int)C.ArmSwingR] = -30f; d[(int)C.ElbowR] = -80f;
-                        d[(int)C.TorsoLean] = 8f; d[(int)C.NeckPitch] = 12f;
+                        d[(int)Channel.ArmDownL] = 60f; d[(int)Channel.ArmSwingL] = -30f; d[(int)Channel.ElbowL] = -80f;
+                        d[(int)Channel.ArmDownR] = -60f; d[(int)Channel.ArmSwingR] = -30f; d[(int)Channel.ElbowR] = -80f;
+                        d[(int)Channel.TorsoLean] = 8f; d[(int)Channel.NeckPitch] = 12f;
                         break;
                     }
                 case FigurePose.RaiseStaff:
                     {
                         // One arm going up with the request; the staff is lifted alongside it.
-                        d[(int)C.ArmDownR] = -30f; d[(int)C.ArmSwingR] = -95f + Mathf.Sin(t * 2) * 4; d[(int)C.ElbowR] = -8f;
-                        d[(int)C.ArmDownL] = 55f; d[(int)C.ArmSwingL] = -45f; d[(int)C.ElbowL] = -25f;
-                        d[(int)C.TorsoLean] = -4f; d[(int)C.NeckPitch] = -6f;
+                        d[(int)Channel.ArmDownR] = -30f; d[(int)Channel.ArmSwingR] = -95f + Mathf.Sin(t * 2) * 4; d[(int)Channel.ElbowR] = -8f;
+                        d[(int)Channel.ArmDownL] = 55f; d[(int)Channel.ArmSwingL] = -45f; d[(int)Channel.ElbowL] = -25f;
+                        d[(int)Channel.TorsoLean] = -4f; d[(int)Channel.NeckPitch] = -6f;
                         break;
                     }
                 case FigurePose.Hammer:
@@ -584,17 +584,17 @@ namespace GladiatorManager.City
                             // stroke.
                             if (prev < 2.4f && was < .72f && s >= .72f) { Blows++; AimStrike(); OnBlow?.Invoke(); }
                         }
-                        d[(int)C.ArmDownR] = -45f;
+                        d[(int)Channel.ArmDownR] = -45f;
                         // Past 15 degrees of reach the resting arm is held higher.
-                        d[(int)C.ArmSwingR] = -40f - up * 95f + Mathf.Max(0f, StrikeReach - 15f) * (1f - up);
-                        d[(int)C.ElbowR] = -50f + up * 25f;
-                        d[(int)C.ArmDownL] = 58f;
-                        d[(int)C.ArmSwingL] = -45f; d[(int)C.ElbowL] = -55f;
+                        d[(int)Channel.ArmSwingR] = -40f - up * 95f + Mathf.Max(0f, StrikeReach - 15f) * (1f - up);
+                        d[(int)Channel.ElbowR] = -50f + up * 25f;
+                        d[(int)Channel.ArmDownL] = 58f;
+                        d[(int)Channel.ArmSwingL] = -45f; d[(int)Channel.ElbowL] = -55f;
                         // The torso leans further and the knees bend as the reach grows.
-                        d[(int)C.TorsoLean] = 14f - up * 5f + Mathf.Min(StrikeReach, 22f);
-                        d[(int)C.NeckPitch] = 18f;
+                        d[(int)Channel.TorsoLean] = 14f - up * 5f + Mathf.Min(StrikeReach, 22f);
+                        d[(int)Channel.NeckPitch] = 18f;
                         // Up to 22° of reach adds up to 17.6° of knee bend.
-                        d[(int)C.KneeR] = d[(int)C.KneeL] = 3f + Mathf.Clamp(StrikeReach, 0f, 22f) * .8f;
+                        d[(int)Channel.KneeR] = d[(int)Channel.KneeL] = 3f + Mathf.Clamp(StrikeReach, 0f, 22f) * .8f;
                         // How high the blade is carried this swing, for the blade to hang off: 0 at the
                         // low point of the stroke, 1 at the full reach.
                         _hammerLift = up;
@@ -618,12 +618,12 @@ namespace GladiatorManager.City
                             // as a blow.
                             if ((int)xp == xs && xkp < .7f && xk >= .7f) { Blows++; OnBlow?.Invoke(); }
                         }
-                        if (on) { d[(int)C.ArmDownR] = -78 + raise * 70; d[(int)C.ArmSwingR] = -70; d[(int)C.ElbowR] = -40 + raise * 20; d[(int)C.TorsoTwist] = 25 * raise - 15; }
-                        else { d[(int)C.ArmDownR] = -45f; d[(int)C.ArmSwingR] = -40f - raise * 110f; d[(int)C.ElbowR] = -50f + raise * 30f; }
-                        d[(int)C.ArmDownL] = 60f; d[(int)C.ArmSwingL] = -30f; d[(int)C.ElbowL] = -50f;
-                        d[(int)C.TorsoLean] = 8f + (1f - raise) * 6f;
-                        d[(int)C.LegL] = -12f; d[(int)C.LegR] = 10f;
-                        d[(int)C.KneeL] = 14f; d[(int)C.KneeR] = 8f;
+                        if (on) { d[(int)Channel.ArmDownR] = -78 + raise * 70; d[(int)Channel.ArmSwingR] = -70; d[(int)Channel.ElbowR] = -40 + raise * 20; d[(int)Channel.TorsoTwist] = 25 * raise - 15; }
+                        else { d[(int)Channel.ArmDownR] = -45f; d[(int)Channel.ArmSwingR] = -40f - raise * 110f; d[(int)Channel.ElbowR] = -50f + raise * 30f; }
+                        d[(int)Channel.ArmDownL] = 60f; d[(int)Channel.ArmSwingL] = -30f; d[(int)Channel.ElbowL] = -50f;
+                        d[(int)Channel.TorsoLean] = 8f + (1f - raise) * 6f;
+                        d[(int)Channel.LegL] = -12f; d[(int)Channel.LegR] = 10f;
+                        d[(int)Channel.KneeL] = 14f; d[(int)Channel.KneeR] = 8f;
                         // Shared with Lift, which also detects its crossing from this value.
                         _prevAct = p;
                         break;
@@ -637,23 +637,23 @@ namespace GladiatorManager.City
                         if (outward)
                         {
                             float a = s < 0.6f ? Mathf.SmoothStep(0f, 1f, s / 0.6f) : 1f - (s - 0.6f) / 0.4f;
-                            d[(int)C.ArmDownR] = -45f; d[(int)C.ArmSwingR] = -40f - a * 100f;
-                            d[(int)C.ElbowR] = -45f + a * 25f;
-                            d[(int)C.TorsoLean] = 10f;
+                            d[(int)Channel.ArmDownR] = -45f; d[(int)Channel.ArmSwingR] = -40f - a * 100f;
+                            d[(int)Channel.ElbowR] = -45f + a * 25f;
+                            d[(int)Channel.TorsoLean] = 10f;
                         }
                         else
                         {
                             // The guard is fully in after the first 40% of its half.
                             float into = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(s * 2.5f));
-                            d[(int)C.ArmDownR] = Mathf.Lerp(-60f, -15f, into);
-                            d[(int)C.ArmSwingR] = Mathf.Lerp(-30f, -85f, into);
-                            d[(int)C.ElbowR] = Mathf.Lerp(-40f, -80f, into);
-                            d[(int)C.TorsoLean] = -4f * into;
+                            d[(int)Channel.ArmDownR] = Mathf.Lerp(-60f, -15f, into);
+                            d[(int)Channel.ArmSwingR] = Mathf.Lerp(-30f, -85f, into);
+                            d[(int)Channel.ElbowR] = Mathf.Lerp(-40f, -80f, into);
+                            d[(int)Channel.TorsoLean] = -4f * into;
                         }
-                        d[(int)C.ArmDownL] = 62f;
-                        d[(int)C.ArmSwingL] = -35f; d[(int)C.ElbowL] = -55f;
-                        d[(int)C.LegL] = -14f; d[(int)C.LegR] = 12f;
-                        d[(int)C.KneeL] = 18f; d[(int)C.KneeR] = 14f;
+                        d[(int)Channel.ArmDownL] = 62f;
+                        d[(int)Channel.ArmSwingL] = -35f; d[(int)Channel.ElbowL] = -55f;
+                        d[(int)Channel.LegL] = -14f; d[(int)Channel.LegR] = 12f;
+                        d[(int)Channel.KneeL] = 18f; d[(int)Channel.KneeR] = 14f;
                         break;
                     }
                 case FigurePose.Lift:
@@ -668,17 +668,17 @@ namespace GladiatorManager.City
                         // Counted once per act, as the load reaches full height at 0.6.
                         if (_prevAct < 0.6f && p >= .6f) { Blows++; OnBlow?.Invoke(); }
                         _prevAct = p;
-                        d[(int)C.KneeR] = d[(int)C.KneeL] = 3f + up * 95f;
-                        d[(int)C.LegL] = d[(int)C.LegR] = -up * 70f;
+                        d[(int)Channel.KneeR] = d[(int)Channel.KneeL] = 3f + up * 95f;
+                        d[(int)Channel.LegL] = d[(int)Channel.LegR] = -up * 70f;
                         // The hips are lowered directly with the crouch.
-                        d[(int)C.HipDrop] = -up * 0.42f;
-                        d[(int)C.TorsoLean] = up * 32f;
+                        d[(int)Channel.HipDrop] = -up * 0.42f;
+                        d[(int)Channel.TorsoLean] = up * 32f;
                         // The arms stay down to the grip and only come up the body.
                         float arm = Mathf.Lerp(74f, -62f, above);
-                        d[(int)C.ArmDownL] = arm;  d[(int)C.ArmDownR] = -arm;
-                        d[(int)C.ArmSwingL] = d[(int)C.ArmSwingR] = Mathf.Lerp(-72f - up * 15, -12f, above);
-                        d[(int)C.ElbowL] = d[(int)C.ElbowR] = Mathf.Lerp(-105f + up * 50, -15f, above);
-                        d[(int)C.NeckPitch] = above * -12f;
+                        d[(int)Channel.ArmDownL] = arm;  d[(int)Channel.ArmDownR] = -arm;
+                        d[(int)Channel.ArmSwingL] = d[(int)Channel.ArmSwingR] = Mathf.Lerp(-72f - up * 15, -12f, above);
+                        d[(int)Channel.ElbowL] = d[(int)Channel.ElbowR] = Mathf.Lerp(-105f + up * 50, -15f, above);
+                        d[(int)Channel.NeckPitch] = above * -12f;
                         break;
                     }
                 case FigurePose.Block:
@@ -686,56 +686,56 @@ namespace GladiatorManager.City
                         // The right arm comes up across into the guard and the left draws in,
                         // eased in over the act.
                         float o = ActPhase;
-                        d[(int)C.ArmDownR] = Mathf.Lerp(-60f, -10f, o);
-                        d[(int)C.ArmSwingR] = Mathf.Lerp(-30f, -88f, o); d[(int)C.ElbowR] = Mathf.Lerp(-40f, -85f, o);
-                        d[(int)C.ArmDownL] = Mathf.Lerp(65f, 25f, o);
-                        d[(int)C.ArmSwingL] = Mathf.Lerp(-30f, -70f, o);
-                        d[(int)C.ElbowL] = -60f;
-                        d[(int)C.TorsoLean] = -5f * o;
-                        d[(int)C.LegL] = -12f; d[(int)C.LegR] = 12f;
-                        d[(int)C.KneeL] = 16f + o * 8f; d[(int)C.KneeR] = 12f + o * 8f;
+                        d[(int)Channel.ArmDownR] = Mathf.Lerp(-60f, -10f, o);
+                        d[(int)Channel.ArmSwingR] = Mathf.Lerp(-30f, -88f, o); d[(int)Channel.ElbowR] = Mathf.Lerp(-40f, -85f, o);
+                        d[(int)Channel.ArmDownL] = Mathf.Lerp(65f, 25f, o);
+                        d[(int)Channel.ArmSwingL] = Mathf.Lerp(-30f, -70f, o);
+                        d[(int)Channel.ElbowL] = -60f;
+                        d[(int)Channel.TorsoLean] = -5f * o;
+                        d[(int)Channel.LegL] = -12f; d[(int)Channel.LegR] = 12f;
+                        d[(int)Channel.KneeL] = 16f + o * 8f; d[(int)Channel.KneeR] = 12f + o * 8f;
                         break;
                     }
                 case FigurePose.Duck:
                     {
                         // A crouch that deepens over the act, arms drawn in, head up.
                         float p = ActPhase;
-                        d[(int)C.KneeR] = d[(int)C.KneeL] = 10f + p * 70f;
-                        d[(int)C.LegL] = d[(int)C.LegR] = -p * 45f;
-                        d[(int)C.HipDrop] = -p * 0.32f;
-                        d[(int)C.TorsoLean] = 8f + p * 35f;
-                        d[(int)C.ArmDownL] = 60f; d[(int)C.ArmDownR] = -60f;
-                        d[(int)C.ArmSwingL] = d[(int)C.ArmSwingR] = -40f;
-                        d[(int)C.ElbowL] = d[(int)C.ElbowR] = -70f;
-                        d[(int)C.NeckPitch] = -p * 20f;
+                        d[(int)Channel.KneeR] = d[(int)Channel.KneeL] = 10f + p * 70f;
+                        d[(int)Channel.LegL] = d[(int)Channel.LegR] = -p * 45f;
+                        d[(int)Channel.HipDrop] = -p * 0.32f;
+                        d[(int)Channel.TorsoLean] = 8f + p * 35f;
+                        d[(int)Channel.ArmDownL] = 60f; d[(int)Channel.ArmDownR] = -60f;
+                        d[(int)Channel.ArmSwingL] = d[(int)Channel.ArmSwingR] = -40f;
+                        d[(int)Channel.ElbowL] = d[(int)Channel.ElbowR] = -70f;
+                        d[(int)Channel.NeckPitch] = -p * 20f;
                         break;
                     }
                 case FigurePose.Carry:
                     {
                         // Both hands at the load, leaning into the step.
-                        d[(int)C.ArmDownR] = -15f; d[(int)C.ArmSwingR] = -30f; d[(int)C.ElbowR] = -125f;
-                        d[(int)C.ArmDownL] = 20f; d[(int)C.ArmSwingL] = -60f; d[(int)C.ElbowL] = -110f;
-                        d[(int)C.TorsoLean] = 6f; d[(int)C.TorsoTwist] = -6f;
+                        d[(int)Channel.ArmDownR] = -15f; d[(int)Channel.ArmSwingR] = -30f; d[(int)Channel.ElbowR] = -125f;
+                        d[(int)Channel.ArmDownL] = 20f; d[(int)Channel.ArmSwingL] = -60f; d[(int)Channel.ElbowL] = -110f;
+                        d[(int)Channel.TorsoLean] = 6f; d[(int)Channel.TorsoTwist] = -6f;
                         break;
                     }
                 case FigurePose.Sit:
                     {
                         // Thighs forward, shins hanging down, arms slack.
-                        d[(int)C.LegL] = d[(int)C.LegR] = -85f;
-                        d[(int)C.KneeL] = d[(int)C.KneeR] = 90f;
-                        d[(int)C.HipDrop] = -0.45f;
-                        d[(int)C.ArmDownL] = 70f; d[(int)C.ArmDownR] = -70f;
-                        d[(int)C.ArmSwingL] = d[(int)C.ArmSwingR] = -25f;
-                        d[(int)C.ElbowL] = d[(int)C.ElbowR] = -50f;
-                        d[(int)C.TorsoLean] = 6f;
+                        d[(int)Channel.LegL] = d[(int)Channel.LegR] = -85f;
+                        d[(int)Channel.KneeL] = d[(int)Channel.KneeR] = 90f;
+                        d[(int)Channel.HipDrop] = -0.45f;
+                        d[(int)Channel.ArmDownL] = 70f; d[(int)Channel.ArmDownR] = -70f;
+                        d[(int)Channel.ArmSwingL] = d[(int)Channel.ArmSwingR] = -25f;
+                        d[(int)Channel.ElbowL] = d[(int)Channel.ElbowR] = -50f;
+                        d[(int)Channel.TorsoLean] = 6f;
                         break;
                     }
                 case FigurePose.Sleep:
                     {
                         // Lying down, head turned aside, knees a little drawn up, arms low.
-                        d[(int)C.ArmDownL] = 82f; d[(int)C.ArmDownR] = -82f;
-                        d[(int)C.KneeL] = 6f; d[(int)C.KneeR] = 10f;
-                        d[(int)C.NeckYaw] = 18f; d[(int)C.Lie] = 1f;
+                        d[(int)Channel.ArmDownL] = 82f; d[(int)Channel.ArmDownR] = -82f;
+                        d[(int)Channel.KneeL] = 6f; d[(int)Channel.KneeR] = 10f;
+                        d[(int)Channel.NeckYaw] = 18f; d[(int)Channel.Lie] = 1f;
                         break;
                     }
             }
@@ -750,35 +750,35 @@ namespace GladiatorManager.City
                 switch (Gesture)
                 {
                     case FigureGesture.Interact:     // hand out to the other party
-                        d[(int)C.ArmDownR] = Mathf.Lerp(d[(int)C.ArmDownR], -35, k);
-                        d[(int)C.ArmSwingR] = Mathf.Lerp(d[(int)C.ArmSwingR], -75, k);
-                        d[(int)C.ElbowR] = Mathf.Lerp(d[(int)C.ElbowR], -15, k);
-                        d[(int)C.TorsoLean] += 6 * k; break;
+                        d[(int)Channel.ArmDownR] = Mathf.Lerp(d[(int)Channel.ArmDownR], -35, k);
+                        d[(int)Channel.ArmSwingR] = Mathf.Lerp(d[(int)Channel.ArmSwingR], -75, k);
+                        d[(int)Channel.ElbowR] = Mathf.Lerp(d[(int)Channel.ElbowR], -15, k);
+                        d[(int)Channel.TorsoLean] += 6 * k; break;
                     case FigureGesture.Explain:            // explaining, the hand working at height
-                        d[(int)C.ArmDownR] = Mathf.Lerp(d[(int)C.ArmDownR], -45, k);
-                        d[(int)C.ArmSwingR] = Mathf.Lerp(d[(int)C.ArmSwingR], -50, k);
-                        d[(int)C.ElbowR] = Mathf.Lerp(d[(int)C.ElbowR], -40 + Mathf.Sin(_gestureT * 7) * 10, k);
+                        d[(int)Channel.ArmDownR] = Mathf.Lerp(d[(int)Channel.ArmDownR], -45, k);
+                        d[(int)Channel.ArmSwingR] = Mathf.Lerp(d[(int)Channel.ArmSwingR], -50, k);
+                        d[(int)Channel.ElbowR] = Mathf.Lerp(d[(int)Channel.ElbowR], -40 + Mathf.Sin(_gestureT * 7) * 10, k);
                         break;
                     case FigureGesture.RubHands:        // rubbing his hands together
-                        d[(int)C.ArmDownL] = Mathf.Lerp(d[(int)C.ArmDownL], 64, k);
-                        d[(int)C.ArmDownR] = Mathf.Lerp(d[(int)C.ArmDownR], -64, k);
-                        d[(int)C.ArmSwingL] = Mathf.Lerp(d[(int)C.ArmSwingL], -35 + Mathf.Sin(_gestureT * 12) * 6, k);
-                        d[(int)C.ArmSwingR] = Mathf.Lerp(d[(int)C.ArmSwingR], -35 - Mathf.Sin(_gestureT * 12) * 6, k);
-                        d[(int)C.ElbowL] = Mathf.Lerp(d[(int)C.ElbowL], -70, k);
-                        d[(int)C.ElbowR] = Mathf.Lerp(d[(int)C.ElbowR], -70, k);
+                        d[(int)Channel.ArmDownL] = Mathf.Lerp(d[(int)Channel.ArmDownL], 64, k);
+                        d[(int)Channel.ArmDownR] = Mathf.Lerp(d[(int)Channel.ArmDownR], -64, k);
+                        d[(int)Channel.ArmSwingL] = Mathf.Lerp(d[(int)Channel.ArmSwingL], -35 + Mathf.Sin(_gestureT * 12) * 6, k);
+                        d[(int)Channel.ArmSwingR] = Mathf.Lerp(d[(int)Channel.ArmSwingR], -35 - Mathf.Sin(_gestureT * 12) * 6, k);
+                        d[(int)Channel.ElbowL] = Mathf.Lerp(d[(int)Channel.ElbowL], -70, k);
+                        d[(int)Channel.ElbowR] = Mathf.Lerp(d[(int)Channel.ElbowR], -70, k);
                         break;
                     case FigureGesture.Nod:             // a nod
-                        d[(int)C.NeckPitch] += Mathf.Sin(_gestureT * 9) * 10 * k; break;
+                        d[(int)Channel.NeckPitch] += Mathf.Sin(_gestureT * 9) * 10 * k; break;
                     case FigureGesture.Flex:   // both arms up and flexing, stepping from foot to foot
-                        d[(int)C.ArmSwingL] = Mathf.Lerp(d[(int)C.ArmSwingL], -70, k);
-                        d[(int)C.ArmSwingR] = Mathf.Lerp(d[(int)C.ArmSwingR], -70, k);
-                        d[(int)C.ElbowL] = Mathf.Lerp(d[(int)C.ElbowL], -60 - Mathf.Sin(_gestureT * 5) * 30, k);
-                        d[(int)C.ElbowR] = Mathf.Lerp(d[(int)C.ElbowR], -60 + Mathf.Sin(_gestureT * 5) * 30, k);
-                        d[(int)C.LegL] += -Mathf.Max(0, Mathf.Sin(_gestureT * 4)) * 30 * k;
-                        d[(int)C.KneeL] += Mathf.Max(0, Mathf.Sin(_gestureT * 4)) * 45 * k;
-                        d[(int)C.LegR] += -Mathf.Max(0, -Mathf.Sin(_gestureT * 4)) * 30 * k;
-                        d[(int)C.KneeR] += Mathf.Max(0, -Mathf.Sin(_gestureT * 4)) * 45 * k;
-                        d[(int)C.NeckPitch] += 8 * k;
+                        d[(int)Channel.ArmSwingL] = Mathf.Lerp(d[(int)Channel.ArmSwingL], -70, k);
+                        d[(int)Channel.ArmSwingR] = Mathf.Lerp(d[(int)Channel.ArmSwingR], -70, k);
+                        d[(int)Channel.ElbowL] = Mathf.Lerp(d[(int)Channel.ElbowL], -60 - Mathf.Sin(_gestureT * 5) * 30, k);
+                        d[(int)Channel.ElbowR] = Mathf.Lerp(d[(int)Channel.ElbowR], -60 + Mathf.Sin(_gestureT * 5) * 30, k);
+                        d[(int)Channel.LegL] += -Mathf.Max(0, Mathf.Sin(_gestureT * 4)) * 30 * k;
+                        d[(int)Channel.KneeL] += Mathf.Max(0, Mathf.Sin(_gestureT * 4)) * 45 * k;
+                        d[(int)Channel.LegR] += -Mathf.Max(0, -Mathf.Sin(_gestureT * 4)) * 30 * k;
+                        d[(int)Channel.KneeR] += Mathf.Max(0, -Mathf.Sin(_gestureT * 4)) * 45 * k;
+                        d[(int)Channel.NeckPitch] += 8 * k;
                         break;
                 }
                 if (_gestureT >= _gestureLen)
@@ -801,16 +801,16 @@ namespace GladiatorManager.City
                 // 110° holds the head at full turn.
                 if (Mathf.Abs(flatYaw) < 110f)
                 {
-                    d[(int)C.NeckYaw] = flatYaw;
+                    d[(int)Channel.NeckYaw] = flatYaw;
                     // Looking up gives a negative pitch.
-                    d[(int)C.NeckPitch] += -Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
+                    d[(int)Channel.NeckPitch] += -Mathf.Atan2(to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
                 }
             }
 
             // The final clamps apply to every pose, gesture and look: a turn of ±60° and a nod of
             // ±25°.
-            d[(int)C.NeckYaw] = Mathf.Clamp(d[(int)C.NeckYaw], -MaxNeckYaw, MaxNeckYaw);
-            d[(int)C.NeckPitch] = Mathf.Clamp(d[(int)C.NeckPitch], -25f, MaxNeckPitch);
+            d[(int)Channel.NeckYaw] = Mathf.Clamp(d[(int)Channel.NeckYaw], -MaxNeckYaw, MaxNeckYaw);
+            d[(int)Channel.NeckPitch] = Mathf.Clamp(d[(int)Channel.NeckPitch], -25f, MaxNeckPitch);
         }
     }
 }
