@@ -255,10 +255,10 @@ namespace GladiatorManager.City
                 var at = (mesh != null ? Vector3.Lerp(bone.position, mesh.position, 0.5f) : bone.position) + fig.transform.forward * 0.2f;
                 // Any state other than Cut or DeepWound is shown as a bruise.
                 var look = inj.State == InjuryState.Cut ? WoundLook.CutLight : inj.State == InjuryState.DeepWound ? WoundLook.CutDeep : WoundLook.Bruise;
-                var deca = WoundDecals.Add(fig, fig.Body, at, fig.transform.right, 0.16f, 0.10f, look, 1.0f);
-                if (deca == null) continue;
-                deca.name = "GM_HealWound_" + inj.Region;
-                list.Add(deca);
+                var decal = WoundDecals.Add(fig, fig.Body, at, fig.transform.right, 0.16f, 0.10f, look, 1.0f);
+                if (decal == null) continue;
+                decal.name = "GM_HealWound_" + inj.Region;
+                list.Add(decal);
                 WoundsShown++;
             }
             return list;

@@ -1008,12 +1008,12 @@ namespace GladiatorManager.TabsBridge
             S("lying", () =>
             {
                 var hip = M.Figure.Bone("M_Hip");
-                var srest = CityWorld.Anchor("bed", out _);
+                var bed = CityWorld.Anchor("bed", out _);
                 Shot("a09_merchant_sleeps");
                 // The hip must be between 10 cm below and 50 cm above the bed anchor, with the lie
                 // blend over 0.9.
-                bool lying = M.Figure.Lie > 0.9f && hip != null && hip.position.y < srest.y + 0.5f && hip.position.y > srest.y - 0.1f;
-                SelfTest.Expect(lying, "[anim] sleeping: he lies down on the bed (lie " + M.Figure.Lie.ToString("F2") + ", hip " + (hip != null ? (hip.position.y - srest.y).ToString("F2") : "-") + " m above the mattress)");
+                bool lying = M.Figure.Lie > 0.9f && hip != null && hip.position.y < bed.y + 0.5f && hip.position.y > bed.y - 0.1f;
+                SelfTest.Expect(lying, "[anim] sleeping: he lies down on the bed (lie " + M.Figure.Lie.ToString("F2") + ", hip " + (hip != null ? (hip.position.y - bed.y).ToString("F2") : "-") + " m above the mattress)");
                 return 0.1f;
             });
             Wait("woken", () => !CityLocations.Busy, 15f);

@@ -309,10 +309,10 @@ namespace GladiatorManager.UI
                 row.Fill.offsetMin = row.Fill.offsetMax = Vector2.zero;
                 row.FillImage = row.Fill.gameObject.AddComponent<Image>();
                 row.FillImage.color = e.Red ? new Color(0.85f, 0.32f, 0.28f) : new Color(0.33f, 0.52f, 0.90f);
-                var boodBack = UiFactory.Rect(parent, "BloodBack");
-                UiFactory.Place(boodBack, new Vector2(x, y - 14f), new Vector2(380f, 4f));
-                boodBack.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.6f);
-                row.Blood = UiFactory.Rect(boodBack, "BloodFill");
+                var bloodBack = UiFactory.Rect(parent, "BloodBack");
+                UiFactory.Place(bloodBack, new Vector2(x, y - 14f), new Vector2(380f, 4f));
+                bloodBack.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.6f);
+                row.Blood = UiFactory.Rect(bloodBack, "BloodFill");
                 row.Blood.anchorMin = Vector2.zero; row.Blood.anchorMax = Vector2.one;
                 row.Blood.offsetMin = row.Blood.offsetMax = Vector2.zero;
                 row.Blood.gameObject.AddComponent<Image>().color = new Color(0.55f, 0.03f, 0.05f);
