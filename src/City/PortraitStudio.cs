@@ -110,8 +110,7 @@ namespace GladiatorManager.City
             cam.enabled = false;
             cam.clearFlags = CameraClearFlags.SolidColor;
             cam.backgroundColor = dead ? new Color(0.22f, 0.20f, 0.24f) : new Color(0.42f, 0.30f, 0.20f);
-            // int.MinValue sets only bit 31, which is StudioLayer.
-            cam.cullingMask = int.MinValue; // the studio layer only
+            cam.cullingMask = 1 << StudioLayer; // the studio layer only
             cam.fieldOfView = 26f;
 
             // Frame the head and the shoulders - a card, not the parade.
@@ -130,7 +129,7 @@ namespace GladiatorManager.City
             light.type = LightType.Directional;
             light.intensity = 1.1f;
             light.color = new Color(1f, 0.93f, 0.82f);
-            light.cullingMask = int.MinValue;
+            light.cullingMask = 1 << StudioLayer;
             light.transform.rotation = Quaternion.Euler(30f, 150f, 0f);
 
             // Runs after the camera, light and figure exist, so all of them land on the studio

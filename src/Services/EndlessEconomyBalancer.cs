@@ -65,8 +65,7 @@ namespace GladiatorManager.Services
         {
             double raw = victoryPurse * Math.Max(0f, cfg.LossPurseFraction);
             // A negative LossPurseMax caps the purse at 0.
-            int p = ClampInt(Math.Round(raw / 5.0) * 5.0, 0, Math.Max(0, cfg.LossPurseMax));
-            return p;
+            return ClampInt(Math.Round(raw / 5.0) * 5.0, 0, Math.Max(0, cfg.LossPurseMax));
         }
 
         public static int ClampInt(double v, int min, int max)
