@@ -140,7 +140,7 @@ namespace GladiatorManager.Injury
                 // only the visible top-detail mesh contributes geometry to the piece
                 bool visible = smr.enabled && smr.gameObject.activeInHierarchy
                     && (isBody ? smr.name == "TabsUnit"
-                               : !(smr.name.Contains("_LOD") && !smr.name.EndsWith("_LOD0")) && !(smr.name.StartsWith("LOD") && smr.name != "LOD0"));
+                               : !SkinUtil.CoarserLod(smr.name));
 
                 // Only capped meshes, which are body meshes, contribute a wound centre.
                 if (CutMesh(smr, lostIdx, parentIdx, isBody, visible ? piece : null, out var centre))

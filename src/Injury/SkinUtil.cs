@@ -95,5 +95,11 @@ namespace GladiatorManager.Injury
                 if (smr.name == "TabsUnit") return smr;
             return null;
         }
+
+        /// <summary>A level of detail below the first: "X_LOD1" or "LOD2", but not "X_LOD0" or "LOD0".</summary>
+        public static bool CoarserLod(string name)
+        {
+            return (name.Contains("_LOD") && !name.EndsWith("_LOD0")) || (name.StartsWith("LOD") && name != "LOD0");
+        }
     }
 }

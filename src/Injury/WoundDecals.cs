@@ -381,7 +381,7 @@ namespace GladiatorManager.Injury
             {
                 // Skips the patches this class makes, and every LOD but LOD0.
                 if (r == null || !r.enabled || r.name.StartsWith("TabsUnit") || r.name.StartsWith("GM_") ||
-                    ((r.name.Contains("_LOD") && !r.name.EndsWith("_LOD0")) || (r.name.StartsWith("LOD") && r.name != "LOD0"))) continue;
+                    SkinUtil.CoarserLod(r.name)) continue;
                 if (r.GetComponentInParent<Holdable>() != null) continue;   // weapon / shield / powerup props
                 if (filter != null && !filter(r)) continue;
                 if (r.transform.parent != null && r.transform.parent.name.Contains("Eye")) continue;
