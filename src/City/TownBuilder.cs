@@ -99,13 +99,13 @@ namespace GladiatorManager.City
                 {
                     float a0 = i * Mathf.PI * 2f / IslandRadius;
                     float a1 = (i + 1) * Mathf.PI * 2f / IslandRadius;
-                    float r0 = rim[i] * cliffRadius[ring] * (ring == 0 ? 1f : 1f + (0.06f * Mathf.Sin(i * 2.1f + (ring - 1) * 1.7f)));
-                    float r1 = rim[i + 1] * cliffRadius[ring] * (ring == 0 ? 1f : 1f + (0.06f * Mathf.Sin((i + 1) * 2.1f + (ring - 1) * 1.7f)));
+                    float r0 = rim[i] * cliffRadius[ring] * (ring == 0 ? 1f : CliffWobble(i, ring - 1));
+                    float r1 = rim[i + 1] * cliffRadius[ring] * (ring == 0 ? 1f : CliffWobble(i + 1, ring - 1));
                     // The lower edge of each cliff ring wobbles by ±6%, and the next ring's upper
                     // edge follows it. The wobble depends on the rim index and ring alone, so
                     // neighbouring quads agree on their shared corner.
-                    float r0b = rim[i] * cliffRadius[ring + 1] * (1f + (0.06f * Mathf.Sin(i * 2.1f + ring * 1.7f)));
-                    float r1b = rim[i + 1] * cliffRadius[ring + 1] * (1f + (0.06f * Mathf.Sin((i + 1) * 2.1f + ring * 1.7f)));
+                    float r0b = rim[i] * cliffRadius[ring + 1] * CliffWobble(i, ring);
+                    float r1b = rim[i + 1] * cliffRadius[ring + 1] * CliffWobble(i + 1, ring);
                     Vector3 p00 = Dir(a0) * r0 + Vector3.up * cliffDepth[ring];
                     Vector3 p10 = Dir(a1) * r1 + Vector3.up * cliffDepth[ring];
                     Vector3 p11 = Dir(a1) * r1b + Vector3.up * cliffDepth[ring + 1];
@@ -119,6 +119,14 @@ namespace GladiatorManager.City
                     k.Solid.QuadF(k.World(p00), k.World(p10), k.World(p11), k.World(p01), col, outward);
                 }
             }
+        }
+
+        /// <summary>
+        /// The radius factor of the lower edge of cliff ring `ring` at rim index i, within ±6%.
+        /// </summary>
+        private static float CliffWobble(int i, int ring)
+        {
+            return 1f + (0.06f * Mathf.Sin(i * 2.1f + ring * 1.7f));
         }
 
         /// <summary>
