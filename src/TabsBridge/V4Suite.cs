@@ -1576,7 +1576,7 @@ namespace GladiatorManager.TabsBridge
                 // A snapshot taken before the fight, for the booking, gold, round and fallen
                 // checks afterwards.
                 _goldTeam = Game.State.Gold; _fallenTeam = Game.State.Fallen.Count; _roundTeam = Game.Career.Round; _teamSession = battle.SessionId;
-                WeaponTrial.Reset(); WeaponTrial.Active = true; WeaponTrial.FriendlyHits = 0; WeaponTrial.FriendlyBlocked = 0;
+                WeaponTrial.Reset(); WeaponTrial.Active = true;
                 // The survey in the yard, with the men in it.
                 CityLocations.Squad.Clear(); CityLocations.Squad.AddRange(_squad);
                 CityLocations.TeamMenu();
